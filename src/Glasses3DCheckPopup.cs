@@ -13,7 +13,7 @@ using Loc = Selrivio.Core.Loc;
 
 namespace Selrivio;
 
-public static class Glasses3DCheckPopup {
+public static partial class Glasses3DCheckPopup {
     /// <summary>Set while the routine dialog is open, so other windows can bring it to
     /// the front (a modal only blocks its own owner, not the app).</summary>
     public static Window? Current { get; private set; } = null;
@@ -224,6 +224,8 @@ public static class Glasses3DCheckPopup {
         Half,
         /// SBS without Wide mode on the named display.
         NoWide,
+        SingleHalf,
+        Default,
     }
 
     /// <summary>Waits for the user to switch the display's mode and press a key; the

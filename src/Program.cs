@@ -131,7 +131,7 @@ internal static class Program
                 {
                     new FontFallback
                     {
-                        FontFamily = new FontFamily("avares://Selrivio/Assets#Sarabun Dx"),
+                        FontFamily = new FontFamily("avares://Selrivio/Assets#Sarabun"),
                         UnicodeRange = UnicodeRange.Parse("U+0E00-U+0E7F, U+200B"),
                     }
                 }

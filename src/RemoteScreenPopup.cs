@@ -20,7 +20,7 @@ namespace Selrivio;
 /// One popup at a time: the static fields hold the token, PIN, countdown start and toggle state for
 /// the window in Current.
 /// </summary>
-public static class RemoteScreenPopup
+public static partial class RemoteScreenPopup
 {
     private static string _qrString = "";
     private static string _pin = "";

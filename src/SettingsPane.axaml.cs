@@ -70,8 +70,8 @@ public partial class SettingsPane : UserControl
 	void OnTerms(object? sender, RoutedEventArgs e) => ConfirmWeb("about_terms", "/legal/terms");
 	void OnPrivacy(object? sender, RoutedEventArgs e) => ConfirmWeb("about_privacy", "/legal/privacy");
 
-	void OnLangEn(object? sender, RoutedEventArgs e) => _state?.SetLanguage(th: false);
-	void OnLangTh(object? sender, RoutedEventArgs e) => _state?.SetLanguage(th: true);
+	void OnLangEn(object? sender, RoutedEventArgs e) => _state?.SetLanguage(thai: false);
+	void OnLangTh(object? sender, RoutedEventArgs e) => _state?.SetLanguage(thai: true);
 
 	/// <summary>Ask whether a newer version exists. If one does, an update popup
 	/// opens over this pane; otherwise the result is shown as a status line.</summary>

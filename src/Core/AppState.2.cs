@@ -186,6 +186,12 @@ public sealed partial class AppState : INotifyPropertyChanged
         if (L.IsThai != thai) ToggleLanguage();
     }
 
+    public bool IsThai
+    {
+        get => L.IsThai;
+        set => SetLanguage(value);
+    }
+
     public IBrush LangEnBg => L.IsThai ? Brushes.Transparent : GoldSolid;
     public IBrush LangEnFg => L.IsThai ? DimText : BlackText;
     public IBrush LangThBg => L.IsThai ? GoldSolid : Brushes.Transparent;
@@ -588,6 +594,17 @@ public sealed partial class AppState : INotifyPropertyChanged
     public bool PresetStillActive { get; private set; }
     public bool PresetMovieActive { get; private set; }
     public bool PresetMotionActive { get; private set; }
+
+    /// <summary>Applies the preset named by the command parameter (tray menu and preset buttons).</summary>
+    public System.Windows.Input.ICommand ApplyPresetCommand => _applyPresetCommand ??= new PresetCommand(this);
+    private PresetCommand? _applyPresetCommand;
+
+    private sealed class PresetCommand(AppState state) : System.Windows.Input.ICommand
+    {
+        public event EventHandler? CanExecuteChanged { add { } remove { } }
+        public bool CanExecute(object? parameter) => true;
+        public void Execute(object? parameter) => state.ApplyPreset(parameter as string ?? "");
+    }
 
     public void ApplyPreset(string name)
     {

@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
-using Selrivio.Depth;
 
 namespace Selrivio.Core;
 
@@ -353,7 +352,7 @@ public sealed partial class AppState : INotifyPropertyChanged
                         && (_grantChunkExpiresAt is not { } rexp || DateTimeOffset.UtcNow >= rexp))
                     {
                         if (TokenStore.Get("license") is { } rlt)
-                            Dispatcher.UIThread.Post(() => RequestGrant(rlt, userInitiated: true));
+                            Dispatcher.UIThread.Post(() => RequestGrant(rlt, initial: true));
                         return;
                     }
                     await StartPipelineAsync();
@@ -393,7 +392,7 @@ public sealed partial class AppState : INotifyPropertyChanged
                     && (_grantChunkExpiresAt is not { } exp || DateTimeOffset.UtcNow >= exp))
                 {
                     if (TokenStore.Get("license") is { } lt)
-                        Dispatcher.UIThread.Post(() => RequestGrant(lt, userInitiated: true));
+                        Dispatcher.UIThread.Post(() => RequestGrant(lt, initial: true));
                     return;
                 }
                 await StartPipelineAsync();

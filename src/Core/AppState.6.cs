@@ -11,7 +11,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.Threading;
-using Selrivio.Capture;
 
 namespace Selrivio.Core
 {
@@ -199,6 +198,9 @@ namespace Selrivio.Core
         /// </summary>
         public string PinTipText => L["pin_tip"] + (_hotkeysEnabled && !_hotkeyFailures.Contains(HotkeyAction.PinOnTop)
             ? " (" + HotkeyActions.ShortLabel(HotkeyAction.PinOnTop) + ")" : "");
+        /// <summary>The tray's key hint, " (Ctrl+Alt+S)", empty while hotkeys are off or the key failed to register.</summary>
+        public string HintSuffixFor(HotkeyAction action) => _hotkeysEnabled && !_hotkeyFailures.Contains(action)
+            ? " (" + HotkeyActions.ShortLabel(action) + ")" : "";
         public string StartTipText => SidebarStartTip;
         public double HotkeyRowsOpacity => _hotkeysEnabled ? 1.0 : 0.45;
         /// <summary>
@@ -413,6 +415,8 @@ namespace Selrivio.Core
         /// <summary>Hardware fingerprint shown on the login page (recovery material
         /// when a license dispute needs operator help).</summary>
         public string Fingerprint => DeviceFingerprint.Compute();
+
+        public static string AppVersion => UpdateCheck.AppVersion;
 
         public Entitlement Entitlement => _entitlement;
 

@@ -1,7 +1,5 @@
 using System.ComponentModel;
 using Avalonia.Media;
-using Selrivio.Capture;
-using Selrivio.UI;
 
 namespace Selrivio.Core;
 

@@ -267,6 +267,8 @@ public sealed partial class AppState
     /// <summary>Start/Stop button: Stop while running; otherwise the login
     /// prompt, the EULA gate, the cooldown notice and the display prompts come
     /// first — the server grant comes last.</summary>
+    public void Start() => StartRequested();
+
     public void StartRequested()
     {
         if (IsRunning)
@@ -668,6 +670,13 @@ public sealed partial class AppState
     // ========================================================================
     // EULA gate
     // ========================================================================
+
+    /// <summary>A licence token is stored only after the server has seen this account accept the EULA;
+    /// --test-eula ignores it for this run.</summary>
+    public static bool EulaAcceptedOnDisk() => !EulaTestMode && TokenStore.Get("license") is not null;
+
+    /// <summary>Stored sign-in tokens, so the deferred sign-in can run at launch.</summary>
+    public bool HasCredentials => TokenStore.Get("refresh") is not null;
 
     public string? EulaPending => _eulaPending;
     public bool EulaBusy => _eulaBusy;

@@ -159,11 +159,6 @@ public sealed partial class AppState : INotifyPropertyChanged
     private long _lastCaptureFrameStamp;
     private double _remoteCapMaxGapMs;
 
-    // One row per display: selection, glasses badge and the actions it offers.
-    public record DisplayRow(DisplayInfo Display, bool Selected, bool IsGlasses,
-        bool IsPrimary, bool ShowMakePrimary, bool ShowRemoveMirror, bool ShowAsk,
-        bool Asked, string GlassesBadgeText, bool Separator);
-
     public bool AutoStartEnabled
     {
         get => _autoStartEnabled;
@@ -340,6 +335,26 @@ public sealed partial class AppState : INotifyPropertyChanged
         cts.Cancel();
         _autoStartSettle = null;
         Log($"auto-start: settle cancelled — {why}");
+    }
+
+    /// <summary>The wide mode appeared while auto-start waits: after it has settled, the 3D check
+    /// popup continues the start the same way its Continue button does.</summary>
+    private void ScheduleAutoStartContinue()
+    {
+        if (!_autoStartWaiting || _autoStartSettle is not null) return;
+        var cts = new CancellationTokenSource();
+        _autoStartSettle = cts;
+        Log($"auto-start: wide mode appeared — continuing in {AutoStartSettleMs} ms");
+        _ = Task.Delay(AutoStartSettleMs, cts.Token).ContinueWith(t =>
+        {
+            if (t.IsCanceled) return;
+            Dispatcher.UIThread.Post(() =>
+            {
+                if (_autoStartSettle != cts) return;
+                _autoStartSettle = null;
+                Glasses3DCheckPopup.AutoContinue();
+            });
+        });
     }
 
     private void EndAutoStartWait()
@@ -793,16 +808,16 @@ public sealed partial class AppState : INotifyPropertyChanged
         {
             var glasses = IsGlassesEffective(d);
             var multi = Displays.Count > 1;
-            // ShowAsk tests the OS flag, not the effective one, so a display marked as glasses by
+            // ShowOverride tests the OS flag, not the effective one, so a display marked as glasses by
             // override still shows the toggle to undo it.
             return new DisplayRow(d, selected, glasses,
-                IsPrimary: d.IsPrimary,
-                ShowMakePrimary: multi && !d.IsMirrored && !d.IsPrimary, // glasses primary = the banner's job
-                ShowRemoveMirror: multi && d.IsMirrored,
-                ShowAsk: withOverride && !d.IsGlasses,                 // OS-native glasses already say so
-                Asked: glasses && _glassesOverrides.Contains(d.PersistentKey),
-                GlassesBadgeText: L["badge_glasses"],
-                Separator: separator);
+                ShowMain: d.IsPrimary,
+                ShowExtended: multi && !d.IsMirrored && !d.IsPrimary, // glasses primary = the banner's job
+                ShowMirror: multi && d.IsMirrored,
+                ShowOverride: withOverride && !d.IsGlasses,                 // OS-native glasses already say so
+                OverrideOn: glasses && _glassesOverrides.Contains(d.PersistentKey),
+                GlassesBadge: L["badge_glasses"],
+                ShowSeparator: separator);
         }
     }
 

@@ -47,7 +47,7 @@ public sealed class BackendClient
 
     public async Task<AppVersionsResponse> AppVersions()
     {
-        using var req = new HttpRequestMessage(HttpMethod.Get, "https://api.service.example/v1/app/versions");
+        using var req = new HttpRequestMessage(HttpMethod.Get, BackendConfig.BaseUrl + "/app/versions");
         req.Headers.Add("X-Selrivio-Client", "windows");
         req.Headers.Add("X-Selrivio-App-Version", "1.3.0");
         try
@@ -76,7 +76,7 @@ public sealed class BackendClient
         // Omitted entirely when null. Base64 grows the payload by 4/3, so 3000 bytes of gzip
         // become 4000 characters.
         if (logGz != null) body["log_gz"] = Convert.ToBase64String(logGz);
-        using var req = new HttpRequestMessage(HttpMethod.Post, "https://api.service.example/v1/support/report");
+        using var req = new HttpRequestMessage(HttpMethod.Post, BackendConfig.BaseUrl + "/support/report");
         req.Headers.Add("X-Selrivio-Client", "windows");
         req.Headers.Add("X-Selrivio-App-Version", "1.3.0");
         if (TokenStore.Get("access") is { } at) req.Headers.Add("Authorization", "Bearer " + at);
@@ -175,7 +175,7 @@ public sealed class BackendClient
 
     private async Task<T> Send<T>(string path, Dictionary<string, object?> body, bool authed, bool allowRetry)
     {
-        using var req = new HttpRequestMessage(HttpMethod.Post, "https://api.service.example/v1" + path);
+        using var req = new HttpRequestMessage(HttpMethod.Post, BackendConfig.BaseUrl + path);
         req.Headers.Add("X-Selrivio-Client", "windows");
         req.Headers.Add("X-Selrivio-App-Version", "1.3.0");
         if (authed && TokenStore.Get("access") is { } at)

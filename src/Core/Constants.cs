@@ -2,14 +2,14 @@ namespace Selrivio.Core
 {
     public static class BackendConfig
     {
-        public const string BaseUrl = "https://api.stereo-vendor.example/v1";
+        public static readonly string BaseUrl = Environment.GetEnvironmentVariable("SELRIVIO_API_URL") ?? "https://api.stereo-vendor.example/v1";
         public const string WebUrl = "https://www.stereo-vendor.example";
 
         public const string ClientHeader = "windows";
     }
 
     /// <summary>
-    /// Members take implicit values 0 to 3, so reordering them renumbers them.
+    /// Members take implicit values 0 to 6, so reordering them renumbers them.
     /// </summary>
-    public enum Plan { None, Trial, Paid, Free }
+    public enum Plan { None, Trial, Paid, Free, Pro, Locked, NotLoggedIn }
 }

@@ -9,6 +9,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
+using MapFlags = Vortice.Direct3D11.MapFlags;
 using Microsoft.ML.OnnxRuntime;
 using Microsoft.ML.OnnxRuntime.Tensors;
 

@@ -1,7 +1,5 @@
 using Avalonia.Media;
-using Selrivio.Core.Interop;
 
-using Selrivio.Core.Resources;
 
 namespace Selrivio.Core;
 
@@ -97,28 +95,28 @@ public static class GuideContent
                 S("Pushes near subjects further forward (or, with negative values, eases them back) relative to the background — extra pop for people and objects close to the camera.",
                     "ดันวัตถุระยะใกล้ให้ลอยเด่นออกมาจากฉากหลังมากขึ้น (ค่าติดลบคือผ่อนให้ถอยกลับ) — เพิ่มมิติให้ตัวแบบหรือวัตถุที่อยู่ใกล้จอภาพ"),
                 S("0 (default) · raise gently as appropriate", "0 (ค่าเริ่มต้น) · ค่อยๆ เพิ่มตามความเหมาะสม"),
-                More: S("Foreground objects start to look cut out and detached from the scene.", "วัตถุด้านหน้าเริ่มดูเหมือนถูกตัดแปะ แยกขาดจากฉาก"),
-                Less: S("Negative values flatten near subjects back into the background.", "ค่าติดลบทำให้วัตถุระยะใกล้แบนกลืนไปกับฉากหลัง")),
+                High: S("Foreground objects start to look cut out and detached from the scene.", "วัตถุด้านหน้าเริ่มดูเหมือนถูกตัดแปะ แยกขาดจากฉาก"),
+                Low: S("Negative values flatten near subjects back into the background.", "ค่าติดลบทำให้วัตถุระยะใกล้แบนกลืนไปกับฉากหลัง")),
 
             "convergence" => new GuideEntry("\uE0A4", Gold, S("Convergence", "ระนาบจอ"),
                 S("Where the scene sits relative to the screen plane — higher values place the scene behind the screen and make the depth feel stronger; lower values pull the scene toward you and make the depth feel shallower.",
                     "กำหนดตำแหน่งของฉากเทียบกับระนาบจอ — ค่าสูงวางฉากไว้ด้านหลังจอและทำให้รู้สึกถึงมิติความลึกมากขึ้น ค่าต่ำดึงฉากเข้ามาใกล้ตัวและทำให้มิติดูตื้นลง"),
                 S("Start from 1.0, then adjust as appropriate", "เริ่มจาก 1.0 แล้วปรับตามความเหมาะสม"),
-                Less: S("The depth looks shallow, and your eyes have to converge harder, which can cause strain.", "มิติดูตื้นลง และตาต้องเพ่งเข้าหากันมากขึ้นจนอาจล้าตาได้")),
+                Low: S("The depth looks shallow, and your eyes have to converge harder, which can cause strain.", "มิติดูตื้นลง และตาต้องเพ่งเข้าหากันมากขึ้นจนอาจล้าตาได้")),
 
             "edge" => new GuideEntry("\uE40C", Pink, S("Edge Refinement", "แก้ขอบภาพ"),
                 S(
                     "Cleans up the depth around object outlines so edges look crisp instead of haloed or smeared.",
                     "เก็บความลึกบริเวณขอบวัตถุให้คมชัด ไม่ให้ขอบของตัวแบบหรือวัตถุดูแตกหรือมีภาพซ้อน"),
                 S("0–2 · Start from the lowest setting and increase until satisfied", "0–2 · เริ่มจากปรับค่าน้อยที่สุดแล้วค่อยเพิ่มจนพอใจ"),
-                More: S("Uses more processing power — heavy scenes may drop frames.", "ใช้พลังประมวลผลมากขึ้น — ฉากที่หนักอาจเฟรมตก"),
-                Less: S("Object outlines may show slight halos or fuzzy edges.", "ขอบวัตถุอาจมีเงาซ้อนหรือดูฟุ้งเล็กน้อย")),
+                High: S("Uses more processing power — heavy scenes may drop frames.", "ใช้พลังประมวลผลมากขึ้น — ฉากที่หนักอาจเฟรมตก"),
+                Low: S("Object outlines may show slight halos or fuzzy edges.", "ขอบวัตถุอาจมีเงาซ้อนหรือดูฟุ้งเล็กน้อย")),
 
             "antiflicker" => new GuideEntry("\uE6A2", Blue, S("Anti-Flicker", "ลดการกะพริบ"),
                 S("Keeps the depth calm and steady while the picture isn't moving much.", "ช่วยให้ความลึกนิ่งสม่ำเสมอในช่วงที่ภาพไม่ค่อยเคลื่อนไหว"),
                 S("Leave Auto on", "เปิด Auto ไว้"),
-                More: S("Depth reacts more slowly when things start to move.", "มิติปรับตามช้าลงเมื่อภาพเริ่มเคลื่อนไหว"),
-                Less: S("Small text and fine details may shimmer slightly.", "ตัวหนังสือหรือรายละเอียดเล็กๆ อาจสั่นระยิบเล็กน้อย")),
+                High: S("Depth reacts more slowly when things start to move.", "มิติปรับตามช้าลงเมื่อภาพเริ่มเคลื่อนไหว"),
+                Low: S("Small text and fine details may shimmer slightly.", "ตัวหนังสือหรือรายละเอียดเล็กๆ อาจสั่นระยิบเล็กน้อย")),
 
             "swap" => new GuideEntry("\uE036", Green, S("Swap L/R", "สลับตา L/R"),
                 S(
@@ -247,7 +245,7 @@ public static class GuideContent
             "start" => new GuideEntry("\uE3D0", Purple, S("Start / Stop Conversion", "เริ่ม / หยุดแปลง 3D"),
                 S("Starts (or stops) converting your screen to 3D on the glasses. Pick a source display and your glasses first, and turn the glasses' 3D / SBS mode on. On the free tier it also shows the convert time left.", "เริ่ม (หรือหยุด) แปลงภาพหน้าจอเป็น 3D บนแว่น — เลือกจอต้นทางและแว่นก่อน แล้วเปิดโหมด 3D / SBS บนแว่น — สำหรับรุ่นฟรีจะแสดงเวลาที่สามารถทำการแปลงที่เหลืออยู่ด้วย"),
                 S("Press once everything is set up", "กดเมื่อตั้งค่าทุกอย่างพร้อมแล้ว"),
-                Hotkey: "(Ctrl + Alt + S)"),
+                Shortcut: "(Ctrl + Alt + S)"),
 
             "monitor" => new GuideEntry("\uE628", Purple, S("Realtime Monitor", "มอนิเตอร์เรียลไทม์"),
                 S(
@@ -270,7 +268,7 @@ public static class GuideContent
 
             "pin" => new GuideEntry("\uE3E2", Gold, S("Pin on Top", "ปักหมุดบนสุด"),
                 S("Keeps the control panel floating above every other app.", "ให้แผงควบคุมลอยอยู่เหนือแอปอื่นทั้งหมด"), null, null, null,
-                Hotkey: S("(Ctrl + Alt + P) toggles it · (Ctrl + Alt + W) brings the window to the front", "(Ctrl + Alt + P) เปิด/ปิด · (Ctrl + Alt + W) เรียกหน้าต่างแอปขึ้นมาด้านหน้า")),
+                Shortcut: S("(Ctrl + Alt + P) toggles it · (Ctrl + Alt + W) brings the window to the front", "(Ctrl + Alt + P) เปิด/ปิด · (Ctrl + Alt + W) เรียกหน้าต่างแอปขึ้นมาด้านหน้า")),
 
             "collapse" => new GuideEntry("\uE138", Purple, S("Collapse to Sidebar", "ย่อเป็นแถบไอคอน"),
                 S("Shrinks the whole panel into a small strip of icons to take up less space on your screen.", "ย่อหน้าต่างแอปทั้งหมด เป็นแบบแถบไอคอนขนาดเล็ก เพื่อลดการใช้พื้นที่บนหน้าจอของคุณ")),

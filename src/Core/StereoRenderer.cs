@@ -164,6 +164,12 @@ public sealed class StereoRenderer : IDisposable
     private long _osdShownAt;
     private long _osdGen;
 
+    /// <summary>Rasterizes the text for the given eye height and shows it; nothing when it can't be drawn.</summary>
+    public void ShowOsd(string text, OsdStyle style, double? level, int eyeHeight)
+    {
+        if (OsdRaster.Make(text, style, level, eyeHeight) is { } img) ShowOsd(img, style);
+    }
+
     public unsafe void ShowOsd(OsdImage img, OsdStyle style)
     {
         ID3D11Texture2D tex;

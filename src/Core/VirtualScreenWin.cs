@@ -1,7 +1,6 @@
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
-using Selrivio.Services;
 using static Selrivio.Core.DisplayModes;
 
 namespace Selrivio.Core;
