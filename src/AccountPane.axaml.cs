@@ -235,7 +235,7 @@ public partial class AccountPane : UserControl
         border.Classes.Set("fieldBad", error != null);
     }
 
-    private static bool IsValidEmail(string s) =>
+    internal static bool IsValidEmail(string s) =>
         Regex.IsMatch(s, @"^[^@\s]+@[^@\s]+\.[^@\s]{2,}$");
 
     private async void OnLogin(object sender, RoutedEventArgs e)

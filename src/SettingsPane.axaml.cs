@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Interactivity;
 using Selrivio.Core;
 
@@ -20,6 +21,7 @@ public partial class SettingsPane : UserControl
 	{
 		InitializeComponent();
 		VersionLine.Text = "Version 1.3.0";
+		RemoteList.ItemTemplate = new FuncDataTemplate<RemoteDevice>((_, _) => BuildRemoteDeviceRow());
 
 		DataContextChanged += (_, _) =>
 		{
