@@ -1,0 +1,102 @@
+using System.Security.Cryptography;
+using System.Text;
+using Selrivio.Core;
+
+namespace Selrivio.Tests;
+
+/// <summary>One class, so its tests take turns on the shared API port and token store.</summary>
+public class AccountTests
+{
+    private readonly List<(string Path, string? Auth, string Body)> _requests = [];
+
+    public AccountTests() => TokenStore.Clear();
+
+    private Loopback Serve(Func<string, string?, (int, string)> answer) =>
+        new(TestEnvironment.ApiPort, (path, auth, body) =>
+        {
+            lock (_requests) _requests.Add((path, auth, body));
+            return answer(path, auth);
+        });
+
+    [Fact]
+    public async Task MfaVerifyStoresTheSession()
+    {
+        using var server = Serve((_, _) => (200, """{"access_token":"a1","refresh_token":"r1","user":{"email":"mfa@example.com"}}"""));
+        var user = await BackendClient.Shared.VerifyMfa("m1", "123456");
+        Assert.Equal("mfa@example.com", user.Email);
+        Assert.Equal(("/auth/mfa/verify", """{"mfa_token":"m1","code":"123456"}"""), (_requests[0].Path, _requests[0].Body));
+        Assert.Equal(["a1", "r1", "mfa@example.com"], new[] { "access", "refresh", "email" }.Select(TokenStore.Get));
+        Assert.True(File.Exists(Path.Combine(TestEnvironment.DataHome, "Selrivio", "tokens.json")));
+    }
+
+    [Fact]
+    public void TokenStoreRemovesOnNullAndClearsAll()
+    {
+        TokenStore.Set("l1", "license");
+        TokenStore.Set("e@example.com", "email");
+        TokenStore.Set(null, "license");
+        Assert.Null(TokenStore.Get("license"));
+        Assert.Equal("e@example.com", TokenStore.Get("email"));
+        TokenStore.Clear();
+        Assert.Null(TokenStore.Get("email"));
+    }
+
+    [Fact]
+    public void FingerprintIsTheHashOfTheMachineWithoutWindows() =>
+        Assert.Equal(Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(Environment.MachineName))),
+            DeviceFingerprint.Compute());
+
+    [Theory]
+    [InlineData(409, """{"statusCode":409,"code":"EULA_VERSION_MISMATCH","message":"Another EULA","details":{"eula_version":"2"}}""", 409, "EULA_VERSION_MISMATCH", "Another EULA", "2")]
+    [InlineData(401, """{"code":"TOKEN_EXPIRED"}""", 0, "TOKEN_EXPIRED", "Request failed", null)]
+    [InlineData(502, "Bad gateway", 502, "INTERNAL", "Request failed", null)]
+    public async Task ErrorBodyBecomesBackendException(int http, string body, int status, string code, string message, string? eulaVersion)
+    {
+        using var server = Serve((_, _) => (http, body));
+        var e = await Assert.ThrowsAsync<BackendException>(() => BackendClient.Shared.Login("user@example.com", "x"));
+        Assert.Equal((status, code, message, eulaVersion), (e.Status, e.Code, e.Message, e.Details?.EulaVersion));
+    }
+
+    [Fact]
+    public async Task ExpiredAccessTokenIsRefreshedAndTheCallReplayed()
+    {
+        BackendClient.Shared.StoreSession("old", "r1", "user@example.com");
+        using var server = Serve((path, auth) => path switch
+        {
+            "/auth/refresh" => (200, """{"access_token":"new","refresh_token":"r2","user":{"email":"user@example.com"}}"""),
+            _ when auth == "Bearer old" => (401, """{"statusCode":401,"code":"TOKEN_EXPIRED","message":"expired"}"""),
+            _ => (200, """{"accepted":"1"}"""),
+        });
+        Assert.Equal("1", (await BackendClient.Shared.AcceptEula("1")).Accepted);
+        Assert.Equal(["/eula/accept Bearer old", "/auth/refresh ", "/eula/accept Bearer new"], _requests.Select(r => $"{r.Path} {r.Auth}"));
+        Assert.Equal(("new", "r2"), (TokenStore.Get("access"), TokenStore.Get("refresh")));
+    }
+
+    [Fact]
+    public async Task RefusedRefreshEndsTheSessionButKeepsTheEmail()
+    {
+        BackendClient.Shared.StoreSession("old", "r1", "user@example.com");
+        using var server = Serve((path, _) => path == "/auth/refresh"
+            ? (401, """{"statusCode":401,"code":"TOKEN_INVALID","message":"unknown"}""")
+            : (401, """{"statusCode":401,"code":"TOKEN_EXPIRED","message":"expired"}"""));
+        var e = await Assert.ThrowsAsync<BackendException>(() => BackendClient.Shared.Activate("fp"));
+        Assert.Equal((401, "SESSION_EXPIRED"), (e.Status, e.Code));
+        Assert.Equal((null, null, "user@example.com"), (TokenStore.Get("access"), TokenStore.Get("refresh"), TokenStore.Get("email")));
+        Assert.Equal(["/device/activate", "/auth/refresh"], _requests.Select(r => r.Path));
+    }
+
+    [Fact]
+    public async Task NoServerIsOffline()
+    {
+        var e = await Assert.ThrowsAsync<BackendException>(() => BackendClient.Shared.Login("user@example.com", "x"));
+        Assert.Equal((0, "OFFLINE"), (e.Status, e.Code));
+    }
+
+    [Fact]
+    public async Task UpdateCheckOffersANewerWindowsBuild()
+    {
+        using var server = Serve((_, _) => (200, """{"mac":"9.0.0","win":"1.4.0","win_update":{"url":"http://127.0.0.1/setup.exe","sha256":"ab"}}"""));
+        var (version, update) = (await UpdateCheck.FetchNewerVersion())!.Value;
+        Assert.Equal(("1.4.0", "http://127.0.0.1/setup.exe"), (version, update?.Url));
+    }
+}

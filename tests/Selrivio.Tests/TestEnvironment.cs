@@ -1,0 +1,62 @@
+global using Xunit;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using System.Text;
+
+namespace Selrivio.Tests;
+
+/// <summary>
+/// Runs before any test touches the program: keeps its files out of the user's folder and points
+/// BackendConfig.BaseUrl (read once) at a loopback port the account tests serve.
+/// </summary>
+internal static class TestEnvironment
+{
+    public static readonly string DataHome = Path.Combine(Path.GetTempPath(), $"selrivio-tests-{Environment.ProcessId}");
+    public static readonly int ApiPort = FreePort();
+
+    [ModuleInitializer]
+    internal static void Init()
+    {
+        Directory.CreateDirectory(DataHome);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(DataHome, true);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
+        Environment.SetEnvironmentVariable("SELRIVIO_API_URL", $"http://127.0.0.1:{ApiPort}");
+    }
+
+    public static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+}
+
+/// <summary>An HTTP server on 127.0.0.1 answering each request with handler(path, authorization, body).</summary>
+internal sealed class Loopback : IDisposable
+{
+    private readonly HttpListener _listener = new();
+
+    public Loopback(int port, Func<string, string?, string, (int Status, string Body)> handler)
+    {
+        _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        _listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                HttpListenerContext context;
+                try { context = await _listener.GetContextAsync(); } catch { return; }
+                var body = await new StreamReader(context.Request.InputStream).ReadToEndAsync();
+                var (status, reply) = handler(context.Request.Url!.AbsolutePath, context.Request.Headers["Authorization"], body);
+                context.Response.StatusCode = status;
+                await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(reply));
+                context.Response.Close();
+            }
+        });
+    }
+
+    public void Dispose() => _listener.Close();
+}
