@@ -1,5 +1,10 @@
+using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Interactivity;
 using Selrivio.Core;
 
 namespace Selrivio.Tests;
@@ -98,5 +103,39 @@ public class AccountTests
         using var server = Serve((_, _) => (200, """{"mac":"9.0.0","win":"1.4.0","win_update":{"url":"http://127.0.0.1/setup.exe","sha256":"ab"}}"""));
         var (version, update) = (await UpdateCheck.FetchNewerVersion())!.Value;
         Assert.Equal(("1.4.0", "http://127.0.0.1/setup.exe"), (version, update?.Url));
+    }
+
+    [Fact]
+    public async Task ReportGoesOutWithTheLogAndTheSecondIsRateLimited()
+    {
+        AppLog.Write("report test line");
+        var replies = new Queue<(int, string)>([(200, "{}"), (429, """{"statusCode":429,"code":"RATE_LIMITED","message":"wait"}""")]);
+        using var server = Serve((_, _) => replies.Dequeue());
+        var shown = await HeadlessUnitTestSession.GetOrStartForAssembly(GetType().Assembly).Dispatch(async () =>
+        {
+            var pane = new ReportPane { DataContext = new { L = new Loc() } };
+            var send = () => pane.FindControl<Button>("SendButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            var results = new List<string?>();
+            pane.FindControl<TextBox>("DetailsBox")!.Text = "Black picture";
+            pane.FindControl<TextBox>("EmailBox")!.Text = "not-an-email";
+            send();
+            results.Add(pane.FindControl<TextBlock>("EmailError")!.IsVisible ? "email error" : null);
+            pane.FindControl<TextBox>("EmailBox")!.Text = "user@example.com";
+            for (var i = 0; i < 2; i++)
+            {
+                pane.FindControl<TextBox>("DetailsBox")!.Text = "Black picture";
+                send();
+                while (!pane.FindControl<Border>("ResultBox")!.IsVisible) await Task.Delay(20);
+                results.Add(pane.FindControl<TextBlock>("ResultText")!.Text);
+            }
+            return results;
+        }, CancellationToken.None);
+        Assert.Equal(["email error", "Your report was sent. Our team will look into the issue for you as soon as possible.",
+            "Too many reports in a row — please try again later."], shown);
+        Assert.Equal(["/support/report", "/support/report"], _requests.Select(r => r.Path));
+        var body = JsonDocument.Parse(_requests[0].Body).RootElement;
+        Assert.Equal(("user@example.com", "Black picture"), (body.GetProperty("email").GetString(), body.GetProperty("message").GetString()));
+        using var log = new GZipStream(new MemoryStream(body.GetProperty("log_gz").GetBytesFromBase64()), CompressionMode.Decompress);
+        Assert.Contains("report test line", new StreamReader(log).ReadToEnd());
     }
 }
