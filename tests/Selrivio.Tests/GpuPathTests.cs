@@ -1,0 +1,28 @@
+using Xunit;
+using Selrivio.Core;
+
+namespace Selrivio.Tests;
+
+// Direct3D, DXGI and Windows.Graphics.Capture are absent here, so these run the code's own
+// no-device paths.
+public class GpuPathTests
+{
+    [Fact]
+    public void Adapter_probe_answers_without_a_graphics_adapter()
+    {
+        Assert.Equal("unknown", GraphicsDevice.ProbeAdapterName());
+    }
+
+    [Fact]
+    public void Capture_test_reports_failure_when_the_device_cannot_be_made()
+    {
+        Assert.False(CaptureCursorTest.Run());
+        Assert.Contains("capturetest: failed", File.ReadAllText(AppLog.FilePath));
+    }
+
+    [Fact]
+    public void Gamma_blackout_counts_as_not_enabled_when_the_registry_cannot_be_read()
+    {
+        Assert.False(GammaBlackout.IsRegistryEnabled());
+    }
+}
