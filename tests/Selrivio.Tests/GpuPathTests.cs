@@ -1,4 +1,3 @@
-using Xunit;
 using Selrivio.Core;
 
 namespace Selrivio.Tests;
