@@ -81,33 +81,7 @@ public sealed partial class AppState : INotifyPropertyChanged
         LogSessionContext(output, single);
         SetStatus("st_starting", null);
         GraphicsDevice.EnsureInitialized();
-
-        if (_estimator == null)
-        {
-            SetStatus("st_loading", null);
-            string modelPath = ModelPathForMode();
-            // The mode is captured before the await, so a change made during loading leaves
-            // _loadedPerformanceMode different from _performanceModeIndex.
-            int modeAtLoad = _performanceModeIndex;
-            _estimator = await Task.Run(() => new DepthEstimator(modelPath));
-            _estimator.SkipUnchangedFrames = SkipUnchangedFrames;
-            _loadedPerformanceMode = modeAtLoad;
-            _hub.Attach(_estimator);
-            EngineText = _estimator.Engine;
-            Log($"model ready · quality={PerformanceModeName(modeAtLoad)} · {Path.GetFileName(modelPath)} · input {_estimator.InputWidth}×{_estimator.InputHeight} · {_estimator.Engine}");
-        }
-        _renderer ??= new StereoRenderer();
-        _hub.Configure(_renderer);
-        // This yields null until the estimator has published a first depth texture.
-        _renderer.DepthProvider = _ => _estimator.LatestTexture is { } depth ? (depth, _estimator.CurrentDepthShift) : null;
-        _estimator.FrameSource = _renderer.ColorFrame;
-        _renderer.LatestDepthSeq = () => _estimator.LatestPublishedSeq;
-        ApplyCaptureFit(_renderer, null, false);
-        _estimator.ResetTemporal();
-        _renderer.ResetForNewSession();
-        _autoConvergenceValue = 0.55f;
-        _estimator.DebugKeepMap = DumpDepthPath != null;
-        PushParams();
+        await PrepareDepthAndRendererAsync();
 
         DisplayModes.Mode? pinned = _outputModePrefs.TryGetValue(output.PersistentKey, out var pref) ? pref : null;
         bool forceWide = single && _sbsFormatIndex != 2;
@@ -296,6 +270,38 @@ public sealed partial class AppState : INotifyPropertyChanged
         SetStatus("st_running", null);
         MaybeShowStartHint();
         UpdateHalfFallbackBanner();
+    }
+
+    /// <summary>Loads the depth model once and readies the estimator and renderer for a new
+    /// session. Shared by the local and the remote pipeline.</summary>
+    private async Task PrepareDepthAndRendererAsync()
+    {
+        if (_estimator == null)
+        {
+            SetStatus("st_loading", null);
+            string modelPath = ModelPathForMode();
+            // The mode is captured before the await, so a change made during loading leaves
+            // _loadedPerformanceMode different from _performanceModeIndex.
+            int modeAtLoad = _performanceModeIndex;
+            _estimator = await Task.Run(() => new DepthEstimator(modelPath));
+            _estimator.SkipUnchangedFrames = SkipUnchangedFrames;
+            _loadedPerformanceMode = modeAtLoad;
+            _hub.Attach(_estimator);
+            EngineText = _estimator.Engine;
+            Log($"model ready · quality={PerformanceModeName(modeAtLoad)} · {Path.GetFileName(modelPath)} · input {_estimator.InputWidth}×{_estimator.InputHeight} · {_estimator.Engine}");
+        }
+        _renderer ??= new StereoRenderer();
+        _hub.Configure(_renderer);
+        // This yields null until the estimator has published a first depth texture.
+        _renderer.DepthProvider = _ => _estimator.LatestTexture is { } depth ? (depth, _estimator.CurrentDepthShift) : null;
+        _estimator.FrameSource = _renderer.ColorFrame;
+        _renderer.LatestDepthSeq = () => _estimator.LatestPublishedSeq;
+        ApplyCaptureFit(_renderer, null, false);
+        _estimator.ResetTemporal();
+        _renderer.ResetForNewSession();
+        _autoConvergenceValue = 0.55f;
+        _estimator.DebugKeepMap = DumpDepthPath != null;
+        PushParams();
     }
 
     private void RenderLoop(int maxFps, int gen)

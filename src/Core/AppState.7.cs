@@ -332,6 +332,72 @@ public sealed partial class AppState : INotifyPropertyChanged
         return false;
     }
 
+    /// <summary>
+    /// Remote session: capture the source, render SBS at the glasses' size into the encoder's
+    /// target and stream it to the connected phone. Failures throw into RunChain's error path.
+    /// </summary>
+    private async Task StartRemotePipelineAsync()
+    {
+        // The Connected phase brings the start back through reconcile.
+        if (!RemoteReadyToStart || Remote.GlassesSize is not (int w, int h)) { SetStatus("st_waiting_remote", null); return; }
+        var source = SelectedSource;
+        if (source == null) { SetStatus("st_waiting_source", null); return; }
+        SetStatus("st_starting", null);
+        GraphicsDevice.EnsureInitialized();
+        await PrepareDepthAndRendererAsync();
+        _renderer!.PresentEyeWidth = Math.Max(1, w / 2);
+        _renderer.PresentEyeHeight = Math.Max(1, h);
+        int maxFps = EffectiveMaxFps;
+        int bitrate = ResolvedRemoteBitrate(w);
+        Remote.StartStreaming(new RemoteEncoder.Config(w, h, maxFps, bitrate));
+        _sessionSourceKey = source.PersistentKey;
+        _sessionSource = source;
+
+        _lastCaptureFrameStamp = 0;
+        _capture = new CaptureService();
+        _capture.OnFrame = (tex, cw, ch) =>
+        {
+            // The longest gap between captured frames feeds the remote diagnostics line.
+            long now = Stopwatch.GetTimestamp();
+            if (_lastCaptureFrameStamp != 0)
+                _remoteCapMaxGapMs = Math.Max(_remoteCapMaxGapMs, (now - _lastCaptureFrameStamp) * 1000.0 / Stopwatch.Frequency);
+            _lastCaptureFrameStamp = now;
+            Interlocked.Increment(ref _captureCount);
+            _hub.Ingest(tex, cw, ch);
+        };
+        _capture.OnStopped = ex => Log($"capture stopped on {source.Name}: {ex?.Message}");
+        try
+        {
+            _capture.Start(source.Hmonitor, maxFps);
+        }
+        catch (Exception ex)
+        {
+            Log($"capture start failed on {source.Name}: {ex.Message} — waiting");
+            StopPipeline();
+            SetStatus("st_negotiating", null);
+            return;
+        }
+        SetSessionFormat(w >= 3000 ? "Full-SBS" : "Half-SBS");
+
+        _depthLoop = new DepthLoop(_estimator!, () => Interlocked.Increment(ref _depthCount));
+        _depthLoop.Start();
+        _renderRunning = true;
+        int gen = Volatile.Read(ref _renderGeneration);
+        _renderThread = new Thread(() => RenderLoopRemote(maxFps, gen))
+        {
+            Name = "selrivio.render.remote",
+            IsBackground = true,
+            Priority = ThreadPriority.Highest
+        };
+        _renderThread.Start();
+        Interlocked.Exchange(ref _captureCount, 0);
+        Interlocked.Exchange(ref _renderCount, 0);
+        Interlocked.Exchange(ref _depthCount, 0);
+        IsRunning = true;
+        Log($"remote session: {source.Name} → {RemotePhase.Name} · {w}×{h} @ {maxFps} fps · {bitrate / 1000000} Mbps");
+        SetStatus("st_running", null);
+    }
+
     private void RenderLoopRemote(int maxFps, int gen)
     {
         // スクリーンセーバー/スリープを抑止（Remote 映像配信の持続用）
