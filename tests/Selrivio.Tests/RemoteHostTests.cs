@@ -6,7 +6,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Selrivio.Core;
-using Xunit;
 using Kind = Selrivio.Core.RemoteHost.PhaseKind;
 
 namespace Selrivio.Tests;
