@@ -3,6 +3,7 @@
  * messages.c delivers. WM_DISPLAYCHANGE goes to every top-level window (as on Windows,
  * message-only windows get no broadcast). A display change also lifts the cursor clip. */
 #include <ctype.h>
+#include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
 #include <sys/syscall.h>
@@ -408,4 +409,28 @@ WINAPI BOOL GetClipCursor(RECT *rect)
     }
     pthread_mutex_unlock(&user32_lock);
     return 1;
+}
+
+/* SendInput: relative mouse moves move the stand-in's cursor; every event is reported on stderr
+ * and accepted, as Windows does when nothing blocks the input. INPUT is 40 bytes on x64:
+ * type (4), padding (4), then MOUSEINPUT dx, dy, mouseData, dwFlags, time, dwExtraInfo. */
+WINAPI UINT SendInput(UINT count, const unsigned char *inputs, int size)
+{
+    if (!inputs || size != 40) { set_last_error(ERROR_INVALID_PARAMETER); return 0; }
+    for (UINT i = 0; i < count; i++)
+    {
+        const unsigned char *input = inputs + (size_t)i * 40;
+        DWORD type = *(const DWORD *)input;
+        LONG dx = *(const LONG *)(input + 8), dy = *(const LONG *)(input + 12);
+        DWORD flags = *(const DWORD *)(input + 20);
+        fprintf(stderr, "[win32 stand-in] SendInput type=%u flags=0x%X\n", type, flags);
+        if (type == 0 && (flags & 0x0001) && !(flags & 0x8000))
+        {
+            pthread_mutex_lock(&user32_lock);
+            cursor.x += dx; cursor.y += dy;
+            cursor_keep_on_screen();
+            pthread_mutex_unlock(&user32_lock);
+        }
+    }
+    return count;
 }
