@@ -2,9 +2,11 @@ global using Xunit;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using System.Text;
 using Avalonia;
 using Avalonia.Headless;
+using Selrivio.Core;
 
 [assembly: AvaloniaTestApplication(typeof(Selrivio.Tests.TestEnvironment))]
 
@@ -18,6 +20,12 @@ internal static class TestEnvironment
 {
     public static readonly string DataHome = Path.Combine(Path.GetTempPath(), $"selrivio-tests-{Environment.ProcessId}");
     public static readonly int ApiPort = FreePort();
+    public static readonly string HotkeyPressFile = Path.Combine(DataHome, "hotkey-presses");
+    public static readonly string AllHotkeys = string.Join(",", HotkeyActions.All.Select(a => "ctrl+alt+" + a.KeyLabel()));
+
+    // The Win32 stand-in reads its settings from the native environment, which
+    // Environment.SetEnvironmentVariable does not change.
+    [DllImport("libc")] public static extern int setenv(string name, string value, int overwrite);
 
     [ModuleInitializer]
     internal static void Init()
@@ -26,6 +34,10 @@ internal static class TestEnvironment
         AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(DataHome, true);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
         Environment.SetEnvironmentVariable("SELRIVIO_API_URL", $"http://127.0.0.1:{ApiPort}");
+        // Each AppState a test builds would hold the global hotkeys for the rest of the run, so they
+        // count as taken by another program; HotkeyManagerTests frees them while it runs alone.
+        setenv("SELRIVIO_HOTKEY_PRESS", HotkeyPressFile, 1);
+        setenv("SELRIVIO_TAKEN_HOTKEYS", AllHotkeys, 1);
     }
 
     public static int FreePort()
