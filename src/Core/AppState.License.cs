@@ -671,8 +671,8 @@ public sealed partial class AppState
     // EULA gate
     // ========================================================================
 
-    /// <summary>A licence token is stored only after the server has seen this account accept the EULA;
-    /// --test-eula ignores it for this run.</summary>
+    /// <summary>The server keeps the accepted EULA: with a stored licence the launch heartbeat brings a
+    /// newer one (NoteEula); --test-eula ignores the licence for this run.</summary>
     public static bool EulaAcceptedOnDisk() => !EulaTestMode && TokenStore.Get("license") is not null;
 
     /// <summary>Stored sign-in tokens, so the deferred sign-in can run at launch.</summary>

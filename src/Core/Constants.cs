@@ -9,7 +9,8 @@ namespace Selrivio.Core
     }
 
     /// <summary>
-    /// Members take implicit values 0 to 6, so reordering them renumbers them.
+    /// Members take implicit values 0 to 4, so reordering them renumbers them. Locked and
+    /// NotLoggedIn name None, the plan of a session without a licence.
     /// </summary>
-    public enum Plan { None, Trial, Paid, Free, Pro, Locked, NotLoggedIn }
+    public enum Plan { None, Trial, Paid, Free, Pro, Locked = None, NotLoggedIn = None }
 }

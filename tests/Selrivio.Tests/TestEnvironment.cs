@@ -1,8 +1,12 @@
 global using Xunit;
+using Avalonia;
+using Avalonia.Headless;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Text;
+
+[assembly: AvaloniaTestApplication(typeof(Selrivio.Tests.TestEnvironment))]
 
 namespace Selrivio.Tests;
 
@@ -23,6 +27,9 @@ internal static class TestEnvironment
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
         Environment.SetEnvironmentVariable("SELRIVIO_API_URL", $"http://127.0.0.1:{ApiPort}");
     }
+
+    /// <summary>The program's App on the headless platform, for [AvaloniaFact] tests that need a dispatcher.</summary>
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 
     public static int FreePort()
     {
