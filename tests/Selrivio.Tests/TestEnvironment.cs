@@ -1,4 +1,6 @@
 global using Xunit;
+using Avalonia;
+using Avalonia.Headless;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
@@ -7,6 +9,8 @@ using System.Text;
 using Avalonia;
 using Avalonia.Headless;
 using Selrivio.Core;
+
+[assembly: AvaloniaTestApplication(typeof(Selrivio.Tests.TestEnvironment))]
 
 [assembly: AvaloniaTestApplication(typeof(Selrivio.Tests.TestEnvironment))]
 
@@ -39,6 +43,9 @@ internal static class TestEnvironment
         setenv("SELRIVIO_HOTKEY_PRESS", HotkeyPressFile, 1);
         setenv("SELRIVIO_TAKEN_HOTKEYS", AllHotkeys, 1);
     }
+
+    /// <summary>The program's App on the headless platform, for [AvaloniaFact] tests that need a dispatcher.</summary>
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 
     public static int FreePort()
     {
