@@ -6,11 +6,7 @@ using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
-using Avalonia;
-using Avalonia.Headless;
 using Selrivio.Core;
-
-[assembly: AvaloniaTestApplication(typeof(Selrivio.Tests.TestEnvironment))]
 
 [assembly: AvaloniaTestApplication(typeof(Selrivio.Tests.TestEnvironment))]
 
@@ -44,8 +40,10 @@ internal static class TestEnvironment
         setenv("SELRIVIO_TAKEN_HOTKEYS", AllHotkeys, 1);
     }
 
-    /// <summary>The program's App on the headless platform, for [AvaloniaFact] tests that need a dispatcher.</summary>
-    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+    /// <summary>The program's App on the headless platform, for [AvaloniaFact] tests that need a dispatcher;
+    /// Skia draws, so text and bitmaps really render.</summary>
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 
     public static int FreePort()
     {
@@ -55,10 +53,6 @@ internal static class TestEnvironment
         probe.Stop();
         return port;
     }
-
-    // Headless Avalonia with Skia drawing, so text and bitmaps really render.
-    public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<Application>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 }
 
 /// <summary>An HTTP server on 127.0.0.1 answering each request with handler(path, authorization, body).</summary>
