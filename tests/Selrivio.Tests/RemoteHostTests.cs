@@ -5,6 +5,8 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using Selrivio.Core;
 using Kind = Selrivio.Core.RemoteHost.PhaseKind;
 
@@ -88,7 +90,7 @@ public class RemoteHostTests : IDisposable
         Assert.Equal(Kind.Dropped, NextPhase().Kind);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public void FormatFollowsTheReportedGlassesWidth()
     {
         var state = new AppState();
@@ -109,7 +111,7 @@ public class RemoteHostTests : IDisposable
         finally { state.RemoteScreenMode = false; }
     }
 
-    [Fact]
+    [AvaloniaFact]
     public void BitrateIsTheChosenStepOrFollowsGlassesWidth()
     {
         var state = new AppState { RemoteBitrateIndex = 0 };
@@ -144,7 +146,8 @@ public class RemoteHostTests : IDisposable
 
     private static void Until(Func<bool> condition)
     {
-        for (int i = 0; i < 100 && !condition(); i++) Thread.Sleep(50);
+        // AppState posts its changes to the UI thread, which this test runs on.
+        for (int i = 0; i < 100 && !condition(); i++) { Thread.Sleep(50); Dispatcher.UIThread.RunJobs(); }
         Assert.True(condition());
     }
 
