@@ -108,6 +108,24 @@ public partial class App : Application
             });
     }
 
+    // Tray actions run once the main window has loaded, since the start gates open popups it owns.
+    private void WhenReady(Action action)
+    {
+        if (_main is null) return;
+        if (_main.IsLoaded)
+        {
+            action();
+            return;
+        }
+        _main.Loaded += OnLoaded;
+
+        void OnLoaded(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+        {
+            _main.Loaded -= OnLoaded;
+            action();
+        }
+    }
+
     private void ShowMainWindow()
     {
         if (_main is null) return;

@@ -27,7 +27,7 @@ public partial class MainWindow : Window
 
     private void OnOpened(object? a, EventArgs b) => InitScaling();
 
-    private void OnStatePropertyChanged(object? a, System.ComponentModel.PropertyChangedEventArgs e)
+    private void OnStateChanged(object? a, System.ComponentModel.PropertyChangedEventArgs e)
     {
         // Handlers are posted rather than run inline, so they run on the UI thread after the
         // current change notification returns.
@@ -54,11 +54,35 @@ public partial class MainWindow : Window
             // Runs on both start and stop; only a start moves the window.
             ReassertLayoutSoon();
         }
+        if (e.PropertyName == nameof(AppState.UiScale))
+            Dispatcher.UIThread.Post(() =>
+            {
+                _panelScale = _state.UiScale;
+                if (!_state.CompactMode) FitScreenNow();
+            });
     }
 
     private void OnWhatsNewClosed(object? a, EventArgs e) => ReassertLayoutSoon();
 
-    private void OnSidebarSizeChanged(object? a, EventArgs e) => ApplySidebarTips();
+    private void OnSidebarSizeChanged(object? a, SizeChangedEventArgs e) => ApplySidebarTips();
+
+    // Sidebar tooltips follow the language and the run state; they open beside a vertical sidebar
+    // and below a horizontal one.
+    private void ApplySidebarTips()
+    {
+        var L = _state.L;
+        var placement = _state.SidebarHorizontal ? PlacementMode.Bottom : PlacementMode.Right;
+        foreach (var (control, tip) in new (Control, string)[]
+        {
+            (SideStartButton, _state.SidebarStartTip), (SideStatus, _state.StatusText),
+            (SideLangPair, L["lang_toggle_tip"]), (SideLangButton, L["lang_tip"]), (SidePinButton, _state.PinTipText),
+            (SideSettingsButton, L["settings_tip"]), (SideCompactButton, L[_state.CompactMode ? "expand_tip" : "compact_tip"]),
+        })
+        {
+            ToolTip.SetTip(control, tip);
+            ToolTip.SetPlacement(control, placement);
+        }
+    }
 
     // Clean exit goes through here so the run log records it.
     private void OnClosingEv(object? s, WindowClosingEventArgs e)
@@ -156,8 +180,11 @@ public partial class MainWindow : Window
         Close();
     }
 
-    private async void OnLaunchReminder(object? a, EventArgs b)
+    // The deferred launch sequence for stored sign-in tokens: an account without a licence on this
+    // computer is activated as after a sign-in, then the launch auto-start or the 3D reminder runs.
+    private async void StartDeferred()
     {
+        if (_state.IsLoggedIn && _state.Entitlement.Plan == Plan.None) await _state.ActivateDevice();
         await Task.Delay(600);
         // Order matters: if auto-start handled the launch, no reminder is shown, and the
         // suppression flag is only consulted after that.
@@ -225,14 +252,14 @@ public partial class MainWindow : Window
         }
     }
 
-    private async void OnUpdateRender(object? sender, EventArgs e)
+    private void StartVddCheck() => _state.MaybeOfferVddUpdate();
+
+    private async void StartUpdateCheck()
     {
-        _state.MaybeOfferVddUpdate();
         // Fetch a newer release, if any, and open the update popup for it.
         try
         {
-            // Any failure during the check ends silently with no popup. MaybeOfferVddUpdate has
-            // already run by then.
+            // Any failure during the check ends silently with no popup.
             var newer = await UpdateCheck.FetchNewerVersion();
             if (newer.HasValue)
             {
@@ -254,6 +281,18 @@ public partial class MainWindow : Window
         Grid.SetColumn(button, a.adv ? 2 : 0);
         Grid.SetColumnSpan(button, a.adv ? 1 : 3);
         button.Margin = a.adv ? default : new Thickness(0, 8, 0, 0);
+    }
+
+    private void LayoutBanner(Control text, Control button, bool adv)
+    {
+        var row = new BtRow { adv = adv };
+        ShaveButtonAt(text, button, ref row);
+    }
+
+    // Where a banner's button goes: beside its text (adv) or below it.
+    private struct BtRow
+    {
+        public bool adv;
     }
 
     // True when the center of the rect lies within the screen's bounds.

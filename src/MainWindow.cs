@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -516,6 +517,151 @@ public partial class MainWindow : Window
         timer.Start();
     }
 
+    // The zoom is a layout transform over the whole content, so the window follows its size.
+    void ApplyScale(double scale) => ScaleRoot.LayoutTransform = new ScaleTransform(scale, scale);
+
+    // Once the window is on a screen: apply the chosen zoom, fit it to that screen, and fit again
+    // shortly after each move, since the window may have changed screens.
+    void InitScaling()
+    {
+        _panelScale = _state.UiScale;
+        if (!_state.CompactMode) ApplyScale(_panelScale);
+        FitScreenNow();
+        _screenFit = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(300) };
+        _screenFit.Tick += (_, _) =>
+        {
+            _screenFit.Stop();
+            FitScreenNow();
+        };
+        PositionChanged += (_, _) =>
+        {
+            _screenFit.Stop();
+            _screenFit.Start();
+        };
+    }
+
+    // Shrinks the zoom (down to FitMinUiScale) while the panel would not fit the working area of
+    // its screen, and gives the chosen zoom back once it fits again.
+    void FitScreenNow()
+    {
+        if (!IsVisible || SkipScreenFit || _state.CompactMode || Screens.ScreenFromWindow(this) is not { } screen) return;
+        if (!_scaleReady)
+        {
+            // The unzoomed content size, measured once per panel layout.
+            UpdateLayout();
+            _baseClient = ScaleRoot.Child!.DesiredSize;
+            _scaleReady = true;
+        }
+        var area = screen.WorkingArea.Size.ToSize(screen.Scaling);
+        double frameH = (FrameSize?.Height ?? ClientSize.Height) - ClientSize.Height;
+        double fit = Math.Min((area.Width - PanelMargins) / _baseClient.Width,
+            (area.Height - frameH - PanelMargins) / _baseClient.Height);
+        double scale = Math.Max(AppState.FitMinUiScale, Math.Min(_panelScale, fit));
+        if (scale < _panelScale && _preZoomScale is null)
+            AppState.Log($"ui: zoom {_panelScale:0.00} → {scale:0.00} to fit the screen");
+        _preZoomScale = scale < _panelScale ? _panelScale : null;
+        ApplyScale(scale);
+    }
+
+    // The window follows its content's size again, then is kept inside its screen once the new
+    // layout has been measured.
+    void ReFitWindow()
+    {
+        SizeToContent = SizeToContent.WidthAndHeight;
+        Dispatcher.UIThread.Post(FitScreenNow, DispatcherPriority.Background);
+    }
+
+    // Compact shows only the sidebar, as a borderless strip at 1:1 zoom; the full view brings the
+    // panel and the title bar back.
+    void UpdateDecorations()
+    {
+        bool compact = _state.CompactMode;
+        FullPanel.IsVisible = !compact;
+        SystemDecorations = compact ? SystemDecorations.None : SystemDecorations.Full;
+        DockPanel.SetDock(Sidebar, _state.SidebarHorizontal ? Dock.Top : Dock.Left);
+        Sidebar.Margin = _state.SidebarHorizontal ? new Thickness(0, 0, 0, 12) : new Thickness(0, 0, 12, 0);
+        ApplySidebarTips();
+        ReFitWindow();
+    }
+
+    void OnCompactClick(object? sender, RoutedEventArgs? e)
+    {
+        if (_state.CompactMode)
+        {
+            ExpandToFull();
+            return;
+        }
+        _state.CompactMode = true;
+        ApplyScale(1);
+        UpdateDecorations();
+    }
+
+    void ExpandToFull()
+    {
+        CloseCompact();
+        ApplyScale(_panelScale);
+        ApplyPanelMode();
+    }
+
+    // Leaves the compact strip for the full view.
+    void CloseCompact()
+    {
+        if (!_state.CompactMode) return;
+        _state.CompactMode = false;
+        UpdateDecorations();
+    }
+
+    // The borderless compact strip is moved by dragging the sidebar.
+    void OnSidebarPressed(object? sender, PointerPressedEventArgs e)
+    {
+        if (_state.CompactMode) BeginMoveDrag(e);
+    }
+
+    // Re-applies the layout shortly after something outside the panel changed (a session starting
+    // or stopping, a notice closing); a burst of calls re-applies it once.
+    void ReassertLayoutSoon()
+    {
+        _layoutHeal?.Stop();
+        _layoutHeal = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(400) };
+        _layoutHeal.Tick += (_, _) =>
+        {
+            _layoutHeal?.Stop();
+            _layoutHeal = null;
+            if (_state.CompactMode) UpdateDecorations();
+            else ApplyPanelMode();
+        };
+        _layoutHeal.Start();
+    }
+
+    // A session covers the output display: a window sitting on it moves to another screen, the
+    // primary one first.
+    void MoveToVisibleScreenForSession()
+    {
+        if (_state.SelectedOutput is not { } output || Screens.ScreenFromWindow(this) is not { } here
+            || !CenterIn(here, output.Bounds)) return;
+        var target = Screens.All.OrderByDescending(s => s.IsPrimary).FirstOrDefault(s => !CenterIn(s, output.Bounds));
+        if (target is null) return;
+        Position = new PixelPoint(target.WorkingArea.X + (int)PanelMargins, target.WorkingArea.Y + (int)PanelMargins);
+        AppState.Log("window moved off the output display for the session");
+    }
+
+    // The window opens restored, in the compact strip or the full panel as the state asks.
+    void HealDesiredMode()
+    {
+        if (WindowState != WindowState.Normal) WindowState = WindowState.Normal;
+        if (_state.CompactMode) UpdateDecorations();
+        else ApplyPanelMode();
+    }
+
+    void RunAfter(int delayMs, Action action) => DispatcherTimer.RunOnce(action, TimeSpan.FromMilliseconds(delayMs));
+
+    // The gear opens settings, and closes them again from the page it opened.
+    void OnSettingsClick(object? sender, RoutedEventArgs e)
+    {
+        if (_state.ShowSettings && _state.SettingsPage == 0) QuickHideSettings();
+        else ShowSettingsPopup();
+    }
+
     void OnOpenDisplaySettings(object? sender, RoutedEventArgs e) => AppState.OpenDisplaySettings();
 
     void OnRestoreExtended(object? sender, RoutedEventArgs e) => _state.RestoreExtended();
@@ -527,4 +673,6 @@ public partial class MainWindow : Window
     void OnLangThClick(object? sender, RoutedEventArgs e) => _state.SetLanguage(true);
 
     void OnModeBasic(object? sender, RoutedEventArgs e) => _state.PanelModeIndex = 0;
+
+    void OnModeAdvanced(object? sender, RoutedEventArgs e) => _state.PanelModeIndex = 1;
 }
