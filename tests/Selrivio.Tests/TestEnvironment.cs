@@ -1,10 +1,10 @@
 global using Xunit;
+using Avalonia;
+using Avalonia.Headless;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Text;
-using Avalonia;
-using Avalonia.Headless;
 
 [assembly: AvaloniaTestApplication(typeof(Selrivio.Tests.TestEnvironment))]
 
@@ -28,7 +28,8 @@ internal static class TestEnvironment
         Environment.SetEnvironmentVariable("SELRIVIO_API_URL", $"http://127.0.0.1:{ApiPort}");
     }
 
-    // Headless Avalonia with Skia drawing and the program's theme and styles, for the [AvaloniaFact] tests.
+    /// <summary>The program's App on the headless platform, for [AvaloniaFact] tests that need a dispatcher; Skia
+    /// draws, so the App's icon fonts load.</summary>
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 
