@@ -1,8 +1,14 @@
 global using Xunit;
+using Avalonia;
+using Avalonia.Headless;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using System.Text;
+using Selrivio.Core;
+
+[assembly: AvaloniaTestApplication(typeof(Selrivio.Tests.TestEnvironment))]
 
 namespace Selrivio.Tests;
 
@@ -14,6 +20,12 @@ internal static class TestEnvironment
 {
     public static readonly string DataHome = Path.Combine(Path.GetTempPath(), $"selrivio-tests-{Environment.ProcessId}");
     public static readonly int ApiPort = FreePort();
+    public static readonly string HotkeyPressFile = Path.Combine(DataHome, "hotkey-presses");
+    public static readonly string AllHotkeys = string.Join(",", HotkeyActions.All.Select(a => "ctrl+alt+" + a.KeyLabel()));
+
+    // The Win32 stand-in reads its settings from the native environment, which
+    // Environment.SetEnvironmentVariable does not change.
+    [DllImport("libc")] public static extern int setenv(string name, string value, int overwrite);
 
     [ModuleInitializer]
     internal static void Init()
@@ -22,7 +34,16 @@ internal static class TestEnvironment
         AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(DataHome, true);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
         Environment.SetEnvironmentVariable("SELRIVIO_API_URL", $"http://127.0.0.1:{ApiPort}");
+        // Each AppState a test builds would hold the global hotkeys for the rest of the run, so they
+        // count as taken by another program; HotkeyManagerTests frees them while it runs alone.
+        setenv("SELRIVIO_HOTKEY_PRESS", HotkeyPressFile, 1);
+        setenv("SELRIVIO_TAKEN_HOTKEYS", AllHotkeys, 1);
     }
+
+    /// <summary>The program's App on the headless platform, for [AvaloniaFact] tests that need a dispatcher;
+    /// Skia draws, so text and bitmaps really render.</summary>
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 
     public static int FreePort()
     {
