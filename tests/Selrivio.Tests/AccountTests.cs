@@ -110,7 +110,8 @@ public class AccountTests
     {
         AppLog.Write("report test line");
         var replies = new Queue<(int, string)>([(200, "{}"), (429, """{"statusCode":429,"code":"RATE_LIMITED","message":"wait"}""")]);
-        using var server = Serve((_, _) => replies.Dequeue());
+        // Only reports take the replies: tests elsewhere that build AppState may call the same port.
+        using var server = Serve((path, _) => path == "/support/report" ? replies.Dequeue() : (404, "{}"));
         var shown = await HeadlessUnitTestSession.GetOrStartForAssembly(GetType().Assembly).Dispatch(async () =>
         {
             var pane = new ReportPane { DataContext = new { L = new Loc() } };
@@ -132,8 +133,9 @@ public class AccountTests
         }, CancellationToken.None);
         Assert.Equal(["email error", "Your report was sent. Our team will look into the issue for you as soon as possible.",
             "Too many reports in a row — please try again later."], shown);
-        Assert.Equal(["/support/report", "/support/report"], _requests.Select(r => r.Path));
-        var body = JsonDocument.Parse(_requests[0].Body).RootElement;
+        var reports = _requests.Where(r => r.Path == "/support/report").ToList();
+        Assert.Equal(2, reports.Count);
+        var body = JsonDocument.Parse(reports[0].Body).RootElement;
         Assert.Equal(("user@example.com", "Black picture"), (body.GetProperty("email").GetString(), body.GetProperty("message").GetString()));
         using var log = new GZipStream(new MemoryStream(body.GetProperty("log_gz").GetBytesFromBase64()), CompressionMode.Decompress);
         Assert.Contains("report test line", new StreamReader(log).ReadToEnd());
