@@ -138,7 +138,7 @@ public static class AppLog
             // over it rotates at once.
             _bytes = fs.Length;
             // UTF-8 without a byte order mark.
-            _writer = new StreamWriter(fs, new UTF8Encoding(false)) { AutoFlush = true };
+            _writer = new StreamWriter(fs, new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\r\n" };
             if (_bytes > MaxBytes) Rotate();
             return _writer;
         }
@@ -161,7 +161,7 @@ public static class AppLog
         {
             var fs = new FileStream(FilePath, FileMode.Append, FileAccess.Write,
                 FileShare.ReadWrite | FileShare.Delete);
-            _writer = new StreamWriter(fs, new UTF8Encoding(false)) { AutoFlush = true };
+            _writer = new StreamWriter(fs, new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\r\n" };
             _bytes = fs.Length;
             var marker = $"{DateTime.Now:HH:mm:ss.fff} {"(log rotated — older history in selrivio.sub.log)"}";
             _writer.WriteLine(marker);
