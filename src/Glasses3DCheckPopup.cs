@@ -13,7 +13,7 @@ using Loc = Selrivio.Core.Loc;
 
 namespace Selrivio;
 
-public static partial class Glasses3DCheckPopup {
+public static class Glasses3DCheckPopup {
     /// <summary>Set while the routine dialog is open, so other windows can bring it to
     /// the front (a modal only blocks its own owner, not the app).</summary>
     public static Window? Current { get; private set; } = null;
@@ -224,9 +224,22 @@ public static partial class Glasses3DCheckPopup {
         Half,
         /// SBS without Wide mode on the named display.
         NoWide,
-        SingleHalf,
-        Default,
+        /// The single-glasses Half-SBS routine: the same SBS switch at the display.
+        SingleHalf = Half,
+        /// The plain glasses routine.
+        Default = Glasses,
     }
+
+    /// <summary>Why the Half-SBS confirmation comes before a single-glasses start: Half-SBS is
+    /// already applied, or the display has no wide mode (Half-SBS is set on start).</summary>
+    public enum Lead { Applied, NoWide }
+
+    /// <summary>The armed routine for a single-glasses Half-SBS start; the answer arrives through
+    /// onChoice. The NoWide lead always shows the no-wide routine.</summary>
+    public static void Show(AppState state, Window owner, Action<bool> onChoice, Lead lead,
+        ArmedVariant variant = ArmedVariant.Default) =>
+        ShowArmed(state, owner, () => true, () => onChoice(true), () => onChoice(false),
+            lead == Lead.NoWide ? ArmedVariant.NoWide : variant);
 
     /// <summary>Waits for the user to switch the display's mode and press a key; the
     /// capture starts once <paramref name="canStart"/> allows it, otherwise the OS beeps.</summary>

@@ -177,7 +177,7 @@ public partial class MainWindow : Window
     }
 
     // Self-test of the output-ratio handling around Half-SBS; the exit code reports the result.
-    private async void OnRatioTest(object? a, EventArgs b)
+    internal async void OnRatioTest(object? a, EventArgs b)
     {
         await Task.Delay(300);
         int fails = 0;

@@ -16,6 +16,7 @@ namespace Selrivio;
 public partial class MainWindow : Window
 {
     Window? _rebootDialog;
+    Window? _loginDialog;
 
     const double SettingsPanelWidth = 797;
     const double GuideColumnWidth = 332;
@@ -400,6 +401,42 @@ public partial class MainWindow : Window
             _rebootDialog = null;
         }
     }
+
+    // The sign-in view (AccountPane) as its own dialog, for a start with nobody signed in; it
+    // closes once this device is activated (LoginShouldClose).
+    async void ShowLoginDialog()
+    {
+        if (_loginDialog is not null)
+        {
+            _loginDialog.Activate();
+            return;
+        }
+        // A dialog needs a visible owner.
+        if (!IsVisible) Show();
+        var dlg = new Window
+        {
+            Title = _state.L["login_title"],
+            Icon = Icon,
+            SizeToContent = SizeToContent.WidthAndHeight,
+            CanResize = false,
+            ShowInTaskbar = false,
+            WindowStartupLocation = WindowStartupLocation.CenterOwner,
+            Background = Brush.Parse("#120D1B"),
+            Content = new AccountPane { DataContext = _state, Margin = new Thickness(24, 22) },
+        };
+
+        _loginDialog = dlg;
+        try
+        {
+            await dlg.ShowDialog(this);
+        }
+        finally
+        {
+            _loginDialog = null;
+        }
+    }
+
+    void CloseLoginDialog() => _loginDialog?.Close();
 
     void OnStartStop(object? sender, RoutedEventArgs e) => _state.StartRequested();
 

@@ -20,7 +20,7 @@ namespace Selrivio;
 /// One popup at a time: the static fields hold the token, PIN, countdown start and toggle state for
 /// the window in Current.
 /// </summary>
-public static partial class RemoteScreenPopup
+public static class RemoteScreenPopup
 {
     private static string _qrString = "";
     private static string _pin = "";
@@ -32,7 +32,9 @@ public static partial class RemoteScreenPopup
 
     internal static void DebugExpandProductQr() { _showProductQr = true; }
 
-    public static void Show(AppState state, Window owner)
+    /// <summary>onClosed runs when the window closes before any phone has connected (the pairing
+    /// was given up); a connected, checking or dropped phone keeps the mode.</summary>
+    public static void Show(AppState state, Window owner, Action? onClosed = null)
     {
         // A repeat call reuses the open window and keeps the current token and PIN. Only a fresh
         // window or the new-QR button calls Regenerate.
@@ -81,7 +83,11 @@ public static partial class RemoteScreenPopup
             Current = null;
             // Closing resets the download-QR toggle, so the next popup opens with it hidden.
             _showProductQr = false;
+            // Read before PairingWindowClosed, which may move the phase on.
+            bool unpaired = state.RemotePhase.Kind is RemoteHost.PhaseKind.Off or RemoteHost.PhaseKind.Waiting
+                                                   or RemoteHost.PhaseKind.Confirm;
             state.Remote.PairingWindowClosed();
+            if (unpaired) onClosed?.Invoke();
         };
 
         Rebuild(state);
@@ -96,6 +102,17 @@ public static partial class RemoteScreenPopup
     }
 
     public static void CloseWindow() => Current?.Close();
+
+    /// <summary>The half-wide glasses notice before streaming.</summary>
+    public static void ShowHalfWideNotice(AppState state, Window owner, Action proceed)
+        => RemoteHalfNoticePopup.Show(state, owner, proceed);
+
+    /// <summary>Dev-only (--ratiotest): runs the main window's output-ratio self-test.</summary>
+    public static void DebugStartRatioTest()
+    {
+        if (Application.Current?.ApplicationLifetime is Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime { MainWindow: MainWindow main })
+            main.OnRatioTest(null, EventArgs.Empty);
+    }
 
     private static void Regenerate(AppState state)
     {

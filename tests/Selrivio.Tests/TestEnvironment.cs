@@ -3,6 +3,10 @@ using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Text;
+using Avalonia;
+using Avalonia.Headless;
+
+[assembly: AvaloniaTestApplication(typeof(Selrivio.Tests.TestEnvironment))]
 
 namespace Selrivio.Tests;
 
@@ -23,6 +27,10 @@ internal static class TestEnvironment
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
         Environment.SetEnvironmentVariable("SELRIVIO_API_URL", $"http://127.0.0.1:{ApiPort}");
     }
+
+    // Headless Avalonia with Skia drawing, for the [AvaloniaFact] tests.
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<Application>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 
     public static int FreePort()
     {
