@@ -1,7 +1,9 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Presenters;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Styling;
 
 namespace Selrivio;
 
@@ -61,15 +63,25 @@ public static class DialogChrome
         var button = new Button
         {
             Content = text,
-            FontSize = 13,
+            FontSize = 12.5,
             FontWeight = FontWeight.SemiBold,
             MinHeight = 36,
-            Padding = new Thickness(14, 8),
+            Padding = new Thickness(8),
             CornerRadius = new CornerRadius(10),
             HorizontalAlignment = HorizontalAlignment.Stretch,
+            VerticalAlignment = VerticalAlignment.Stretch,
             HorizontalContentAlignment = HorizontalAlignment.Center,
             VerticalContentAlignment = VerticalAlignment.Center,
         };
+        // A label too long for its column (narrow rows, Thai) wraps, centred, instead of clipping.
+        button.Styles.Add(new Style(x => x.OfType<ContentPresenter>())
+        {
+            Setters =
+            {
+                new Setter(ContentPresenter.TextWrappingProperty, TextWrapping.Wrap),
+                new Setter(ContentPresenter.TextAlignmentProperty, TextAlignment.Center),
+            },
+        });
         return accent ? Paint(button, "#9E70FA", "#FFFFFFFF")
             : primary ? Paint(button, "#E6B859", "#FF120D1B")
             : Paint(button, "#1AFFFFFF", "#FFFFFFFF", "#40FFFFFF");
