@@ -1,10 +1,10 @@
 global using Xunit;
+using Avalonia;
+using Avalonia.Headless;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Text;
-using Avalonia;
-using Avalonia.Headless;
 
 [assembly: AvaloniaTestApplication(typeof(Selrivio.Tests.TestEnvironment))]
 
@@ -28,9 +28,8 @@ internal static class TestEnvironment
         Environment.SetEnvironmentVariable("SELRIVIO_API_URL", $"http://127.0.0.1:{ApiPort}");
     }
 
-    // Headless Avalonia with Skia drawing, for the [AvaloniaFact] tests.
-    public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<Application>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+    /// <summary>The program's App on the headless platform, for [AvaloniaFact] tests that need a dispatcher.</summary>
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 
     public static int FreePort()
     {
