@@ -1,5 +1,7 @@
 /* Stand-in for gdi32.dll on non-Windows machines: display DCs over the display set of user32.dll.so,
- * gamma ramps stored per display (identity until set), device caps, memory DCs with DIB sections
+ * gamma ramps stored per display (identity until set; as on Windows without the GdiIcmGammaRange
+ * registry value, which cannot be set here, a ramp straying more than half the range from identity,
+ * such as an all-black one, is refused), device caps, memory DCs with DIB sections
  * in plain memory, and stock objects. Handles are pointers to struct gdi_object (win32.h). */
 #include <stdlib.h>
 #include <string.h>
@@ -184,6 +186,8 @@ static BOOL gamma_ramp(HDC hdc, WORD *ramp, int set)
 {
     struct display display;
     if (!ramp || gdi_object_from(hdc, GDI_MEMORY_DC) || !display_of(hdc, &display)) { set_last_error(ERROR_INVALID_PARAMETER); return 0; }
+    for (int i = 0; set && i < 768; i++)
+        if (abs((int)ramp[i] - i % 256 * 257) > 32768) { set_last_error(ERROR_INVALID_PARAMETER); return 0; }
     pthread_mutex_lock(&gamma_lock);
     WORD *stored = ramp_of(display.device);
     if (stored) memcpy(set ? stored : ramp, set ? ramp : stored, 768 * sizeof(WORD));
