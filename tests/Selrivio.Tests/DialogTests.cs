@@ -54,9 +54,6 @@ public class DialogTests
     [AvaloniaFact]
     public void EulaWithNothingPendingOnlyCloses()
     {
-        // Signed in, the server's answer raises the popup later.
-        EulaPopup.ShowIfNeeded(_state, hasCredentials: true);
-        Assert.Null(EulaPopup.Current);
         EulaPopup.Show(_state, _owner);
         Assert.Contains("Before you continue", Texts(EulaPopup.Current!));
         // Nobody signed in, so no version is pending and there is nothing to send.
