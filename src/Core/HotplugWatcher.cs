@@ -1,6 +1,107 @@
+using System.Runtime.InteropServices;
+using Avalonia.Threading;
+
 namespace Selrivio.Core;
-// SKELETON (issue 4)
+
+/// <summary>
+/// Raises <see cref="Changed"/> on the UI thread whenever Windows broadcasts a display change
+/// (a screen added or removed, a mode or topology switch) or a device-tree change. A hidden
+/// top-level window on its own thread receives the broadcasts: message-only windows get none.
+/// </summary>
 public sealed class HotplugWatcher
 {
     public event Action? Changed;
+
+    private const uint WM_DEVICECHANGE = 0x0219;
+    private const uint WM_DISPLAYCHANGE = 0x007E;
+    private const nint DBT_DEVNODES_CHANGED = 0x0007;
+
+    private delegate nint WndProc(nint hwnd, uint msg, nint wParam, nint lParam);
+
+    // Held for the watcher's lifetime: the window calls back through it.
+    private readonly WndProc _proc;
+
+    public HotplugWatcher()
+    {
+        _proc = OnMessage;
+        new Thread(Run) { IsBackground = true, Name = "selrivio.hotplug" }.Start();
+    }
+
+    private void Run()
+    {
+        // One class per watcher, so each window calls back into its own instance.
+        string className = "Selrivio.Hotplug." + Environment.CurrentManagedThreadId;
+        var windowClass = new WNDCLASSEXW
+        {
+            cbSize = Marshal.SizeOf<WNDCLASSEXW>(),
+            lpfnWndProc = Marshal.GetFunctionPointerForDelegate(_proc),
+            hInstance = GetModuleHandleW(null),
+            lpszClassName = className,
+        };
+        RegisterClassExW(ref windowClass);
+        // Style 0 without WS_VISIBLE: a top-level window that is never shown.
+        nint hwnd = CreateWindowExW(0, className, "", 0, 0, 0, 0, 0, 0, 0, windowClass.hInstance, 0);
+        if (hwnd == 0)
+        {
+            AppState.Log("hotplug watcher: window creation failed — display changes go unnoticed");
+            return;
+        }
+        while (GetMessageW(out var msg, 0, 0, 0) > 0)
+            DispatchMessageW(ref msg);
+    }
+
+    private nint OnMessage(nint hwnd, uint msg, nint wParam, nint lParam)
+    {
+        if (msg == WM_DISPLAYCHANGE || (msg == WM_DEVICECHANGE && wParam == DBT_DEVNODES_CHANGED))
+            Dispatcher.UIThread.Post(() => Changed?.Invoke());
+        return DefWindowProcW(hwnd, msg, wParam, lParam);
+    }
+
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
+    private static extern nint GetModuleHandleW(string? moduleName);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+    private static extern ushort RegisterClassExW(ref WNDCLASSEXW windowClass);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+    private static extern nint CreateWindowExW(uint exStyle, string className, string windowName, uint style,
+        int x, int y, int width, int height, nint parent, nint menu, nint instance, nint param);
+
+    [DllImport("user32.dll")]
+    private static extern int GetMessageW(out MSG msg, nint hwnd, uint filterMin, uint filterMax);
+
+    [DllImport("user32.dll")]
+    private static extern nint DispatchMessageW(ref MSG msg);
+
+    [DllImport("user32.dll")]
+    private static extern nint DefWindowProcW(nint hwnd, uint msg, nint wParam, nint lParam);
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    private struct WNDCLASSEXW
+    {
+        public int cbSize;
+        public uint style;
+        public nint lpfnWndProc;
+        public int cbClsExtra;
+        public int cbWndExtra;
+        public nint hInstance;
+        public nint hIcon;
+        public nint hCursor;
+        public nint hbrBackground;
+        public string? lpszMenuName;
+        public string lpszClassName;
+        public nint hIconSm;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct MSG
+    {
+        public nint hwnd;
+        public uint message;
+        public nint wParam;
+        public nint lParam;
+        public uint time;
+        public int ptX, ptY;
+        public uint lPrivate;
+    }
 }

@@ -44,7 +44,7 @@ public static class MouseFence
     private static bool _engaged;
 
     [StructLayout(LayoutKind.Sequential)]
-    private struct RECT
+    internal struct RECT
     {
         public int Left, Top, Right, Bottom;
     }

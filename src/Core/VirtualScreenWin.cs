@@ -32,8 +32,8 @@ public static class VirtualScreenWin
 
     // ---------- P/Invoke ----------
 
-    private const uint QDC_ALL_PATHS = 0x00000001;
-    private const uint QDC_ONLY_ACTIVE_PATHS = 0x00000002;
+    internal const uint QDC_ALL_PATHS = 0x00000001;
+    internal const uint QDC_ONLY_ACTIVE_PATHS = 0x00000002;
     private const uint PATH_ACTIVE = 1;
     private const uint IDX_INVALID = 0xFFFFFFFF;
     /// SDC_APPLY | SDC_USE_SUPPLIED_DISPLAY_CONFIG.
@@ -59,7 +59,7 @@ public static class VirtualScreenWin
         IntPtr currentTopologyId);
 
     [DllImport("user32.dll", EntryPoint = "SetDisplayConfig")]
-    private static extern int SetDisplayConfig(uint numPaths, PATH_INFO[] paths,
+    internal static extern int SetDisplayConfig(uint numPaths, PATH_INFO[] paths,
         uint numModes, MODE_INFO[] modes, uint flags);
 
     [DllImport("user32.dll", EntryPoint = "DisplayConfigGetDeviceInfo")]
@@ -466,7 +466,7 @@ public static class VirtualScreenWin
         CcdDetach();
     }
 
-    private static bool CcdQuery(uint flags, out PATH_INFO[] paths, out MODE_INFO[] modes)
+    internal static bool CcdQuery(uint flags, out PATH_INFO[] paths, out MODE_INFO[] modes)
     {
         paths = Array.Empty<PATH_INFO>();
         modes = Array.Empty<MODE_INFO>();
@@ -489,7 +489,11 @@ public static class VirtualScreenWin
         return true;
     }
 
-    private static string TargetFriendly(LUID adapter, uint id)
+    // An empty string means unknown, and every caller treats it that way.
+    private static string TargetFriendly(LUID adapter, uint id) => TargetName(adapter, id).friendly ?? "";
+
+    /// <summary>The target's EDID identity, or an all-empty struct when the lookup fails.</summary>
+    internal static TARGET_NAME TargetName(LUID adapter, uint id)
     {
         var request = default(TARGET_NAME);
         request.header.type = 2; // DISPLAYCONFIG_DEVICE_INFO_GET_TARGET_NAME
@@ -497,10 +501,7 @@ public static class VirtualScreenWin
         request.header.size = (uint)Marshal.SizeOf<TARGET_NAME>();
         request.header.adapterId = adapter;
         request.header.id = id;
-        if (DisplayConfigGetDeviceInfo(ref request) != 0)
-            return "";
-        // An empty string means unknown, and every caller treats it that way.
-        return request.friendly ?? "";
+        return DisplayConfigGetDeviceInfo(ref request) == 0 ? request : default;
     }
 
     /// <summary>Friendly name of the screen whose source sits at (0,0).</summary>
@@ -678,10 +679,10 @@ public static class VirtualScreenWin
     }
 
     [StructLayout(LayoutKind.Sequential)]
-    private struct LUID { public uint LowPart; public int HighPart; }
+    internal struct LUID { public uint LowPart; public int HighPart; }
 
     [StructLayout(LayoutKind.Sequential)]
-    private struct DEVICE_INFO_HEADER
+    internal struct DEVICE_INFO_HEADER
     {
         public uint type;
         public uint size;
@@ -690,7 +691,7 @@ public static class VirtualScreenWin
     }
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    private struct TARGET_NAME
+    internal struct TARGET_NAME
     {
         public DEVICE_INFO_HEADER header;
         public uint flags;
@@ -708,10 +709,10 @@ public static class VirtualScreenWin
     }
 
     [StructLayout(LayoutKind.Sequential)]
-    private struct PATH_SOURCE { public LUID adapterId; public uint id; public uint modeInfoIdx; public uint statusFlags; }
+    internal struct PATH_SOURCE { public LUID adapterId; public uint id; public uint modeInfoIdx; public uint statusFlags; }
 
     [StructLayout(LayoutKind.Sequential)]
-    private struct PATH_TARGET
+    internal struct PATH_TARGET
     {
         public LUID adapterId;
         public uint id;
@@ -727,10 +728,10 @@ public static class VirtualScreenWin
     }
 
     [StructLayout(LayoutKind.Sequential)]
-    private struct PATH_INFO { public PATH_SOURCE sourceInfo; public PATH_TARGET targetInfo; public uint flags; }
+    internal struct PATH_INFO { public PATH_SOURCE sourceInfo; public PATH_TARGET targetInfo; public uint flags; }
 
     [StructLayout(LayoutKind.Explicit)]
-    private struct MODE_INFO
+    internal struct MODE_INFO
     {
         /// <summary>
         /// Type 1 means a source mode; the source width, height and position are valid only then.
