@@ -10,13 +10,12 @@ public static class DisplayManager
     private const uint MONITORINFOF_PRIMARY = 1;
 
     /// <summary>
-    /// Monitor names (EDID, as Windows reports them) that AR glasses carry. A name counts when it
-    /// is one of these words or starts with one followed by a space ("Air 2 Pro", "Rokid Max").
-    /// XREAL's models report "Air…" or "XREAL …", older ones "nreal air"; TCL/RayNeo report
-    /// "SmartGlasses". Glasses missing here are covered by the user's "mark as glasses".
+    /// Leading words of the monitor names (EDID, as Windows reports them) that AR glasses carry:
+    /// XREAL's models report "Air…" or "XREAL …", older ones "nreal air". A name that says
+    /// "glasses" anywhere ("SmartGlasses" of TCL/RayNeo) counts too. Glasses missing here are
+    /// covered by the user's "mark as glasses" and the glasses question at Start.
     /// </summary>
-    private static readonly string[] GlassesNames =
-        { "XREAL", "nreal", "Air", "VITURE", "Rokid", "RayNeo", "SmartGlasses" };
+    private static readonly string[] GlassesNames = { "XREAL", "nreal", "Air", "VITURE", "Rokid", "RayNeo" };
 
     /// <summary>CCD output technologies of a panel built into the machine: internal, LVDS,
     /// embedded DisplayPort, embedded UDI.</summary>
@@ -101,7 +100,8 @@ public static class DisplayManager
     }
 
     private static bool IsGlassesName(string name) =>
-        GlassesNames.Any(word => name.Equals(word, StringComparison.OrdinalIgnoreCase)
+        name.Contains("glasses", StringComparison.OrdinalIgnoreCase)
+        || GlassesNames.Any(word => name.Equals(word, StringComparison.OrdinalIgnoreCase)
                               || name.StartsWith(word + " ", StringComparison.OrdinalIgnoreCase));
 
     private static string SourceGdiName(LUID adapter, uint id)

@@ -5,16 +5,14 @@ namespace Selrivio.Core;
 
 /// <summary>
 /// Raises <see cref="Changed"/> on the UI thread whenever Windows broadcasts a display change
-/// (a screen added or removed, a mode or topology switch) or a device-tree change. A hidden
-/// top-level window on its own thread receives the broadcasts: message-only windows get none.
+/// (a screen added or removed, a mode or topology switch). A hidden top-level window on its own
+/// thread receives the broadcast: message-only windows get none.
 /// </summary>
 public sealed class HotplugWatcher
 {
     public event Action? Changed;
 
-    private const uint WM_DEVICECHANGE = 0x0219;
     private const uint WM_DISPLAYCHANGE = 0x007E;
-    private const nint DBT_DEVNODES_CHANGED = 0x0007;
 
     private delegate nint WndProc(nint hwnd, uint msg, nint wParam, nint lParam);
 
@@ -52,7 +50,7 @@ public sealed class HotplugWatcher
 
     private nint OnMessage(nint hwnd, uint msg, nint wParam, nint lParam)
     {
-        if (msg == WM_DISPLAYCHANGE || (msg == WM_DEVICECHANGE && wParam == DBT_DEVNODES_CHANGED))
+        if (msg == WM_DISPLAYCHANGE)
             Dispatcher.UIThread.Post(() => Changed?.Invoke());
         return DefWindowProcW(hwnd, msg, wParam, lParam);
     }

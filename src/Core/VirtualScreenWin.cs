@@ -32,7 +32,7 @@ public static class VirtualScreenWin
 
     // ---------- P/Invoke ----------
 
-    internal const uint QDC_ALL_PATHS = 0x00000001;
+    private const uint QDC_ALL_PATHS = 0x00000001;
     internal const uint QDC_ONLY_ACTIVE_PATHS = 0x00000002;
     private const uint PATH_ACTIVE = 1;
     private const uint IDX_INVALID = 0xFFFFFFFF;

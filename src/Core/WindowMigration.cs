@@ -22,7 +22,7 @@ public static class WindowMigration
     private static extern bool IsIconic(nint hwnd);
 
     [DllImport("user32.dll")]
-    private static extern int GetWindowLongW(nint hwnd, int index);
+    private static extern nint GetWindowLongPtrW(nint hwnd, int index);
 
     [DllImport("user32.dll")]
     private static extern bool GetWindowRect(nint hwnd, out MouseFence.RECT rect);
@@ -43,7 +43,7 @@ public static class WindowMigration
         EnumWindows((hwnd, _) =>
         {
             if (hwnd == excludeHwnd || !IsWindowVisible(hwnd) || IsIconic(hwnd)
-                || (GetWindowLongW(hwnd, GWL_EXSTYLE) & WS_EX_TOOLWINDOW) != 0
+                || (GetWindowLongPtrW(hwnd, GWL_EXSTYLE) & WS_EX_TOOLWINDOW) != 0
                 || !GetWindowRect(hwnd, out var r)
                 || (r.Left < bounds.Right && r.Right > bounds.Left && r.Top < bounds.Bottom && r.Bottom > bounds.Top))
                 return true;
