@@ -1,24 +1,23 @@
 using System.Reflection;
 using System.Runtime.InteropServices;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using Selrivio.Core;
 using static Selrivio.Core.DisplayModes;
 
 namespace Selrivio.Tests;
 
 /// <summary>Tests that point the Win32 stand-in at a display file of their own; they share that
-/// process-wide setting, so they never run beside other tests.</summary>
+/// process-wide setting, so they never run beside other tests, and hand back the default set.</summary>
 [CollectionDefinition("Displays", DisableParallelization = true)]
 public class DisplaysCollection { }
 
 [Collection("Displays")]
-public class DisplayTests
+public class DisplayTests : IDisposable
 {
     private const string Builtin = @"\\.\DISPLAY1 | Built-in Display | BOE0A1B | builtin primary active | 0,0 | 1920x1080@60 | 1920x1080@60 1280x720@60";
     private const string Glasses = @"\\.\DISPLAY2 | Air 2 Pro | MRG0424 | active | 1920,0 | 1920x1080@60 | 1920x1080@60 1920x1080@90 3840x1080@60 3840x1080@72 1280x720@60";
     private const string Monitor = @"\\.\DISPLAY3 | DELL U2720Q | DEL41A9 | active | -2560,0 | 2560x1440@60 | 2560x1440@60 1920x1080@60";
-
-    [DllImport("libc.so.6", EntryPoint = "setenv")]
-    private static extern int SetEnv(string name, string value, int overwrite);
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     private static extern nint CreateWindowExW(uint exStyle, string className, string title, uint style,
@@ -34,8 +33,10 @@ public class DisplayTests
     {
         var path = Path.Combine(TestEnvironment.DataHome, $"displays-{Guid.NewGuid():N}.txt");
         File.WriteAllLines(path, lines);
-        SetEnv("SELRIVIO_DISPLAYS", path, 1);
+        TestEnvironment.setenv("SELRIVIO_DISPLAYS", path, 1);
     }
+
+    public void Dispose() => TestEnvironment.setenv("SELRIVIO_DISPLAYS", "", 1);
 
     private static DisplayInfo Display(string name) => DisplayManager.Enumerate().Single(d => d.Name == name);
 
@@ -68,6 +69,23 @@ public class DisplayTests
 
         ForceExtend();
         Assert.DoesNotContain(DisplayManager.Enumerate(), d => d.IsMirrored);
+    }
+
+    [AvaloniaFact]
+    public void UnpluggingADisplayRaisesChangedOnTheUiThread()
+    {
+        UseDisplays(Builtin, Glasses);
+        DisplayManager.Enumerate();
+        int? raisedOn = null;
+        new HotplugWatcher().Changed += () => raisedOn = Environment.CurrentManagedThreadId;
+        Thread.Sleep(200);
+        UseDisplays(Builtin);
+        for (int i = 0; i < 50 && raisedOn == null; i++)
+        {
+            Thread.Sleep(100);
+            Dispatcher.UIThread.RunJobs();
+        }
+        Assert.Equal(Environment.CurrentManagedThreadId, raisedOn);
     }
 
     [Theory]
