@@ -277,7 +277,8 @@ namespace Selrivio.Core
                         if (why == "selection not ready") break;   // nothing to start at all
                     }
                     else Log("hotkey: start");
-                    StartRequested();
+                    // The start path opens the login, EULA and display dialogs, which live on the UI thread.
+                    Dispatcher.UIThread.Post(StartRequested);
                     break;
 
                 case HotkeyAction.DepthUp: StepDepth(+1); break;
