@@ -171,4 +171,27 @@ public class DisplayTests : IDisposable
         var isUnsettled = typeof(AppState).GetMethod("IsUnsettled", BindingFlags.NonPublic | BindingFlags.Static)!;
         Assert.Equal(unsettled, (bool)isUnsettled.Invoke(null, [display])!);
     }
+
+    [AvaloniaFact]
+    public void GlassesBackWithinTheGraceAreAReplugNotANewConnection()
+    {
+        var state = new AppState { AutoStartEnabled = true };
+        string Sweep(params string[] lines)
+        {
+            var before = File.ReadAllText(AppLog.FilePath).Length;
+            UseDisplays(lines);
+            state.RefreshDisplays();
+            return File.ReadAllText(AppLog.FilePath)[before..];
+        }
+        Assert.DoesNotContain("glasses connected", Sweep(Builtin, Glasses));   // the first sweep only records
+        Assert.Contains("auto-start: glasses vanished", Sweep(Builtin));
+        var back = Sweep(Builtin, Glasses);
+        Assert.Contains("replug grace", back);
+        Assert.DoesNotContain("glasses connected", back);
+        Sweep(Builtin);
+        var vanished = (Dictionary<string, DateTime>)typeof(AppState)
+            .GetField("_glassesVanishedAt", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(state)!;
+        foreach (var key in vanished.Keys.ToList()) vanished[key] = DateTime.UtcNow.AddSeconds(-31);   // past the grace
+        Assert.Contains("skipped (glasses connected", Sweep(Builtin, Glasses));
+    }
 }
