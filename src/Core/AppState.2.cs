@@ -178,6 +178,7 @@ public sealed partial class AppState : INotifyPropertyChanged
         UpdateOutputModeOptions();
         RaiseLicenseUi();
         RaiseGuide();
+        RaiseAutoStart();
     }
 
     public void SetLanguage(bool thai)

@@ -9,6 +9,8 @@ using System.Text;
 using Selrivio.Core;
 
 [assembly: AvaloniaTestApplication(typeof(Selrivio.Tests.TestEnvironment))]
+// The program keeps one token store, one API address and one display set per process: tests take turns.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Selrivio.Tests;
 
