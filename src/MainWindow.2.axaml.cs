@@ -59,7 +59,7 @@ public partial class MainWindow : Window
     /// popup render. The app always closes, even when no popup was found, and in that case nothing
     /// is logged.
     /// </summary>
-    private async void DumpConfirmPopup(bool signout, string path)
+    private async void RunLoginDump(bool signout, string path)
     {
         await Task.Delay(800);
         if (signout)
@@ -70,15 +70,15 @@ public partial class MainWindow : Window
         }
         else
         {
-            WebConfirmPopup.Show(_state, this, _state.L["about_guide"], "/guide");
+            ShowLoginDialog();
         }
 
         await Task.Delay(1000);
-        var popup = ConfirmPopup.Current;
+        var popup = signout ? ConfirmPopup.Current : _loginDialog;
         if (popup != null)
         {
             var ok = WindowDump.Save(popup, path);
-            AppState.Log($"dumped confirm popup ({(ok ? "ok" : "FAILED")}) client " +
+            AppState.Log($"dumped {(signout ? "sign-out" : "login")} popup ({(ok ? "ok" : "FAILED")}) client " +
                          $"{popup.ClientSize.Width:0}x{popup.ClientSize.Height:0} " +
                          $"frame {popup.FrameSize?.Width:0}x{popup.FrameSize?.Height:0} " +
                          $"bounds {popup.Bounds.Width:0}x{popup.Bounds.Height:0} → {path}");
@@ -87,7 +87,7 @@ public partial class MainWindow : Window
         Close();
     }
 
-    private async void DumpUi(string path)
+    private async void RunMainDump(string path)
     {
         await Task.Delay(2500);
         var ok = WindowDump.Save(this, path);
@@ -102,7 +102,7 @@ public partial class MainWindow : Window
         Close();
     }
 
-    private async void DumpSettingsPage(int page, string path, string dumpArg)
+    private async void RunSettingsDump(string dumpArg, int page, string path)
     {
         _state.OpenSettings(page);
         // Only these two arguments pick a tab; any other argument selects tab 0.
@@ -152,7 +152,7 @@ public partial class MainWindow : Window
         Close();
     }
 
-    private async void DumpCablePopup(bool armed, string path)
+    private async void RunCableDump(bool armed, string path)
     {
         await Task.Delay(800);
         if (armed)
@@ -180,7 +180,7 @@ public partial class MainWindow : Window
         Close();
     }
 
-    private async void DumpGlasses3DArmedPopup(Glasses3DCheckPopup.ArmedVariant variant, string path)
+    private async void RunGlassesDump(Glasses3DCheckPopup.ArmedVariant variant, string path)
     {
         await Task.Delay(800);
         Glasses3DCheckPopup.ShowArmed(_state, this, () => false, () => { }, () => { }, variant);

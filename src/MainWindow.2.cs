@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
@@ -43,6 +44,61 @@ public partial class MainWindow : Window
         Close();
     }
 
+    // --dumpresolution: the Settings screen, captured as --dumpsettings does.
+    private void RunResolutionDump(string path) => RunSettingsDump("--dumpresolution", 1, path);
+
+    private async void RunRemoteDump(string path)
+    {
+        await Task.Delay(800);
+        RemoteScreenPopup.Show(_state, this);
+        await Task.Delay(1000);
+        SavePopupSnapshot(RemoteScreenPopup.Current, path, "remote");
+        Close();
+    }
+
+    // The wizard's connected step as a phone reporting exactly-wide (3840×1080) glasses, saved to
+    // paths[0], then half-wide (1920×1080) ones, saved to paths[1].
+    private async void RunRemotePairsDump(string[] paths)
+    {
+        await Task.Delay(800);
+        RemoteScreenPopup.Show(_state, this);
+        for (int i = 0; i < paths.Length; i++)
+        {
+            _state.Remote.DebugReportGlasses("Phone", i == 0 ? 3840 : 1920, 1080);
+            await Task.Delay(1000);
+            if (RemoteScreenPopup.Current is not { } popup) break;
+            SaveSnapshot(popup, paths[i]);
+            AppState.Log($"dumped remote pair {i} → {paths[i]}");
+        }
+        RemoteScreenPopup.CloseWindow();
+        Close();
+    }
+
+    // Switches single-glasses mode on, so the driver check runs against the driver files staged
+    // beside the app (the install offer when they are there, the failure note when not), saves the
+    // prompt into dir and switches the mode off again.
+    private async void RunVddDump(string dir)
+    {
+        await Task.Delay(800);
+        Directory.CreateDirectory(dir);
+        _state.SingleGlassesMode = true;
+        await Task.Delay(1000);
+        SavePopupSnapshot(VddSetupPopup.Current, Path.Combine(dir, "vdd-setup.png"), "vdd setup");
+        _state.SingleGlassesMode = false;
+        // Lets the debounced settings write keep the mode off.
+        await Task.Delay(700);
+        Close();
+    }
+
+    private async void RunEulaDump(string path)
+    {
+        await Task.Delay(800);
+        EulaPopup.Show(_state, this);
+        await Task.Delay(1000);
+        SavePopupSnapshot(EulaPopup.Current, path, "eula");
+        Close();
+    }
+
     private async void RunLaunchPopupDump(string path)
     {
         await Task.Delay(800);
@@ -72,6 +128,13 @@ public partial class MainWindow : Window
         Close();
     }
 
+    // A URL (with its SHA-256 after '|') drives the updater; any other value is the popup's path.
+    private void RunUpdateDump(string path)
+    {
+        if (path.Contains("://")) RunUpdateTest(path.Split('|'));
+        else RunUpdatePopupDump(path, path);
+    }
+
     private async void RunUpdatePopupDump(string updArg, string path)
     {
         await Task.Delay(800);
@@ -85,6 +148,28 @@ public partial class MainWindow : Window
         SavePopupSnapshot(UpdatePopup.Current, path, "update");
         Close();
     }
+
+    [DllImport("user32.dll")] private static extern bool SetCursorPos(int x, int y);
+    [DllImport("user32.dll")] private static extern void mouse_event(uint flags, int dx, int dy, int data, nint extraInfo);
+
+    // A genuine left-button press-release through the OS input queue at the centre of the control.
+    private static void PressAt(Control control, string what)
+    {
+        var at = control.PointToScreen(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2));
+        SetCursorPos(at.X, at.Y);
+        mouse_event(0x0002 /*MOUSEEVENTF_LEFTDOWN*/, 0, 0, 0, 0);
+        mouse_event(0x0004 /*MOUSEEVENTF_LEFTUP*/, 0, 0, 0, 0);
+        AppState.Log($"{what}: pressed at {at.X},{at.Y}");
+    }
+
+    // The settle log of the compact test then shows whether the press collapsed the window.
+    private void PressCompactTestClick()
+    {
+        PressAt(SideCompactButton, "autocompact");
+        OnAutoCompactTest(null, EventArgs.Empty);
+    }
+
+    private void AutoStartPressClick() => PressAt(SideStartButton, "autostart");
 
     private async void RunOsdTest(string dir)
     {

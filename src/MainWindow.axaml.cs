@@ -173,7 +173,7 @@ public partial class MainWindow : Window
 
     private void OnLoaded(object? a, EventArgs b) => _state.StartRequested();
 
-    private async void OnVdTest(object? a, EventArgs b)
+    private async void RunVdTest()
     {
         await Task.Delay(500);
         await _state.VdTestAsync();
@@ -240,10 +240,11 @@ public partial class MainWindow : Window
         // test leaves settings as it found them.
         _state.SbsFormatIndex = s0; _state.OutputRatioIndex = r0; _state.RatioBeforeHalfRaw = raw0;
         AppState.Log("ratiotest: " + (fails == 0 ? "ALL PASS" : fails + " FAILED"));
-        // Exit code 0 only when every check passed, otherwise 1.
-        Environment.ExitCode = fails == 0 ? 0 : 1;
         await Task.Delay(700);
-        Close();
+        // Exit code 0 only when every check passed, otherwise 1. The desktop lifetime writes the
+        // process exit code when its loop ends, so the code goes through its Shutdown.
+        (Application.Current?.ApplicationLifetime as Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)
+            ?.Shutdown(fails == 0 ? 0 : 1);
 
         void Check(string name, bool ok)
         {

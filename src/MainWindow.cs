@@ -170,7 +170,7 @@ public partial class MainWindow : Window
             _state.LicenseNotice = _state.L[licensesArg.Split('=', 2)[1]];
 
         // --autocompact: real pointer test — shortly after the window opens, fire a
-        // genuine left-button press-release through the OS input queue at the AI banner.
+        // genuine left-button press-release through the OS input queue at the compact button.
         if (cmdArgs.Contains("--autocompact")) Opened += (_, _) => RunAfter(3000, PressCompactTestClick);
 
         // --autostart: real pointer test — after the window is ready, click Start at its
@@ -282,7 +282,7 @@ public partial class MainWindow : Window
             var failVariant = dumpVddAny.StartsWith("--dumpvddfail=");
             var updateVariant = dumpVddAny.StartsWith("--dumpvddup=");
             var vddPopupPath = dumpVddAny.Split('=', 2)[1];
-            Opened += (_, _) => RunVddPopupDump(failVariant, updateVariant, vddPopupPath);
+            Opened += (_, _) => RunVddPopupDump(vddPopupPath, updateVariant, failVariant);
         }
 
         // --dumpremote=path: capture the remote-screen step.
@@ -312,7 +312,8 @@ public partial class MainWindow : Window
             Opened += (_, _) => RunAfter(900, RemoteScreenPopup.DebugStartRatioTest);
         }
 
-        // --dumpupdate=dir: drive the update pipeline offline over staged dirs.
+        // --dumpupdate=URL|SHA256: drive the update pipeline offline against a staged download;
+        // --dumpupdate=path[,auto]: capture the update popup (",auto": with the install payload).
         string? updArg = cmdArgs.FirstOrDefault(x => x.StartsWith("--dumpupdate="));
         if (updArg is not null)
         {
@@ -320,7 +321,7 @@ public partial class MainWindow : Window
             Opened += (_, _) => RunUpdateDump(updPath);
         }
 
-        // --dumpvdd=dir: drive the virtual display download flow against a staged layout.
+        // --dumpvdd=dir: drive the virtual display driver check against the staged driver files.
         var dumpVddArg = cmdArgs.FirstOrDefault(x => x.StartsWith("--dumpvdd="));
         if (dumpVddArg is not null)
         {

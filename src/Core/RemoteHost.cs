@@ -164,6 +164,13 @@ public sealed class RemoteHost
         SetPhase(PhaseKind.Waiting);
     }
 
+    /// <summary>Dev-only (--dumpremotepairs): the phase a phone reporting glasses of w×h brings.</summary>
+    internal void DebugReportGlasses(string name, int w, int h)
+    {
+        GlassesSize = (w, h);
+        SetPhase(PhaseKind.Connected, name);
+    }
+
     public static IReadOnlyList<string> LocalIPv4s() => NetworkInterface.GetAllNetworkInterfaces()
         .Where(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
         .SelectMany(n => n.GetIPProperties().UnicastAddresses)

@@ -434,3 +434,15 @@ WINAPI UINT SendInput(UINT count, const unsigned char *inputs, int size)
     }
     return count;
 }
+
+/* mouse_event: one mouse input, as SendInput takes it. */
+WINAPI void mouse_event(DWORD flags, LONG dx, LONG dy, DWORD data, uintptr_t extra)
+{
+    unsigned char input[40] = { 0 };
+    memcpy(input + 8, &dx, 4);
+    memcpy(input + 12, &dy, 4);
+    memcpy(input + 16, &data, 4);
+    memcpy(input + 20, &flags, 4);
+    memcpy(input + 32, &extra, 8);
+    SendInput(1, input, 40);
+}
