@@ -221,46 +221,14 @@ public sealed partial class AppState : INotifyPropertyChanged
         _sessionSource = source;
         if (_blankSourceDuringConvert && !single) ShowBlankout();
 
-        _capture = new CaptureService();
-        _capture.OnFrame = (tex, w, h) =>
-        {
-            Interlocked.Increment(ref _captureCount);
-            _hub.Ingest(tex, w, h);
-        };
-        _capture.OnStopped = ex => Log($"capture stopped on {source.Name}: {ex?.Message}");
-        try
-        {
-            _capture.Start(source.Hmonitor, EffectiveMaxFps);
-        }
-        catch (Exception ex)
-        {
-            Log($"capture start failed on {source.Name}: {ex.Message} — waiting");
-            StopPipeline();
-            SetStatus("st_negotiating", null);
-            return;
-        }
+        if (!StartCapture(source, EffectiveMaxFps)) return;
         if (_monitorEnabled)
             ResolutionText = $"{_capture.CaptureWidth}×{_capture.CaptureHeight} px";
         SetSessionFormat((targetMode ?? DisplayModes.CurrentMode(output.DeviceName)) is { IsWide: true } ? "Full-SBS" : "Half-SBS");
         if (single) MouseFence.Engage(source.Bounds);
 
-        _depthLoop = new DepthLoop(_estimator, () => Interlocked.Increment(ref _depthCount));
-        _depthLoop.Start();
-        _renderRunning = true;
         int maxFps = EffectiveMaxFps;
-        // The generation is read before the thread starts, so a stop that happens before the
-        // loop's first check still ends it.
-        int gen = Volatile.Read(ref _renderGeneration);
-        _renderThread = new Thread(() => RenderLoop(maxFps, gen))
-        {
-            Name = "selrivio.render",
-            IsBackground = true,
-            Priority = ThreadPriority.Highest
-        };
-        _renderThread.Start();
-        Interlocked.Exchange(ref _captureCount, 0);
-        Interlocked.Exchange(ref _renderCount, 0);
-        Interlocked.Exchange(ref _depthCount, 0);
+        StartLoops("selrivio.render", gen => RenderLoop(maxFps, gen));
         ResetSlowGpuBanner();
         IsRunning = true;
 
@@ -270,6 +238,54 @@ public sealed partial class AppState : INotifyPropertyChanged
         SetStatus("st_running", null);
         MaybeShowStartHint();
         UpdateHalfFallbackBanner();
+    }
+
+    /// <summary>Captures the source into the hub (onFrame runs first on each frame); false when
+    /// capture can't start, after the session was stopped to wait for the display.</summary>
+    private bool StartCapture(DisplayInfo source, int maxFps, Action? onFrame = null)
+    {
+        _capture = new CaptureService();
+        _capture.OnFrame = (tex, w, h) =>
+        {
+            onFrame?.Invoke();
+            Interlocked.Increment(ref _captureCount);
+            _hub.Ingest(tex, w, h);
+        };
+        _capture.OnStopped = ex => Log($"capture stopped on {source.Name}: {ex?.Message}");
+        try
+        {
+            _capture.Start(source.Hmonitor, maxFps);
+            return true;
+        }
+        catch (Exception ex)
+        {
+            Log($"capture start failed on {source.Name}: {ex.Message} — waiting");
+            StopPipeline();
+            SetStatus("st_negotiating", null);
+            return false;
+        }
+    }
+
+    /// <summary>Starts the depth loop and the render thread running renderLoop(generation), with the
+    /// fps counters from zero. Shared by the local and the remote pipeline.</summary>
+    private void StartLoops(string threadName, Action<int> renderLoop)
+    {
+        _depthLoop = new DepthLoop(_estimator!, () => Interlocked.Increment(ref _depthCount));
+        _depthLoop.Start();
+        _renderRunning = true;
+        // The generation is read before the thread starts, so a stop that happens before the
+        // loop's first check still ends it.
+        int gen = Volatile.Read(ref _renderGeneration);
+        _renderThread = new Thread(() => renderLoop(gen))
+        {
+            Name = threadName,
+            IsBackground = true,
+            Priority = ThreadPriority.Highest
+        };
+        _renderThread.Start();
+        Interlocked.Exchange(ref _captureCount, 0);
+        Interlocked.Exchange(ref _renderCount, 0);
+        Interlocked.Exchange(ref _depthCount, 0);
     }
 
     /// <summary>Loads the depth model once and readies the estimator and renderer for a new

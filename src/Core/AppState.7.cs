@@ -354,45 +354,18 @@ public sealed partial class AppState : INotifyPropertyChanged
         _sessionSource = source;
 
         _lastCaptureFrameStamp = 0;
-        _capture = new CaptureService();
-        _capture.OnFrame = (tex, cw, ch) =>
-        {
-            // The longest gap between captured frames feeds the remote diagnostics line.
-            long now = Stopwatch.GetTimestamp();
-            if (_lastCaptureFrameStamp != 0)
-                _remoteCapMaxGapMs = Math.Max(_remoteCapMaxGapMs, (now - _lastCaptureFrameStamp) * 1000.0 / Stopwatch.Frequency);
-            _lastCaptureFrameStamp = now;
-            Interlocked.Increment(ref _captureCount);
-            _hub.Ingest(tex, cw, ch);
-        };
-        _capture.OnStopped = ex => Log($"capture stopped on {source.Name}: {ex?.Message}");
-        try
-        {
-            _capture.Start(source.Hmonitor, maxFps);
-        }
-        catch (Exception ex)
-        {
-            Log($"capture start failed on {source.Name}: {ex.Message} — waiting");
-            StopPipeline();
-            SetStatus("st_negotiating", null);
+        if (!StartCapture(source, maxFps, () =>
+            {
+                // The longest gap between captured frames feeds the remote diagnostics line.
+                long now = Stopwatch.GetTimestamp();
+                if (_lastCaptureFrameStamp != 0)
+                    _remoteCapMaxGapMs = Math.Max(_remoteCapMaxGapMs, (now - _lastCaptureFrameStamp) * 1000.0 / Stopwatch.Frequency);
+                _lastCaptureFrameStamp = now;
+            }))
             return;
-        }
         SetSessionFormat(w >= 3000 ? "Full-SBS" : "Half-SBS");
 
-        _depthLoop = new DepthLoop(_estimator!, () => Interlocked.Increment(ref _depthCount));
-        _depthLoop.Start();
-        _renderRunning = true;
-        int gen = Volatile.Read(ref _renderGeneration);
-        _renderThread = new Thread(() => RenderLoopRemote(maxFps, gen))
-        {
-            Name = "selrivio.render.remote",
-            IsBackground = true,
-            Priority = ThreadPriority.Highest
-        };
-        _renderThread.Start();
-        Interlocked.Exchange(ref _captureCount, 0);
-        Interlocked.Exchange(ref _renderCount, 0);
-        Interlocked.Exchange(ref _depthCount, 0);
+        StartLoops("selrivio.render.remote", gen => RenderLoopRemote(maxFps, gen));
         IsRunning = true;
         Log($"remote session: {source.Name} → {RemotePhase.Name} · {w}×{h} @ {maxFps} fps · {bitrate / 1000000} Mbps");
         SetStatus("st_running", null);

@@ -57,7 +57,7 @@ public sealed class HotkeyManager
     public static extern bool MessageBeep(uint type);
 
     [StructLayout(LayoutKind.Sequential)]
-    private struct MSG
+    internal struct MSG
     {
         public nint hwnd;
         public uint message;
@@ -69,7 +69,7 @@ public sealed class HotkeyManager
 
     [DllImport("user32.dll")] private static extern bool RegisterHotKey(nint hwnd, int id, uint modifiers, uint vk);
     [DllImport("user32.dll")] private static extern bool UnregisterHotKey(nint hwnd, int id);
-    [DllImport("user32.dll")] private static extern int GetMessageW(out MSG msg, nint hwnd, uint filterMin, uint filterMax);
+    [DllImport("user32.dll")] internal static extern int GetMessageW(out MSG msg, nint hwnd, uint filterMin, uint filterMax);
     [DllImport("user32.dll")] private static extern bool PostThreadMessageW(uint threadId, uint msg, nint wParam, nint lParam);
     [DllImport("kernel32.dll")] private static extern uint GetCurrentThreadId();
 }

@@ -1,5 +1,7 @@
 using System.Runtime.InteropServices;
 using Avalonia.Threading;
+using static Selrivio.Core.OutputWindow;
+using MSG = Selrivio.Core.HotkeyManager.MSG;
 
 namespace Selrivio.Core;
 
@@ -31,7 +33,7 @@ public sealed class HotplugWatcher
         string className = "Selrivio.Hotplug." + Environment.CurrentManagedThreadId;
         var windowClass = new WNDCLASSEXW
         {
-            cbSize = Marshal.SizeOf<WNDCLASSEXW>(),
+            cbSize = (uint)Marshal.SizeOf<WNDCLASSEXW>(),
             lpfnWndProc = Marshal.GetFunctionPointerForDelegate(_proc),
             hInstance = GetModuleHandleW(null),
             lpszClassName = className,
@@ -44,7 +46,7 @@ public sealed class HotplugWatcher
             AppState.Log("hotplug watcher: window creation failed — display changes go unnoticed");
             return;
         }
-        while (GetMessageW(out var msg, 0, 0, 0) > 0)
+        while (HotkeyManager.GetMessageW(out var msg, 0, 0, 0) > 0)
             DispatchMessageW(ref msg);
     }
 
@@ -55,51 +57,6 @@ public sealed class HotplugWatcher
         return DefWindowProcW(hwnd, msg, wParam, lParam);
     }
 
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
-    private static extern nint GetModuleHandleW(string? moduleName);
-
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    private static extern ushort RegisterClassExW(ref WNDCLASSEXW windowClass);
-
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    private static extern nint CreateWindowExW(uint exStyle, string className, string windowName, uint style,
-        int x, int y, int width, int height, nint parent, nint menu, nint instance, nint param);
-
-    [DllImport("user32.dll")]
-    private static extern int GetMessageW(out MSG msg, nint hwnd, uint filterMin, uint filterMax);
-
     [DllImport("user32.dll")]
     private static extern nint DispatchMessageW(ref MSG msg);
-
-    [DllImport("user32.dll")]
-    private static extern nint DefWindowProcW(nint hwnd, uint msg, nint wParam, nint lParam);
-
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    private struct WNDCLASSEXW
-    {
-        public int cbSize;
-        public uint style;
-        public nint lpfnWndProc;
-        public int cbClsExtra;
-        public int cbWndExtra;
-        public nint hInstance;
-        public nint hIcon;
-        public nint hCursor;
-        public nint hbrBackground;
-        public string? lpszMenuName;
-        public string lpszClassName;
-        public nint hIconSm;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct MSG
-    {
-        public nint hwnd;
-        public uint message;
-        public nint wParam;
-        public nint lParam;
-        public uint time;
-        public int ptX, ptY;
-        public uint lPrivate;
-    }
 }

@@ -39,10 +39,10 @@ public sealed class OutputWindow : IDisposable
     private static WndProcDelegate? _wndProcKeepAlive;
 
     [DllImport("user32.dll", EntryPoint = "RegisterClassExW", CharSet = CharSet.Unicode)]
-    private static extern ushort RegisterClassExW(ref WNDCLASSEXW wc);
+    internal static extern ushort RegisterClassExW(ref WNDCLASSEXW wc);
 
     [DllImport("user32.dll", EntryPoint = "CreateWindowExW", CharSet = CharSet.Unicode)]
-    private static extern nint CreateWindowExW(int exStyle, string className, string windowName,
+    internal static extern nint CreateWindowExW(int exStyle, string className, string windowName,
         int style, int x, int y, int width, int height, nint parent, nint menu, nint instance, nint param);
 
     [DllImport("user32.dll", EntryPoint = "DestroyWindow")]
@@ -58,10 +58,10 @@ public sealed class OutputWindow : IDisposable
     private static extern bool SetWindowDisplayAffinity(nint hwnd, uint affinity);
 
     [DllImport("user32.dll", EntryPoint = "DefWindowProcW")]
-    private static extern nint DefWindowProcW(nint hwnd, uint msg, nint wParam, nint lParam);
+    internal static extern nint DefWindowProcW(nint hwnd, uint msg, nint wParam, nint lParam);
 
     [DllImport("kernel32.dll", EntryPoint = "GetModuleHandleW", CharSet = CharSet.Unicode)]
-    private static extern nint GetModuleHandleW(string? moduleName); // NULL = current process module.
+    internal static extern nint GetModuleHandleW(string? moduleName); // NULL = current process module.
 
     [DllImport("gdi32.dll", EntryPoint = "GetStockObject")]
     private static extern nint GetStockObject(int obj);
@@ -283,7 +283,7 @@ public sealed class OutputWindow : IDisposable
     /// from this marshalled size.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    private struct WNDCLASSEXW
+    internal struct WNDCLASSEXW
     {
         public uint cbSize;
         public uint style;
