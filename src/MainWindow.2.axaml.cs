@@ -70,15 +70,15 @@ public partial class MainWindow : Window
         }
         else
         {
-            ShowLoginDialog();
+            WebConfirmPopup.Show(_state, this, _state.L["about_guide"], "/guide");
         }
 
         await Task.Delay(1000);
-        var popup = signout ? ConfirmPopup.Current : _loginDialog;
+        var popup = ConfirmPopup.Current;
         if (popup != null)
         {
             var ok = WindowDump.Save(popup, path);
-            AppState.Log($"dumped {(signout ? "sign-out" : "login")} popup ({(ok ? "ok" : "FAILED")}) client " +
+            AppState.Log($"dumped confirm popup ({(ok ? "ok" : "FAILED")}) client " +
                          $"{popup.ClientSize.Width:0}x{popup.ClientSize.Height:0} " +
                          $"frame {popup.FrameSize?.Width:0}x{popup.FrameSize?.Height:0} " +
                          $"bounds {popup.Bounds.Width:0}x{popup.Bounds.Height:0} → {path}");

@@ -180,11 +180,9 @@ public partial class MainWindow : Window
         Close();
     }
 
-    // The deferred launch sequence for stored sign-in tokens: an account without a licence on this
-    // computer is activated as after a sign-in, then the launch auto-start or the 3D reminder runs.
+    // The deferred launch sequence for stored sign-in tokens: the launch auto-start or the 3D reminder.
     private async void StartDeferred()
     {
-        if (_state.IsLoggedIn && _state.Entitlement.Plan == Plan.None) await _state.ActivateDevice();
         await Task.Delay(600);
         // Order matters: if auto-start handled the launch, no reminder is shown, and the
         // suppression flag is only consulted after that.

@@ -114,7 +114,7 @@ public partial class MainWindow : Window
         // relaunch without the flag stays Thai) instead of the English default.
         if (cmdArgs.Contains("--thai"))
         {
-            _state.ToggleLanguage();
+            _state.SetLanguage(true);
         }
 
         // --test-eula: ignores any remembered accept/trust for the EULA popup only
@@ -170,7 +170,7 @@ public partial class MainWindow : Window
             _state.LicenseNotice = _state.L[licensesArg.Split('=', 2)[1]];
 
         // --autocompact: real pointer test — shortly after the window opens, fire a
-        // genuine left-button press-release through the OS input queue at the compact button.
+        // genuine left-button press-release through the OS input queue at the AI banner.
         if (cmdArgs.Contains("--autocompact")) Opened += (_, _) => RunAfter(3000, PressCompactTestClick);
 
         // --autostart: real pointer test — after the window is ready, click Start at its
@@ -312,8 +312,8 @@ public partial class MainWindow : Window
             Opened += (_, _) => RunAfter(900, RemoteScreenPopup.DebugStartRatioTest);
         }
 
-        // --dumpupdate=URL|SHA256: drive the update pipeline offline against a staged download;
-        // --dumpupdate=path[,auto]: capture the update popup (",auto": with the install payload).
+        // --dumpupdate=dir: drive the update pipeline offline over staged dirs.
+        // The argument is URL|SHA256 (a staged download) or path[,auto] (capture the update popup).
         string? updArg = cmdArgs.FirstOrDefault(x => x.StartsWith("--dumpupdate="));
         if (updArg is not null)
         {
@@ -321,7 +321,7 @@ public partial class MainWindow : Window
             Opened += (_, _) => RunUpdateDump(updPath);
         }
 
-        // --dumpvdd=dir: drive the virtual display driver check against the staged driver files.
+        // --dumpvdd=dir: drive the virtual display download flow against a staged layout.
         var dumpVddArg = cmdArgs.FirstOrDefault(x => x.StartsWith("--dumpvdd="));
         if (dumpVddArg is not null)
         {

@@ -180,8 +180,7 @@ public static class RemoteScreenPopup
             _                              => WaitingBody(state)
         };
         bool multiStep = phase.Kind is RemoteHost.PhaseKind.Connected
-                                     or RemoteHost.PhaseKind.NoGlasses
-                                     or RemoteHost.PhaseKind.Dropped;
+                                     or RemoteHost.PhaseKind.NoGlasses;
         // The body and header get the same 416 width so the shell lines up for these phases.
         if (multiStep) body.Width = 416;
 

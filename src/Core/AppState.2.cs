@@ -648,7 +648,7 @@ public sealed partial class AppState : INotifyPropertyChanged
         Raise(nameof(EdgeRefinement)); Raise(nameof(EdgeRefinementRightText));
         Raise(nameof(DepthStrength)); Raise(nameof(DepthValueText)); Raise(nameof(DepthLevelText)); Raise(nameof(ChipIndex));
         PushParams();
-        MaxFps = Math.Min(60, _entitlement.Limits.FpsMax ?? 60); // last: capture restart (if running) now reads the consolidated preset snapshot
+        MaxFps = 60;                              // last: capture restart (if running) now reads the consolidated preset snapshot
         // This is needed here because the MaxFps setter returns early, without re-evaluating, when
         // the cap is already 60.
         RaisePresetMatch();

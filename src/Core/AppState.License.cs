@@ -264,11 +264,11 @@ public sealed partial class AppState
         RaiseLicenseUi();
     }
 
+    public void Start() => StartRequested();
+
     /// <summary>Start/Stop button: Stop while running; otherwise the login
     /// prompt, the EULA gate, the cooldown notice and the display prompts come
     /// first — the server grant comes last.</summary>
-    public void Start() => StartRequested();
-
     public void StartRequested()
     {
         if (IsRunning)

@@ -1,6 +1,5 @@
 using Avalonia.Media;
 
-
 namespace Selrivio.Core;
 
 /// <summary>

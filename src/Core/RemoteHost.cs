@@ -33,9 +33,6 @@ public sealed class RemoteHost
 
     public const int DefaultPort = 47810;
 
-    /// <summary>0 picks a free port; StartListening then stores the bound one.</summary>
-    public int Port { get; set; } = DefaultPort;
-
     public Action<Phase>? OnPhase;
 
     /// <summary>Width, height and name of the glasses on the phone.</summary>
@@ -78,18 +75,17 @@ public sealed class RemoteHost
             if (_listener != null) return;
             try
             {
-                listener = new TcpListener(IPAddress.Any, Port);
+                listener = new TcpListener(IPAddress.Any, DefaultPort);
                 listener.Start();
             }
             catch (SocketException e)
             {
-                AppState.Log($"remote: listen on port {Port} failed: {e.Message}");
+                AppState.Log($"remote: listen on port {DefaultPort} failed: {e.Message}");
                 return;
             }
             _listener = listener;
-            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
         }
-        AppState.Log($"remote: listening on port {Port}");
+        AppState.Log($"remote: listening on port {DefaultPort}");
         new Thread(() => AcceptLoop(listener)) { Name = "selrivio.remote.accept", IsBackground = true }.Start();
         SetPhase(PhaseKind.Waiting);
     }
@@ -118,7 +114,7 @@ public sealed class RemoteHost
         CurrentPIN = RandomNumberGenerator.GetInt32(1000000).ToString("D6");
         _pairingUntil = DateTime.UtcNow + PairingLifetime;
         string ip = LocalIPv4s() is { Count: > 0 } ips ? ips[0] : "";
-        return $"selrivio://pair?host={ip}&port={Port}&token={_token}";
+        return $"selrivio://pair?host={ip}&port={DefaultPort}&token={_token}";
     }
 
     /// <summary>Pairing needs the wizard open: closing it ends the token and PIN and denies a

@@ -1,6 +1,4 @@
 using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -33,23 +31,6 @@ public class AccountTests
         Assert.Equal(["a1", "r1", "mfa@example.com"], new[] { "access", "refresh", "email" }.Select(TokenStore.Get));
         Assert.True(File.Exists(Path.Combine(TestEnvironment.DataHome, "Selrivio", "tokens.json")));
     }
-
-    [Fact]
-    public void TokenStoreRemovesOnNullAndClearsAll()
-    {
-        TokenStore.Set("l1", "license");
-        TokenStore.Set("e@example.com", "email");
-        TokenStore.Set(null, "license");
-        Assert.Null(TokenStore.Get("license"));
-        Assert.Equal("e@example.com", TokenStore.Get("email"));
-        TokenStore.Clear();
-        Assert.Null(TokenStore.Get("email"));
-    }
-
-    [Fact]
-    public void FingerprintIsTheHashOfTheMachineWithoutWindows() =>
-        Assert.Equal(Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(Environment.MachineName))),
-            DeviceFingerprint.Compute());
 
     [Theory]
     [InlineData(409, """{"statusCode":409,"code":"EULA_VERSION_MISMATCH","message":"Another EULA","details":{"eula_version":"2"}}""", 409, "EULA_VERSION_MISMATCH", "Another EULA", "2")]

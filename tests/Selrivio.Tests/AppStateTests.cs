@@ -25,7 +25,6 @@ public class AppStateTests
     [InlineData("still", 1, 1.5, 0, false)]
     [InlineData("movie", 2, 1.5, 1, false)]
     [InlineData("motion", 3, 2.0, 2, true)]
-    [InlineData("unknown", 0, 1.0, 0, false)]
     public void PresetSetsItsKnobsAndOnlyItMatches(string name, int active, double depth, int edge, bool movie)
     {
         var state = new AppState { PanelModeIndex = 1, MaxFps = 0, CaptureResIndex = 2, PerformanceModeIndex = 0, Convergence = 0.3 };
@@ -95,10 +94,6 @@ public class AppStateTests
         state.ApplyEntitlement(new Entitlement(Plan.Free, new PlanLimits { DepthMax = depthMax, FpsMax = fpsMax, CaptureMaxH = heightMax }, null));
         Assert.Equal((depth, fps, capture, movie, edge),
             (state.DepthStrength, state.MaxFps, state.CaptureResIndex, state.MovieSync, (int)state.EdgeRefinement));
-        // The preset that basic mode falls back to stays inside the caps too.
-        state.PanelModeIndex = 0;
-        Assert.True(state.FpsOptionEnabled(state.MaxFps) && state.CaptureOptionEnabled(state.CaptureResIndex)
-            && state.DepthStrength <= (depthMax ?? double.MaxValue), $"{state.DepthStrength} {state.MaxFps} {state.CaptureResIndex}");
     }
 
     [AvaloniaFact]

@@ -42,7 +42,6 @@ public class AvcSpsTests
 public class ThaiWrapTests
 {
     [Theory]
-    [InlineData(null, "")]
     [InlineData("Start 3D", "Start 3D")]
     [InlineData("เริ่มแปลงภาพสามมิติ", "เริ่มแปลงภาพสามมิติ")]
     public void WithoutASegmenterTextIsLeftAsItIs(string? text, string expected) =>

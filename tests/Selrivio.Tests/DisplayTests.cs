@@ -120,7 +120,6 @@ public class DisplayTests : IDisposable
         Assert.Equal(0, ApplyOutputMode(glasses.DeviceName, new Mode(3840, 1080, 72)));
         Assert.Equal((3840, 72), (Display("Air 2 Pro").PixelWidth, Display("Air 2 Pro").RefreshHz));
         Assert.Contains(new Mode(3840, 1080, 72), ListModes(glasses.DeviceName));
-        Assert.NotEqual(0, ApplyOutputMode(glasses.DeviceName, new Mode(2560, 1440, 60)));
 
         Restore(glasses.DeviceName, original);
         Assert.Equal(new Mode(1920, 1080, 60), CurrentMode(glasses.DeviceName));

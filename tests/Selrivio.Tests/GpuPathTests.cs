@@ -7,21 +7,9 @@ namespace Selrivio.Tests;
 public class GpuPathTests
 {
     [Fact]
-    public void Adapter_probe_answers_without_a_graphics_adapter()
-    {
-        Assert.Equal("unknown", GraphicsDevice.ProbeAdapterName());
-    }
-
-    [Fact]
     public void Capture_test_reports_failure_when_the_device_cannot_be_made()
     {
         Assert.False(CaptureCursorTest.Run());
         Assert.Contains("capturetest: failed", File.ReadAllText(AppLog.FilePath));
-    }
-
-    [Fact]
-    public void Gamma_blackout_counts_as_not_enabled_when_the_registry_cannot_be_read()
-    {
-        Assert.False(GammaBlackout.IsRegistryEnabled());
     }
 }

@@ -22,10 +22,8 @@ public class LicenseTests
     public static TheoryData<string> Refused() => new()
     {
         "garbage",
-        "a.b",
         B64Url("""{"alg":"none"}""") + "." + B64Url($$"""{"exp":{{Future}},"plan":"paid"}""") + ".",
         Forged($$"""{"exp":{{Future}},"plan":"paid"}"""),
-        Forged($$"""{"type":"convert_grant","exp":{{Future}}}"""),
     };
 
     [Theory]

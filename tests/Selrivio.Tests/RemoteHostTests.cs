@@ -23,7 +23,7 @@ public class RemoteHostTests : IDisposable
     {
         // Without a synchronization context the host calls back on its own threads, in order.
         SynchronizationContext.SetSynchronizationContext(null);
-        _host = new RemoteHost { Port = 0, OnPhase = _phases.Add };
+        _host = new RemoteHost { OnPhase = _phases.Add };
         _host.StartListening();
         Assert.Equal(Kind.Waiting, NextPhase().Kind);
         _link = _host.NewPairingToken();
@@ -34,7 +34,7 @@ public class RemoteHostTests : IDisposable
     [Fact]
     public void PinPairingAllowedStoresThePhone()
     {
-        using var phone = new Phone(_host.Port, _id, "pin", _host.CurrentPIN);
+        using var phone = new Phone(RemoteHost.DefaultPort, _id, "pin", _host.CurrentPIN);
         Assert.Equal(new RemoteHost.Phase(Kind.Confirm, "Test Phone"), NextPhase());
         _host.ConfirmPairing(true);
         Assert.Equal(RemoteMsg.Paired, phone.Read().Item1);
@@ -46,7 +46,7 @@ public class RemoteHostTests : IDisposable
     [Fact]
     public void TokenPairingDeniedStoresNothing()
     {
-        using var phone = new Phone(_host.Port, _id, "token", _link.Split("token=")[1]);
+        using var phone = new Phone(RemoteHost.DefaultPort, _id, "token", _link.Split("token=")[1]);
         Assert.Equal(Kind.Confirm, NextPhase().Kind);
         _host.ConfirmPairing(false);
         Assert.Equal(RemoteMsg.Bye, phone.Read().Item1);
@@ -57,7 +57,7 @@ public class RemoteHostTests : IDisposable
     [Fact]
     public void WrongPinIsRefused()
     {
-        using var phone = new Phone(_host.Port, _id, "pin", _host.CurrentPIN == "000000" ? "000001" : "000000");
+        using var phone = new Phone(RemoteHost.DefaultPort, _id, "pin", _host.CurrentPIN == "000000" ? "000001" : "000000");
         var (type, payload) = phone.Read();
         Assert.Equal((RemoteMsg.Bye, "refused"), (type, Encoding.UTF8.GetString(payload)));
         Assert.Empty(_phases);
@@ -71,7 +71,7 @@ public class RemoteHostTests : IDisposable
         Assert.Equal(Kind.Waiting, NextPhase().Kind);
         _host.PairingWindowClosed();
 
-        using var again = new Phone(_host.Port, _id, "proof", secret);
+        using var again = new Phone(RemoteHost.DefaultPort, _id, "proof", secret);
         Assert.Equal(RemoteMsg.HelloAck, again.Read().Item1);
         Assert.Equal(Kind.NoGlasses, NextPhase().Kind);
 
@@ -79,7 +79,7 @@ public class RemoteHostTests : IDisposable
         Assert.Equal(RemoteMsg.Bye, again.Read().Item1);
         Assert.Equal(Kind.Waiting, NextPhase().Kind);
         Assert.DoesNotContain(RemoteDeviceStore.All, d => d.Id == _id);
-        using var revoked = new Phone(_host.Port, _id, "proof", secret);
+        using var revoked = new Phone(RemoteHost.DefaultPort, _id, "proof", secret);
         Assert.Equal("refused", Encoding.UTF8.GetString(revoked.Read().Item2));
     }
 
@@ -93,12 +93,12 @@ public class RemoteHostTests : IDisposable
     [AvaloniaFact]
     public void FormatFollowsTheReportedGlassesWidth()
     {
+        _host.StopListening(); // the app's own host takes the port
         var state = new AppState();
-        state.Remote.Port = 0;
         state.RemoteScreenMode = true;
         try
         {
-            using var phone = new Phone(state.Remote.Port, _id, "pin", Pin(state));
+            using var phone = new Phone(RemoteHost.DefaultPort, _id, "pin", Pin(state));
             Until(() => state.RemotePhase.Kind == Kind.Confirm);
             state.Remote.ConfirmPairing(true);
             phone.Read();
@@ -129,7 +129,7 @@ public class RemoteHostTests : IDisposable
 
     private Phone Pair(out string secret)
     {
-        var phone = new Phone(_host.Port, _id, "pin", _host.CurrentPIN);
+        var phone = new Phone(RemoteHost.DefaultPort, _id, "pin", _host.CurrentPIN);
         Assert.Equal(Kind.Confirm, NextPhase().Kind);
         _host.ConfirmPairing(true);
         secret = JsonDocument.Parse(phone.Read().Item2).RootElement.GetProperty("secret").GetString()!;
