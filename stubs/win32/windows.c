@@ -208,6 +208,8 @@ int window_info(HWND hwnd, RECT *rect, uint32_t *background)
 
 WINAPI BOOL ShowWindow(HWND hwnd, int command)
 {
+    int shown = x11_window_call(hwnd, command ? X11_SHOW : X11_HIDE);
+    if (shown >= 0) return shown;
     WINDOW_CALL(BOOL, 0, {
         result = window->visible;
         window->visible = command != 0 && !window->message_only;
@@ -215,9 +217,26 @@ WINAPI BOOL ShowWindow(HWND hwnd, int command)
     })
 }
 
-WINAPI BOOL IsWindowVisible(HWND hwnd) { WINDOW_CALL(BOOL, 0, { result = window->visible; }) }
-WINAPI BOOL IsIconic(HWND hwnd) { WINDOW_CALL(BOOL, 0, { result = window->iconic; }) }
-WINAPI BOOL SetForegroundWindow(HWND hwnd) { WINDOW_CALL(BOOL, 0, { foreground = hwnd; result = 1; }) }
+WINAPI BOOL IsWindowVisible(HWND hwnd)
+{
+    int visible = x11_window_call(hwnd, X11_VISIBLE);
+    if (visible >= 0) return visible;
+    WINDOW_CALL(BOOL, 0, { result = window->visible; })
+}
+
+WINAPI BOOL IsIconic(HWND hwnd)
+{
+    int iconic = x11_window_call(hwnd, X11_ICONIC);
+    if (iconic >= 0) return iconic;
+    WINDOW_CALL(BOOL, 0, { result = window->iconic; })
+}
+
+WINAPI BOOL SetForegroundWindow(HWND hwnd)
+{
+    int activated = x11_window_call(hwnd, X11_ACTIVATE);
+    if (activated >= 0) return activated;
+    WINDOW_CALL(BOOL, 0, { foreground = hwnd; result = 1; })
+}
 WINAPI BOOL SetWindowDisplayAffinity(HWND hwnd, DWORD affinity) { WINDOW_CALL(BOOL, 0, { window->affinity = affinity; result = 1; }) }
 
 WINAPI DWORD GetWindowThreadProcessId(HWND hwnd, DWORD *process)
@@ -294,7 +313,8 @@ WINAPI HWND FindWindowW(const WCHAR *class_name, const WCHAR *title)
             && (!title || same_text(windows[i].title, title)))
             found = windows[i].hwnd;
     pthread_mutex_unlock(&user32_lock);
-    return found;
+    /* Another process's window (or this one's Avalonia window) is an X window. */
+    return found || !title ? found : x11_find_window(title);
 }
 
 typedef BOOL (*WNDENUMPROC)(HWND, LPARAM);
@@ -376,6 +396,7 @@ WINAPI BOOL SetCursorPos(int x, int y)
     cursor_placed = 1;
     cursor_keep_on_screen();
     pthread_mutex_unlock(&user32_lock);
+    x11_pointer(x, y, X11_MOVE);
     return 1;
 }
 
@@ -411,8 +432,9 @@ WINAPI BOOL GetClipCursor(RECT *rect)
     return 1;
 }
 
-/* SendInput: relative mouse moves move the stand-in's cursor; every event is reported on stderr
- * and accepted, as Windows does when nothing blocks the input. INPUT is 40 bytes on x64:
+/* SendInput: relative mouse moves move the stand-in's cursor, left-button presses and releases
+ * reach the X server; every event is reported on stderr and accepted, as Windows does when
+ * nothing blocks the input. INPUT is 40 bytes on x64:
  * type (4), padding (4), then MOUSEINPUT dx, dy, mouseData, dwFlags, time, dwExtraInfo. */
 WINAPI UINT SendInput(UINT count, const unsigned char *inputs, int size)
 {
@@ -431,6 +453,8 @@ WINAPI UINT SendInput(UINT count, const unsigned char *inputs, int size)
             cursor_keep_on_screen();
             pthread_mutex_unlock(&user32_lock);
         }
+        if (type == 0 && (flags & 0x0002)) x11_pointer(0, 0, X11_LEFT_DOWN);
+        if (type == 0 && (flags & 0x0004)) x11_pointer(0, 0, X11_LEFT_UP);
     }
     return count;
 }

@@ -1,7 +1,9 @@
 /* Stand-in for the part of user32.dll that reads windows the stand-in did not create, on
  * non-Windows machines: there the program's own windows (Avalonia's) are X11 windows, so their
  * rectangle (GetWindowRect) and pixels (PrintWindow) come from the X server through libX11,
- * loaded when first needed, on a connection of its own. */
+ * loaded when first needed, on a connection of its own. Another process's window is found by its
+ * title (FindWindowW), shown, raised and activated through the window manager, and pointer moves
+ * and left-button presses reach the X server as real input through XTest (libXtst). */
 #include <dlfcn.h>
 #include <string.h>
 #include "user32.h"
@@ -13,8 +15,30 @@ typedef struct {
     char *data;
     int byte_order, bitmap_unit, bitmap_bit_order, bitmap_pad, depth, bytes_per_line, bits_per_pixel;
 } XImage;                                   /* the leading fields of Xlib's XImage */
-typedef union { struct { int x, y, width, height; } window; char whole[512]; } XWindowAttributes;
+typedef union {
+    struct {
+        int x, y, width, height, border_width, depth;
+        void *visual;
+        XID root;
+        int class, bit_gravity, win_gravity, backing_store;
+        unsigned long backing_planes, backing_pixel;
+        int save_under;
+        XID colormap;
+        int map_installed, map_state;
+    } window;                               /* the leading fields of Xlib's XWindowAttributes */
+    char whole[512];
+} XWindowAttributes;
 typedef int (*XErrorHandler)(Display *, void *);
+typedef struct {
+    int type;
+    unsigned long serial;
+    int send_event;
+    Display *display;
+    XID window, message_type;
+    int format;
+    long data[5];
+    long pad[12];                           /* to the size of Xlib's XEvent */
+} XClientMessageEvent;
 
 static struct {
     Display *(*XOpenDisplay)(const char *);
@@ -25,6 +49,16 @@ static struct {
     XID (*XDefaultRootWindow)(Display *);
     int (*XSync)(Display *, int);
     int (*XFree)(void *);
+    XID (*XInternAtom)(Display *, const char *, int);
+    int (*XGetWindowProperty)(Display *, XID, XID, long, long, int, XID, XID *, int *, unsigned long *, unsigned long *,
+                              unsigned char **);
+    int (*XQueryTree)(Display *, XID, XID *, XID *, XID **, unsigned *);
+    int (*XMapRaised)(Display *, XID);
+    int (*XUnmapWindow)(Display *, XID);
+    int (*XSendEvent)(Display *, XID, int, long, XClientMessageEvent *);
+    int (*XFlush)(Display *);
+    int (*XTestFakeMotionEvent)(Display *, int, int, int, unsigned long);
+    int (*XTestFakeButtonEvent)(Display *, unsigned, int, unsigned long);
 } x;
 static Display *display;
 static pthread_mutex_t x11_lock = PTHREAD_MUTEX_INITIALIZER;
@@ -40,10 +74,17 @@ static int connect_x11(void)
     void *library = dlopen("libX11.so.6", RTLD_NOW | RTLD_LOCAL);
     if (!library) return 0;
     const char *names[] = { "XOpenDisplay", "XSetErrorHandler", "XGetWindowAttributes", "XTranslateCoordinates",
-                            "XGetImage", "XDefaultRootWindow", "XSync", "XFree" };
+                            "XGetImage", "XDefaultRootWindow", "XSync", "XFree", "XInternAtom", "XGetWindowProperty",
+                            "XQueryTree", "XMapRaised", "XUnmapWindow", "XSendEvent", "XFlush" };
     void **slots = (void **)&x;
     for (size_t i = 0; i < sizeof names / sizeof *names; i++)
         if (!(slots[i] = dlsym(library, names[i]))) return 0;
+    /* XTest is optional: without it pointer input stays with the stand-in's own cursor. */
+    void *xtest = dlopen("libXtst.so.6", RTLD_NOW | RTLD_LOCAL);
+    if (xtest) {
+        x.XTestFakeMotionEvent = dlsym(xtest, "XTestFakeMotionEvent");
+        x.XTestFakeButtonEvent = dlsym(xtest, "XTestFakeButtonEvent");
+    }
     display = x.XOpenDisplay(NULL);
     return display != NULL;
 }
@@ -108,4 +149,107 @@ int x11_window_capture(HWND hwnd, struct gdi_object *bitmap)
     }
     pthread_mutex_unlock(&x11_lock);
     return copied;
+}
+
+/* Lock held, errors ignored. The first 32-bit value of a property, or -1 when it is missing. */
+static long property_long(XID window, const char *name)
+{
+    XID type;
+    int format;
+    unsigned long count, after;
+    unsigned char *data = NULL;
+    long value = -1;
+    if (x.XGetWindowProperty(display, window, x.XInternAtom(display, name, 0), 0, 1, 0, 0 /* AnyPropertyType */, &type, &format,
+                             &count, &after, &data) == 0 && data && format == 32 && count)
+        value = *(long *)data;
+    if (data) x.XFree(data);
+    return value;
+}
+
+/* Lock held, errors ignored. A window at most three levels below the root (a window manager puts
+ * each client in a frame) whose _NET_WM_NAME is the title. */
+static XID find_titled(XID parent, const char *title, int depth)
+{
+    XID root, up, *children = NULL, found = 0;
+    unsigned count = 0;
+    if (!x.XQueryTree(display, parent, &root, &up, &children, &count)) return 0;
+    for (unsigned i = 0; i < count && !found; i++) {
+        XID type;
+        int format;
+        unsigned long length, after;
+        unsigned char *name = NULL;
+        if (x.XGetWindowProperty(display, children[i], x.XInternAtom(display, "_NET_WM_NAME", 0), 0, 1024, 0,
+                                 x.XInternAtom(display, "UTF8_STRING", 0), &type, &format, &length, &after, &name) == 0
+            && name && format == 8 && strlen((char *)name) == length && !strcmp((char *)name, title))
+            found = children[i];
+        if (name) x.XFree(name);
+        if (!found && depth > 1) found = find_titled(children[i], title, depth - 1);
+    }
+    if (children) x.XFree(children);
+    return found;
+}
+
+HWND x11_find_window(const WCHAR *title)
+{
+    char text[1024];
+    utf16_to_utf8(title, text, sizeof text);
+    pthread_mutex_lock(&x11_lock);
+    XID found = 0;
+    if (title && connect_x11()) {
+        XErrorHandler previous = x.XSetErrorHandler(ignore_error);
+        found = find_titled(x.XDefaultRootWindow(display), text, 3);
+        x.XSync(display, 0);
+        x.XSetErrorHandler(previous);
+    }
+    pthread_mutex_unlock(&x11_lock);
+    return found;
+}
+
+/* IsIconic, IsWindowVisible, ShowWindow and SetForegroundWindow on an X window; -1 when hwnd is
+ * none. Iconic is the window manager's WM_STATE IconicState (a minimised window is still visible,
+ * as on Windows); showing maps and raises, hiding unmaps; activating asks the window manager. */
+int x11_window_call(HWND hwnd, enum x11_call call)
+{
+    if (!hwnd || hwnd > 0x1FFFFFFF) return -1;
+    pthread_mutex_lock(&x11_lock);
+    int result = -1;
+    XWindowAttributes attributes;
+    if (connect_x11()) {
+        XErrorHandler previous = x.XSetErrorHandler(ignore_error);
+        if (x.XGetWindowAttributes(display, hwnd, &attributes)) {
+            int iconic = property_long(hwnd, "WM_STATE") == 3;
+            int visible = iconic || attributes.window.map_state != 0 /* IsUnmapped */;
+            switch (call) {
+            case X11_ICONIC: result = iconic; break;
+            case X11_VISIBLE: result = visible; break;
+            case X11_SHOW: result = visible; x.XMapRaised(display, hwnd); break;
+            case X11_HIDE: result = visible; x.XUnmapWindow(display, hwnd); break;
+            case X11_ACTIVATE: {
+                XID root = x.XDefaultRootWindow(display);
+                XClientMessageEvent event = { .type = 33 /* ClientMessage */, .send_event = 1, .display = display, .window = hwnd,
+                                              .message_type = x.XInternAtom(display, "_NET_ACTIVE_WINDOW", 0), .format = 32,
+                                              .data = { 1 /* from an application */, 0 /* CurrentTime */, 0 } };
+                result = x.XSendEvent(display, root, 0, 0x180000 /* SubstructureRedirect | SubstructureNotify */, &event) != 0;
+                break;
+            }
+            }
+        }
+        x.XSync(display, 0);
+        x.XSetErrorHandler(previous);
+    }
+    pthread_mutex_unlock(&x11_lock);
+    return result;
+}
+
+/* Real pointer input at the X server: a move to (x, y) on the root window, or a left-button press
+ * (down) or release (up). Nothing happens without XTest or an X server. */
+void x11_pointer(int pointer_x, int pointer_y, enum x11_pointer_event event)
+{
+    pthread_mutex_lock(&x11_lock);
+    if (connect_x11() && x.XTestFakeMotionEvent && x.XTestFakeButtonEvent) {
+        if (event == X11_MOVE) x.XTestFakeMotionEvent(display, -1 /* the current screen */, pointer_x, pointer_y, 0);
+        else x.XTestFakeButtonEvent(display, 1, event == X11_LEFT_DOWN, 0);
+        x.XFlush(display);
+    }
+    pthread_mutex_unlock(&x11_lock);
 }
