@@ -74,7 +74,7 @@ void display_monitor_path(const struct display *display, char *out, size_t size)
 int x11_window_rect(HWND hwnd, RECT *rect);
 int x11_window_capture(HWND hwnd, struct gdi_object *bitmap);
 HWND x11_find_window(const WCHAR *title);
-enum x11_call { X11_ICONIC, X11_VISIBLE, X11_SHOW, X11_HIDE, X11_ACTIVATE };
+enum x11_call { X11_ICONIC, X11_VISIBLE, X11_SHOW, X11_ACTIVATE };
 int x11_window_call(HWND hwnd, enum x11_call call);
 enum x11_pointer_event { X11_MOVE, X11_LEFT_DOWN, X11_LEFT_UP };
 void x11_pointer(int x, int y, enum x11_pointer_event event);

@@ -208,7 +208,7 @@ int window_info(HWND hwnd, RECT *rect, uint32_t *background)
 
 WINAPI BOOL ShowWindow(HWND hwnd, int command)
 {
-    int shown = x11_window_call(hwnd, command ? X11_SHOW : X11_HIDE);
+    int shown = command ? x11_window_call(hwnd, X11_SHOW) : -1;
     if (shown >= 0) return shown;
     WINDOW_CALL(BOOL, 0, {
         result = window->visible;

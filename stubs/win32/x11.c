@@ -54,7 +54,6 @@ static struct {
                               unsigned char **);
     int (*XQueryTree)(Display *, XID, XID *, XID *, XID **, unsigned *);
     int (*XMapRaised)(Display *, XID);
-    int (*XUnmapWindow)(Display *, XID);
     int (*XSendEvent)(Display *, XID, int, long, XClientMessageEvent *);
     int (*XFlush)(Display *);
     int (*XTestFakeMotionEvent)(Display *, int, int, int, unsigned long);
@@ -75,7 +74,7 @@ static int connect_x11(void)
     if (!library) return 0;
     const char *names[] = { "XOpenDisplay", "XSetErrorHandler", "XGetWindowAttributes", "XTranslateCoordinates",
                             "XGetImage", "XDefaultRootWindow", "XSync", "XFree", "XInternAtom", "XGetWindowProperty",
-                            "XQueryTree", "XMapRaised", "XUnmapWindow", "XSendEvent", "XFlush" };
+                            "XQueryTree", "XMapRaised", "XSendEvent", "XFlush" };
     void **slots = (void **)&x;
     for (size_t i = 0; i < sizeof names / sizeof *names; i++)
         if (!(slots[i] = dlsym(library, names[i]))) return 0;
@@ -207,7 +206,7 @@ HWND x11_find_window(const WCHAR *title)
 
 /* IsIconic, IsWindowVisible, ShowWindow and SetForegroundWindow on an X window; -1 when hwnd is
  * none. Iconic is the window manager's WM_STATE IconicState (a minimised window is still visible,
- * as on Windows); showing maps and raises, hiding unmaps; activating asks the window manager. */
+ * as on Windows); showing maps and raises; activating asks the window manager. */
 int x11_window_call(HWND hwnd, enum x11_call call)
 {
     if (!hwnd || hwnd > 0x1FFFFFFF) return -1;
@@ -223,7 +222,6 @@ int x11_window_call(HWND hwnd, enum x11_call call)
             case X11_ICONIC: result = iconic; break;
             case X11_VISIBLE: result = visible; break;
             case X11_SHOW: result = visible; x.XMapRaised(display, hwnd); break;
-            case X11_HIDE: result = visible; x.XUnmapWindow(display, hwnd); break;
             case X11_ACTIVATE: {
                 XID root = x.XDefaultRootWindow(display);
                 XClientMessageEvent event = { .type = 33 /* ClientMessage */, .send_event = 1, .display = display, .window = hwnd,
