@@ -333,7 +333,7 @@ public static class Glasses3DCheckPopup {
         }
         // Tunnel routing lets the dialog see the key before any child control does.
         dlg.AddHandler(InputElement.KeyDownEvent, (_, e) => {
-            if (e.KeyModifiers.HasFlag(KeyModifiers.Control) || e.KeyModifiers.HasFlag(KeyModifiers.Meta))
+            if (e.KeyModifiers.HasFlag(KeyModifiers.Control) || e.KeyModifiers.HasFlag(KeyModifiers.Alt) || e.KeyModifiers.HasFlag(KeyModifiers.Meta))
                 return;                          // leave shortcut combinations alone
             // A lone lock or modifier key is not the keypress the routine waits for.
             if (e.Key is Key.CapsLock or Key.LWin or Key.RWin or Key.NumLock

@@ -293,7 +293,7 @@ public partial class MainWindow : Window
             Opened += (_, _) => RunRemoteDump(remotePath);
         }
 
-        if (!cmdArgs.Any(x => x.StartsWith("--dump")))
+        if (!cmdArgs.Any(x => x.StartsWith("--dump") && !x.StartsWith("--dump=")))
         {
             Opened += (_, _) => StartVddCheck();
         }
@@ -346,7 +346,7 @@ public partial class MainWindow : Window
             Opened += (_, _) => RunEulaDump(eulaPath);
         }
 
-        if (!cmdArgs.Any(x => x.StartsWith("--dump")))
+        if (!cmdArgs.Any(x => x.StartsWith("--dump") && !x.StartsWith("--dump=")))
         {
             Opened += (_, _) => StartUpdateCheck();
         }

@@ -81,45 +81,51 @@ public static unsafe class WindowDump
         // still selected into a DC cannot be deleted.
         var oldBmp = SelectObject(memDc, dib);
 
-        var ok = PrintWindow(hwnd, memDc, PW_RENDERFULLCONTENT);
-
-        if (ok)
+        var ok = false;
+        try
         {
-            // GDI does not fill the alpha bytes reliably; copy the colour
-            // channels and write every pixel opaque.
-            using var bitmap = new WriteableBitmap(
-                new PixelSize(width, height),
-                new Vector(96, 96),
-                Avalonia.Platform.PixelFormat.Bgra8888,
-                AlphaFormat.Opaque);
-            using (var fb = bitmap.Lock())
+            ok = PrintWindow(hwnd, memDc, PW_RENDERFULLCONTENT);
+
+            if (ok)
             {
-                var src = (byte*)bits;   // GDI, rows top-down
-                var dst = (byte*)fb.Address;
-                for (int y = 0; y < height; y++)
+                // GDI does not fill the alpha bytes reliably; copy the colour
+                // channels and write every pixel opaque.
+                using var bitmap = new WriteableBitmap(
+                    new PixelSize(width, height),
+                    new Vector(96, 96),
+                    Avalonia.Platform.PixelFormat.Bgra8888,
+                    AlphaFormat.Opaque);
+                using (var fb = bitmap.Lock())
                 {
-                    // At 32 bits per pixel each GDI row is exactly width*4 bytes, while the
-                    // destination stride comes from RowBytes. The long cast keeps the offset from
-                    // overflowing int on large captures.
-                    var row = src + (long)y * width * 4;
-                    var drow = dst + (long)y * fb.RowBytes;
-                    for (int x = 0; x < width; x++)
+                    var src = (byte*)bits;   // GDI, rows top-down
+                    var dst = (byte*)fb.Address;
+                    for (int y = 0; y < height; y++)
                     {
-                        drow[x * 4] = row[x * 4];
-                        drow[x * 4 + 1] = row[x * 4 + 1];
-                        drow[x * 4 + 2] = row[x * 4 + 2];
-                        drow[x * 4 + 3] = 255;
+                        // At 32 bits per pixel each GDI row is exactly width*4 bytes, while the
+                        // destination stride comes from RowBytes. The long cast keeps the offset from
+                        // overflowing int on large captures.
+                        var row = src + (long)y * width * 4;
+                        var drow = dst + (long)y * fb.RowBytes;
+                        for (int x = 0; x < width; x++)
+                        {
+                            drow[x * 4] = row[x * 4];
+                            drow[x * 4 + 1] = row[x * 4 + 1];
+                            drow[x * 4 + 2] = row[x * 4 + 2];
+                            drow[x * 4 + 3] = 255;
+                        }
                     }
                 }
+                bitmap.Save(path);
             }
-            bitmap.Save(path);
         }
-
-        // Cleanup runs whether or not PrintWindow succeeded.
-        SelectObject(memDc, oldBmp);
-        DeleteObject(dib);
-        DeleteDC(memDc);
-        ReleaseDC(0, screenDc);
+        finally
+        {
+            // Cleanup runs whether or not PrintWindow or the save succeeded.
+            SelectObject(memDc, oldBmp);
+            DeleteObject(dib);
+            DeleteDC(memDc);
+            ReleaseDC(0, screenDc);
+        }
         return ok;
     }
 }

@@ -44,7 +44,7 @@ public static class AppLogSelfTest
         for (int i = 0; i < 30000; i++)
             AppLog.Write($"logtest line {i} {pad}");
         long live = BytesOf(AppLog.FilePath), sub = BytesOf(AppLog.RotatedPath);
-        Check($"rotation happened (live {live} B, sub {sub} B)", sub > 5242480 && live < 5242880);
+        Check($"rotation happened (live {live} B, sub {sub} B)", sub > 5242880 && live < 5242880);
         string firstLine = "";
         // FileShare.ReadWrite keeps this open from conflicting with a writer that still holds the
         // file.

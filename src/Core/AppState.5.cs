@@ -113,8 +113,8 @@ public sealed partial class AppState : INotifyPropertyChanged
                 Raise(nameof(SelectedOutputMode));
             }
             // The pre-session mode is remembered so StopPipeline can restore it. This only happens
-            // when the previous mode was known.
-            if (previousMode.HasValue)
+            // when the previous mode was known, and not on a restart that kept the changed mode.
+            if (previousMode.HasValue && _modeChangedDevice == null)
             {
                 _modeChangedDevice = output.DeviceName;
                 _originalOutputMode = previousMode;

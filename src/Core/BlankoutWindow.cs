@@ -24,7 +24,7 @@ public sealed class BlankoutWindow : IDisposable
 
     private ushort[]? _savedRamp;
     private string? _gammaDevice;
-    private static bool _exitHooked;
+    private bool _exitHooked;
 
     /// <summary>True while the display ramp is blacked (covers fullscreen/cursor).</summary>
     public bool GammaActive { get; private set; }
@@ -96,8 +96,8 @@ public sealed class BlankoutWindow : IDisposable
     // so the monitor is not left black.
     private void HookProcessExit()
     {
-        // The flag is static, so the handler is added once per process and restores the ramp of
-        // the instance that first called Show.
+        // The flag is per instance, so each instance adds the handler once and restores its own
+        // ramp.
         if (_exitHooked) return;
         _exitHooked = true;
         AppDomain.CurrentDomain.ProcessExit += (_, _) => RestoreGamma();

@@ -1545,6 +1545,7 @@ void lumaDown(uint3 gid : SV_DispatchThreadID)
         // The adjustment works on a copy so _pure is not altered.
         Array.Copy(_pure, _pureUpload, _pure.Length);
         ApplyDepthAdjust(_pureUpload);
+        ApplyDepthAdjust(_work);
         var liveTex = WriteTexture(_work);
         var pureTex = WriteTexture(_pureUpload);
         lock (_publishLock)

@@ -12,6 +12,7 @@ public sealed class DepthLoop
     private readonly Action _onProcessed;
 
     private bool _running;
+    private int _generation;
 
     private readonly object _stateLock = new();
 
@@ -32,15 +33,18 @@ public sealed class DepthLoop
 
     public void Start()
     {
+        int generation;
         lock (_stateLock)
         {
             // A second Start while running does nothing, so it never adds another loop thread.
             if (_running)
                 return;
             _running = true;
+            generation = ++_generation;
         }
-        // The thread is not kept. Stop only clears the flag, and the loop ends at its next check.
-        new Thread(Loop)
+        // The thread is not kept. Stop only clears the flag, and the loop ends at its next check;
+        // a thread from before a Stop sees the new generation there and ends too.
+        new Thread(() => Loop(generation))
         {
             Name = "selrivio.depth",
             IsBackground = true, // don't keep process alive after main exits
@@ -56,10 +60,10 @@ public sealed class DepthLoop
         }
     }
 
-    private void Loop()
+    private void Loop(int generation)
     {
         // After Stop, the current inference or wait finishes before the thread exits.
-        while (IsRunning)
+        while (IsRunning && Volatile.Read(ref _generation) == generation)
         {
             if (_estimator.ProcessLatestIfNew())
             {

@@ -6,12 +6,12 @@ using Avalonia.Media.Imaging;
 
 namespace Selrivio.Core;
 
-/// <summary>Straight-alpha BGRA pixels + dimensions for the OSD chip.</summary>
+/// <summary>Premultiplied-alpha BGRA pixels + dimensions for the OSD chip.</summary>
 public sealed record OsdImage(byte[] Pixels, int Width, int Height);
 
 /// <summary>
 /// Rasterise an OSD chip (deep-navy pill, soft border, text, optional gold level bar) into
-/// straight-alpha BGRA pixels. Returns <c>null</c> on any failure.
+/// premultiplied-alpha BGRA pixels. Returns <c>null</c> on any failure.
 /// </summary>
 public static class OsdRaster
 {

@@ -151,6 +151,9 @@ public sealed class OutputWindow : IDisposable
     [DllImport("kernel32.dll", EntryPoint = "WaitForSingleObject")]
     private static extern uint WaitForSingleObject(nint handle, uint timeoutMs);
 
+    [DllImport("kernel32.dll", EntryPoint = "CloseHandle")]
+    private static extern bool CloseHandle(nint handle);
+
     public nint FrameLatencyWaitable { get; private set; }
 
     /// <summary>Wait until the swap chain's frame-latency waitable signals or the timeout
@@ -212,7 +215,9 @@ public sealed class OutputWindow : IDisposable
 
     public void Close()
     {
-        FrameLatencyWaitable = nint.Zero; // handle invalidated by the swap chain dispose below
+        // The swap chain dispose below does not close the waitable handle it handed out.
+        if (FrameLatencyWaitable != nint.Zero) CloseHandle(FrameLatencyWaitable);
+        FrameLatencyWaitable = nint.Zero;
         _rtv?.Dispose();
         _backBuffer?.Dispose();
         _swapChain?.Dispose();

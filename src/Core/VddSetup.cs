@@ -139,7 +139,7 @@ namespace Selrivio.Core
                     UseShellExecute = true,
                     Verb = "runas",          // triggers the UAC prompt
                 };
-                var p = Process.Start(psi);
+                using var p = Process.Start(psi);
                 // Waits at most 180 s for the elevated child. Process.Start may return null with
                 // shell execute, in which case only the poll below decides.
                 p?.WaitForExit(180000);

@@ -299,11 +299,13 @@ public static class VirtualScreenWin
             return;
 
         // The list is stored and the marker written before the topology change. If the process
-        // dies after the change, the screens can still be restored.
-        _detachedScreens = detached;
+        // dies after the change, the screens can still be restored. Screens an earlier call
+        // turned off stay listed.
+        var previous = _detachedScreens;
+        _detachedScreens = previous.Union(detached, StringComparer.OrdinalIgnoreCase).ToList();
         try
         {
-            File.WriteAllLines(DetachMarkerPath, detached);
+            File.WriteAllLines(DetachMarkerPath, _detachedScreens);
         }
         catch (Exception ex)
         {
@@ -312,11 +314,13 @@ public static class VirtualScreenWin
 
         int rc = SetDisplayConfig((uint)keep.Count, keep.ToArray(), (uint)modes.Length, modes, SDC_EXACT);
         AppState.Log($"detach other screens ({string.Join(", ", detached)}): rc={rc}");
-        // On failure nothing was turned off, so both the list and the marker are dropped.
+        // On failure nothing more was turned off, so the list goes back to the earlier one, and the
+        // marker is dropped when that is empty. Names it keeps are still active and restoring
+        // skips them.
         if (rc != 0)
         {
-            _detachedScreens = new List<string>();
-            DeleteDetachMarker();
+            _detachedScreens = previous;
+            if (previous.Count == 0) DeleteDetachMarker();
             return;
         }
         // Screens are now off, so make sure they come back on exit.

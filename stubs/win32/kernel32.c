@@ -1,7 +1,7 @@
 /* Stand-in for kernel32.dll on non-Windows machines: thread ids (the Linux thread id, the same
  * one user32.dll.so keys its message queues by), module handles, the last error (errno, which
  * .NET reads for SetLastError = true), the UTF-8 code page, and the thread execution state.
- * There are no kernel objects, so waiting on a handle fails. */
+ * There are no kernel objects, so waiting on or closing a handle fails. */
 #include <dlfcn.h>
 #include <string.h>
 #include <sys/syscall.h>
@@ -41,6 +41,13 @@ WINAPI DWORD WaitForSingleObject(HANDLE handle, DWORD milliseconds)
     (void)handle; (void)milliseconds;
     set_last_error(ERROR_INVALID_HANDLE);
     return WAIT_FAILED;
+}
+
+WINAPI BOOL CloseHandle(HANDLE handle)
+{
+    (void)handle;
+    set_last_error(ERROR_INVALID_HANDLE);
+    return 0;
 }
 
 /* The process code page: Linux processes here run in UTF-8. */

@@ -29,11 +29,12 @@ public class DisplayTests : IDisposable
     private static int[] Rect(nint hwnd) { var rect = new int[4]; GetWindowRect(hwnd, rect); return rect; }
 
     /// <summary>The stand-in reads the variable natively, so it is set in the C environment.</summary>
-    private static void UseDisplays(params string[] lines)
+    private static string UseDisplays(params string[] lines)
     {
         var path = Path.Combine(TestEnvironment.DataHome, $"displays-{Guid.NewGuid():N}.txt");
         File.WriteAllLines(path, lines);
         TestEnvironment.setenv("SELRIVIO_DISPLAYS", path, 1);
+        return path;
     }
 
     public void Dispose() => TestEnvironment.setenv("SELRIVIO_DISPLAYS", "", 1);
@@ -128,8 +129,8 @@ public class DisplayTests : IDisposable
     [Fact]
     public async Task SingleGlassesMovesTheDesktopOntoTheVirtualScreenAndBack()
     {
-        UseDisplays(Builtin, Glasses, @"\\.\DISPLAY3 | VDD by MTT | MTT1337 |  | 0,0 | 1920x1080@60 | 1920x1080@60 2560x1440@60 | Root\MttVDD");
-        Assert.Equal(@"\\.\DISPLAY3", await VirtualScreenWin.EnsureAttachedAsync(2560, 1440));
+        var file = UseDisplays(Builtin, Glasses, @"\\.\DISPLAY4 | VDD by MTT | MTT1337 |  | 0,0 | 1920x1080@60 | 1920x1080@60 2560x1440@60 | Root\MttVDD");
+        Assert.Equal(@"\\.\DISPLAY4", await VirtualScreenWin.EnsureAttachedAsync(2560, 1440));
         var screen = Display("VDD by MTT");
         Assert.Equal((true, true, 2560, 1440), (screen.IsOwnVirtual, screen.IsPrimary, screen.PixelWidth, screen.PixelHeight));
 
@@ -144,9 +145,14 @@ public class DisplayTests : IDisposable
         Assert.Equal([880, 420, 1680, 1020], Rect(window));
         Assert.Equal([glasses.Left, 0, glasses.Left + 1920, 1080], Rect(output));
 
+        // A monitor plugged in meanwhile is detached too; the built-in panel stays owed.
+        File.AppendAllLines(file, [Monitor]);
+        VirtualScreenWin.DetachOtherScreens("Air 2 Pro");
+        Assert.Equal(["Air 2 Pro", "VDD by MTT"], DisplayManager.Enumerate().Select(d => d.Name).Order());
+
         VirtualScreenWin.RestoreDetachedScreens();
         VirtualScreenWin.Detach();
-        Assert.Equal(["Air 2 Pro", "Built-in Display"], DisplayManager.Enumerate().Select(d => d.Name).Order());
+        Assert.Equal(["Air 2 Pro", "Built-in Display", "DELL U2720Q"], DisplayManager.Enumerate().Select(d => d.Name).Order());
         Assert.True(Display("Built-in Display").IsPrimary);
     }
 
