@@ -18,7 +18,7 @@ public static class FirewallSetup
         if (rc <= 0) return;
         try
         {
-            var p = Process.Start(new ProcessStartInfo
+            using var p = Process.Start(new ProcessStartInfo
             {
                 FileName = Environment.ProcessPath,
                 Arguments = "--setup-firewall",

@@ -30,7 +30,7 @@ public static class GammaBlackout
         {
             string? exe = Environment.ProcessPath;
             if (string.IsNullOrEmpty(exe)) return false;
-            var p = Process.Start(new ProcessStartInfo
+            using var p = Process.Start(new ProcessStartInfo
             {
                 FileName = exe,
                 Arguments = "--setup-blackout=" + (enable ? "1" : "0"),
