@@ -4,18 +4,18 @@ using System.Collections.Generic;
 namespace Selrivio.Core;
 
 /// <summary>
-/// Разбор H.264 SPS и правка его VUI ради низкой задержки на стороне декодера.
-/// Если в VUI есть bitstream_restriction с max_num_reorder_frames != 0 — ставим 0.
-/// Если VUI есть, а restriction'а в нём нет — дописываем restriction с reorder = 0.
-/// Если VUI нет совсем — добавляем свой: timing по fps плюс restriction с reorder = 0.
-/// Без этих полей декодер берёт глубину reorder'а по умолчанию и буферизует лишние кадры.
+/// Parses an H.264 SPS and edits its VUI for low latency on the decoder side.
+/// If the VUI has a bitstream_restriction with max_num_reorder_frames != 0, it is set to 0.
+/// If there is a VUI but no restriction in it, a restriction with reorder = 0 is appended.
+/// If there is no VUI at all, one is added: timing from fps plus a restriction with reorder = 0.
+/// Without these fields the decoder takes the default reorder depth and buffers extra frames.
 ///
-/// Всё, что стоит до правки, переносится через Cursor бит в бит, а emulation-prevention
-/// после перезаписи расставляется заново.
+/// Everything before the edit is carried over bit for bit through Cursor, and the
+/// emulation-prevention bytes are placed anew after the rewrite.
 /// </summary>
 public static class AvcSps
 {
-    /// <summary>Тип NAL-юнита (<c>nal_unit_type</c>): 5 — IDR, 1 — не-IDR, 7 — SPS, 8 — PPS.</summary>
+    /// <summary>NAL unit type (<c>nal_unit_type</c>): 5 — IDR, 1 — non-IDR, 7 — SPS, 8 — PPS.</summary>
     public static int NalType(byte b) => b & 0x1F;
 
     public static IEnumerable<(int Type, byte[] Body)> Nals(byte[] au)
@@ -36,13 +36,13 @@ public static class AvcSps
             // Stepping back 3 bytes leaves the extra zero of a 4-byte start code; the trim below
             // removes it.
             var end = s + 1 < starts.Count ? starts[s + 1] - 3 : au.Length;
-            while (end > st && au[end - 1] == 0) end--;         // хвостовые нули не входят в тело NAL
+            while (end > st && au[end - 1] == 0) end--;         // trailing zeros are not part of the NAL body
             // Zero-length bodies are skipped.
             if (end - st >= 1) yield return (NalType(au[st]), au[st..end]);
         }
     }
 
-    /// <summary>slice_type первого слайса (0 — P, 1 — B, 2 — I), или -1 если не распарсилось.</summary>
+    /// <summary>slice_type of the first slice (0 — P, 1 — B, 2 — I), or -1 if it could not be parsed.</summary>
     public static int SliceType(byte[] nal)
     {
         // The first ue is first_mb_in_slice. Slice types 5..9 fold onto 0..4.
@@ -61,9 +61,9 @@ public static class AvcSps
     }
 
     /// <summary>
-    /// Возвращает SPS с max_num_reorder_frames = 0, дописывая VUI или bitstream_restriction,
-    /// если их нет. <paramref name="change"/> — что поменяли, либо null, если SPS уже годный
-    /// или не распарсился (тогда возвращается исходный SPS).
+    /// Returns the SPS with max_num_reorder_frames = 0, appending a VUI or bitstream_restriction
+    /// if they are missing. <paramref name="change"/> is what was changed, or null if the SPS is
+    /// already fine or could not be parsed (then the original SPS is returned).
     /// </summary>
     public static byte[] EnsureLowLatencyVui(byte[] spsNal, int fps, out string? change)
     {
@@ -119,22 +119,22 @@ public static class AvcSps
         {
             cropL = r.Ue(); cropR = r.Ue(); cropT = r.Ue(); cropB = r.Ue();
         }
-        // См. спеку 14496-10: CropUnitX = chromaArrayType==0 ? 1 : SubWidthC, CropUnitY =
+        // See the 14496-10 spec: CropUnitX = chromaArrayType==0 ? 1 : SubWidthC, CropUnitY =
         // chromaArrayType==0 ? (2 − frame_only) : SubHeightC * (2 − frame_only).
-        uint sub = chroma is 1 or 2 ? 2u : 1u;
-        uint subV = chroma == 1 ? 2u : 1u;
-        var cropUnitX = chroma == 0 ? 1u : sub;
+        uint subWidthC = chroma is 1 or 2 ? 2u : 1u;
+        uint subHeightC = chroma == 1 ? 2u : 1u;
+        var cropUnitX = chroma == 0 ? 1u : subWidthC;
         // Example for 1920x1080 4:2:0 progressive: mbsW=120, mbsH=68, cropB=4, cropUnitY=2, so ch
         // = 68*16 - 2*4 = 1080.
-        var cropUnitY = (chroma == 0 ? 1u : subV) * (2u - frameOnly);
+        var cropUnitY = (chroma == 0 ? 1u : subHeightC) * (2u - frameOnly);
         var cw = (uint)(mbsW * 16 - cropUnitX * (cropL + cropR));
         var ch = (uint)((2u - frameOnly) * mbsH * 16 - cropUnitY * (cropT + cropB));
-        // ниже — VUI (или дописываем свой). Флаг vui_parameters_present пишется всегда как 1.
+        // below is the VUI (or one is appended). The vui_parameters_present flag is always written as 1.
         var vuiPresent = r.Reader.Bit();
         w?.Bit(true);
         var hasRestriction = false;
         var timingPresent = false;
-        uint reorder = 0, maxDec = 0, nuoTick = 0, timeScale = 0;
+        uint reorder = 0, maxDec = 0, numUnitsInTick = 0, timeScale = 0;
         if (vuiPresent)
         {
             // Only aspect_ratio_idc 255 (Extended_SAR) is followed by 16-bit sar_width and
@@ -146,7 +146,7 @@ public static class AvcSps
             if (r.Bits(1) == 1) { r.Bits(4); if (r.Bits(1) == 1) r.Bits(24); }  // color_specification
             if (r.Bits(1) == 1) { r.Ue(); r.Ue(); }                      // chroma_info
             timingPresent = r.Bits(1) == 1;
-            if (timingPresent) { nuoTick = r.Bits(32); timeScale = r.Bits(32); r.Bits(1); }  // fixed_frame_rate
+            if (timingPresent) { numUnitsInTick = r.Bits(32); timeScale = r.Bits(32); r.Bits(1); }  // fixed_frame_rate
             var nalHrd = r.Bits(1) == 1;                          // nal_hrd_parameters
             if (nalHrd) SkipHrd(r);
             var vclHrd = r.Bits(1) == 1;                          // vcl_hrd_parameters
@@ -164,8 +164,8 @@ public static class AvcSps
                 // Both values bypass the Cursor, so the writer gets the replacements below rather
                 // than the originals.
                 reorder = (uint)r.Reader.Ue(); maxDec = (uint)r.Reader.Ue();
-                // reorder и dec buffering не копируем, а пишем заново: reorder = 0,
-                // буфер — не меньше числа опорных кадров.
+                // reorder and dec buffering are not copied but written anew: reorder = 0,
+                // the buffer no smaller than the number of reference frames.
                 if (w != null)
                 {
                     // max_dec_frame_buffering is never smaller than the number of reference
@@ -181,7 +181,7 @@ public static class AvcSps
         }
         else if (w != null)
         {
-            // VUI нет вообще — пишем свой: timing (1 / 2·fps) и bitstream_restriction с reorder = 0.
+            // No VUI at all — write our own: timing (1 / 2·fps) and bitstream_restriction with reorder = 0.
             w.Bit(false); w.Bit(false); w.Bit(false); w.Bit(false);   // ar/overscan/colour/chroma
             w.Bit(true);                                              // timing_info_present
             w.Bits(1, 32);                                            // num_units_in_tick
@@ -197,7 +197,7 @@ public static class AvcSps
         // rbsp_stop_one_bit and then zero padding to a byte boundary. They are written only when
         // the rewrite is kept.
         if (w != null && change != null) { w.Bit(true); w.Align(); }
-        return new(profile, level, numRef, cw, ch, vuiPresent, hasRestriction, reorder, maxDec, timingPresent, nuoTick, timeScale);
+        return new(profile, level, numRef, cw, ch, vuiPresent, hasRestriction, reorder, maxDec, timingPresent, numUnitsInTick, timeScale);
     }
 
     private static void WriteRestriction(Writer w, uint numRef)
@@ -207,7 +207,7 @@ public static class AvcSps
         w.Ue(16); w.Ue(16);                                    // log2_max_mv_length horizontal / vertical
         w.Ue(0);                                               // reorder = 0
         // At least 1 even when the SPS declares zero reference frames.
-        w.Ue(Math.Max(numRef, 1));                             // dec buffering: не меньше DPB
+        w.Ue(Math.Max(numRef, 1));                             // dec buffering: no smaller than the DPB
     }
 
     private static void SkipHrd(Cursor c)
@@ -234,7 +234,7 @@ public static class AvcSps
         }
     }
 
-    /// <summary>NAL без стартового кода → RBSP (убирает emulation-prevention-байты).</summary>
+    /// <summary>NAL without start code → RBSP (removes the emulation-prevention bytes).</summary>
     private static List<byte> Unescape(byte[] nal)
     {
         var rbsp = new List<byte>(nal.Length);
@@ -251,7 +251,7 @@ public static class AvcSps
         return rbsp;
     }
 
-    /// <summary>RBSP → NAL с заголовком и emulation-prevention-байтами.</summary>
+    /// <summary>RBSP → NAL with header and emulation-prevention bytes.</summary>
     private static byte[] Escape(byte header, List<byte> rbsp)
     {
         var b = new List<byte>(rbsp.Count + 8) { header };
@@ -319,7 +319,7 @@ public static class AvcSps
         public void Align() { while (_bit != 0) Bit(false); }
     }
 
-    /// <summary>Читает и одновременно переписывает прочитанное в Writer — одна кодовая дорожка, без рассинхронизаций.</summary>
+    /// <summary>Reads and at the same time rewrites what it read into the Writer — one code path, so the two never drift apart.</summary>
     private sealed class Cursor(Reader r, Writer? w)
     {
         public readonly Reader Reader = r;

@@ -25,7 +25,7 @@ public sealed class DepthEstimator : IDisposable
 
     /// <summary>Everything (besides the per-frame inputs) that shapes what a run publishes.
     /// Processing skips when it's unchanged between frames (see SkipUnchangedFrames).</summary>
-    readonly record struct AdjustKey(float Fg, int Edge, bool Reciprocal, bool Movie, float Weight, bool AutoSmooth);
+    readonly record struct AdjustKey(float Fg, int Edge, bool Reciprocal, bool SyncEveryFrame, float Weight, bool AutoSmooth);
 
     /// <summary>
     /// Kept in doubles because _accumShift adds one fraction-of-frame shift per capture without
@@ -128,16 +128,12 @@ public sealed class DepthEstimator : IDisposable
     public float CurrentAutoSmoothing { get { lock (_statsLock) return _autoSmoothingNow; } }
     public float MotionDepthScale { get { lock (_statsLock) return _motionDepthScaleNow; } }
 
-    /// <summary>
-    /// Several buffers and loops below use the literal 192 and 192 * 108; they must change together
-    /// with these constants.
-    /// </summary>
     const int LumaW = 192;
     const int LumaH = 108;
 
     // Current/previous 192×108 luma, swapped per capture, for global-motion tracking.
-    byte[] _lumaCur = new byte[192 * 108];
-    byte[] _lumaPrev = new byte[192 * 108];
+    byte[] _lumaCur = new byte[LumaW * LumaH];
+    byte[] _lumaPrev = new byte[LumaW * LumaH];
     readonly byte[] _coarseCur = new byte[64 * 36];
     readonly byte[] _coarsePrev = new byte[64 * 36];
     bool _hasPrevLuma;
@@ -161,13 +157,13 @@ public sealed class DepthEstimator : IDisposable
     /// and drops the reference.
     /// </summary>
     readonly ulong[] _lumaRingSeq = new ulong[4];
-    readonly byte[][] _lumaRingData = { new byte[192 * 108], new byte[192 * 108], new byte[192 * 108], new byte[192 * 108] };
+    readonly byte[][] _lumaRingData = { new byte[LumaW * LumaH], new byte[LumaW * LumaH], new byte[LumaW * LumaH], new byte[LumaW * LumaH] };
     int _lumaRingNext;
     /// <summary>
     /// The reference and candidate buffers are swapped rather than copied.
     /// </summary>
-    byte[] _lumaRef = new byte[192 * 108];
-    byte[] _lumaCand = new byte[192 * 108];
+    byte[] _lumaRef = new byte[LumaW * LumaH];
+    byte[] _lumaCand = new byte[LumaW * LumaH];
     bool _hasLumaRef;
     int _settleLeft;
     DepthTexture? _lastPureTex;
@@ -530,13 +526,13 @@ void jbuUpsample(uint3 gid : SV_DispatchThreadID)
     jbuDst[gid.xy] = lerp(dOut, target, snap);
 }
 
-// Model-input downscale with clamp-to-edge semantics (PORT_PLAN rule 8):
+// Model-input downscale with clamp-to-edge semantics:
 // bilinear taps never blend with out-of-bounds black, so the model never
 // sees a dark border fringe. 2×2 supersample at ±¼ output texel on top of
 // the mip level one step sharper than the scale ratio (≈ box filter of the
 // ratio). A source without a mip chain (capture within 1.25× of the panel)
 // clamps to level 0 and still gets the 4-tap average — enough for the
-// ≤ 2.8× reduction that case implies (mac downscaleBGRA parity 2026-09-22).
+// ≤ 2.8× reduction that case implies.
 Texture2D<float4> scaleSrc : register(t0);
 RWTexture2D<float4> scaleDst : register(u0);
 
@@ -561,7 +557,7 @@ void downscale(uint3 gid : SV_DispatchThreadID)
 }
 
 // 192×108 luma frame for the global-motion SAD + the inference-skip /
-// scene-cut block test (2026-09-22): 2×2 average (4 bilinear taps at ±¼
+// scene-cut block test: 2×2 average (4 bilinear taps at ±¼
 // output texel), green ≈ luma — the same channel the CPU path used.
 Texture2D<float4> lumaSrc : register(t0);
 RWTexture2D<float> lumaDst : register(u0);
@@ -766,7 +762,7 @@ void lumaDown(uint3 gid : SV_DispatchThreadID)
                 // RowPitch may exceed 192 bytes, so each row is copied into a tightly packed
                 // 192-byte row.
                 for (int y = 0; y < LumaH; ++y)
-                    Buffer.MemoryCopy(s + y * (long)mapped.RowPitch, dstB + y * 192, 192, 192);
+                    Buffer.MemoryCopy(s + y * (long)mapped.RowPitch, dstB + y * LumaW, LumaW, LumaW);
             }
             ctx.Unmap(_lumaStaging, 0);
         }
@@ -778,7 +774,7 @@ void lumaDown(uint3 gid : SV_DispatchThreadID)
             int slot = _lumaRingNext;
             _lumaRingNext = (_lumaRingNext + 1) % _lumaRingSeq.Length;
             _lumaRingSeq[slot] = seq;
-            Buffer.BlockCopy(_lumaCur, 0, _lumaRingData[slot], 0, 192 * 108);
+            Buffer.BlockCopy(_lumaCur, 0, _lumaRingData[slot], 0, LumaW * LumaH);
         }
         lock (_ingestLock)
         {
@@ -813,10 +809,10 @@ void lumaDown(uint3 gid : SV_DispatchThreadID)
         get
         {
             if (SyncEveryFrame) return 0;
-            long elapsed;
+            long deadline;
             // The deadline: the last run's start plus 32 ms.
-            lock (_ingestLock) elapsed = _lastProcessTicks + CadenceTicks;
-            var remaining = elapsed - Stopwatch.GetTimestamp();
+            lock (_ingestLock) deadline = _lastProcessTicks + CadenceTicks;
+            var remaining = deadline - Stopwatch.GetTimestamp();
             return remaining > 0 ? (double)remaining / Stopwatch.Frequency : 0;
         }
     }
@@ -854,8 +850,8 @@ void lumaDown(uint3 gid : SV_DispatchThreadID)
         for (int y = 0; y < coarseH; ++y)
             for (int x = 0; x < coarseW; ++x)
             {
-                _coarseCur[y * coarseW + x] = _lumaCur[(y * 3) * 192 + x * 3];
-                _coarsePrev[y * coarseW + x] = _lumaPrev[(y * 3) * 192 + x * 3];
+                _coarseCur[y * coarseW + x] = _lumaCur[(y * 3) * LumaW + x * 3];
+                _coarsePrev[y * coarseW + x] = _lumaPrev[(y * 3) * LumaW + x * 3];
             }
         // Radius 10 on the coarse grid spans ±30 luma px. The ±3 refinement at stride 2 then
         // searches around the coarse winner scaled back by 3.
@@ -867,7 +863,7 @@ void lumaDown(uint3 gid : SV_DispatchThreadID)
         if (bestDx == 0 && bestDy == 0) return default; // centered winner — nothing moved
         // Returned as a fraction of the frame. Example: dx = 6 gives 6 / 192 = 0.03125 of the
         // width.
-        return new Vector2D(bestDx / 192.0, bestDy / 108.0);
+        return new Vector2D(bestDx / (double)LumaW, bestDy / (double)LumaH);
     }
 
     // Block-diff gating over the 192×108 luma: the input about to be run is compared
@@ -893,7 +889,7 @@ void lumaDown(uint3 gid : SV_DispatchThreadID)
             // A capture not in the ring is never compared, so it cannot be reused.
             int idx = Array.IndexOf(_lumaRingSeq, seq);
             ringHit = idx >= 0;
-            if (ringHit) Buffer.BlockCopy(_lumaRingData[idx], 0, _lumaCand, 0, 192 * 108);
+            if (ringHit) Buffer.BlockCopy(_lumaRingData[idx], 0, _lumaCand, 0, LumaW * LumaH);
         }
         // Any setting change forces a run even when the picture is identical.
         var key = new AdjustKey(ForegroundEmphasis, EdgeRefinementIterations,
@@ -1102,10 +1098,10 @@ void lumaDown(uint3 gid : SV_DispatchThreadID)
             var mapped = ctx.Map(_scaledStaging, 0, MapMode.Read);
             fixed (byte* dst = _inputRgba)
             {
-                var src2 = (byte*)mapped.DataPointer;
+                var mappedBytes = (byte*)mapped.DataPointer;
                 int rowBytes = _inputWidth * 4;
                 for (int y = 0; y < _inputHeight; ++y)
-                    Buffer.MemoryCopy(src2 + y * (long)mapped.RowPitch, dst + y * rowBytes, rowBytes, rowBytes);
+                    Buffer.MemoryCopy(mappedBytes + y * (long)mapped.RowPitch, dst + y * rowBytes, rowBytes, rowBytes);
             }
             ctx.Unmap(_scaledStaging, 0);
         }
@@ -1223,8 +1219,7 @@ void lumaDown(uint3 gid : SV_DispatchThreadID)
         {
             // Example: with EMA range 0.2–0.7, a value of 0.45 becomes 0.5. Values outside the EMA
             // range clamp to 0 or 1.
-            float raw = (_work[i] + add) * scale;
-            float clampedDepth = Math.Clamp(raw, 0f, 1f);
+            float clampedDepth = Math.Clamp((_work[i] + add) * scale, 0f, 1f);
             _work[i] = clampedDepth;
             sum += clampedDepth;
         }
@@ -1455,7 +1450,7 @@ void lumaDown(uint3 gid : SV_DispatchThreadID)
 
     float[]? _edgeWeight, _edgeBlur;
 
-    void EdgeRefinementPass(float[] x)
+    void EdgeRefinementPass(float[] map)
     {
         int w = _inputWidth, h = _inputHeight, n = w * h;
         // Allocated once on first use and reused by every pass.
@@ -1471,10 +1466,10 @@ void lumaDown(uint3 gid : SV_DispatchThreadID)
                 float mn = float.MaxValue, mx = float.MinValue;
                 for (int yy = y0; yy <= y1; ++yy)
                 {
-                    int base2 = yy * w;
+                    int rowStart = yy * w;
                     for (int t = x0; t <= x1; ++t)
                     {
-                        float v = x[base2 + t]; if (v < mn) mn = v; if (v > mx) mx = v;
+                        float v = map[rowStart + t]; if (v < mn) mn = v; if (v > mx) mx = v;
                     }
                 }
                 wgt[row + xx] = mx - mn;
@@ -1501,13 +1496,13 @@ void lumaDown(uint3 gid : SV_DispatchThreadID)
             {
                 int l = Math.Max(xx - 1, 0), r = Math.Min(xx + 1, w - 1);
                 // The 3×3 weights sum to 4·21 + 4·31 + 48 = 256.
-                blur[row + xx] = (21 * x[rowU + l] + 31 * x[rowU + xx] + 21 * x[rowU + r]
-                                + 31 * x[row + l] + 48 * x[row + xx] + 31 * x[row + r]
-                                + 21 * x[rowD + l] + 31 * x[rowD + xx] + 21 * x[rowD + r]) * (1f / 256f);
+                blur[row + xx] = (21 * map[rowU + l] + 31 * map[rowU + xx] + 21 * map[rowU + r]
+                                + 31 * map[row + l] + 48 * map[row + xx] + 31 * map[row + r]
+                                + 21 * map[rowD + l] + 31 * map[rowD + xx] + 21 * map[rowD + r]) * (1f / 256f);
             }
         });
-        // x is written in place here. That works because this pass reads only blur and wgt, never
-        // x.
+        // map is written in place here. That works because this pass reads only blur and wgt, never
+        // map.
         ParallelRows(h, y =>
         {
             int y0 = Math.Max(y - 1, 0), y1 = Math.Min(y + 1, h - 1), row = y * w;
@@ -1517,11 +1512,11 @@ void lumaDown(uint3 gid : SV_DispatchThreadID)
                 float mx = float.MinValue;
                 for (int yy = y0; yy <= y1; ++yy)
                 {
-                    int base2 = yy * w;
-                    for (int t = x0; t <= x1; ++t) { float v = blur[base2 + t]; if (v > mx) mx = v; }
+                    int rowStart = yy * w;
+                    for (int t = x0; t <= x1; ++t) { float v = blur[rowStart + t]; if (v > mx) mx = v; }
                 }
                 int i = row + xx; float mix = (wgt[i] - wMin) * wScale;
-                x[i] = x[i] * (1f - mix) + mx * mix;
+                map[i] = map[i] * (1f - mix) + mx * mix;
             }
         });
     }

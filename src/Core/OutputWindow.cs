@@ -84,10 +84,10 @@ public sealed class OutputWindow : IDisposable
         Height = monitorBounds.Bottom - monitorBounds.Top;
         // TRANSPARENT lets clicks fall through, TOOLWINDOW keeps the window off the taskbar, and
         // NOACTIVATE leaves focus with the foreground app.
-        int ex = WS_EX_TOPMOST | WS_EX_TRANSPARENT | WS_EX_TOOLWINDOW | WS_EX_NOACTIVATE; // no WS_CAPTION/THICKFRAME
+        int exStyle = WS_EX_TOPMOST | WS_EX_TRANSPARENT | WS_EX_TOOLWINDOW | WS_EX_NOACTIVATE; // no WS_CAPTION/THICKFRAME
 
         Hwnd = CreateWindowExW(
-            ex,
+            exStyle,
             WindowClassName,
             "Selrivio 3D Output",
             WS_POPUP,

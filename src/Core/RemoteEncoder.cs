@@ -118,16 +118,16 @@ public sealed class RemoteEncoder : IDisposable
             using var attrs = MediaFactory.MFCreateAttributes(1);
             attrs.SetBlob(MFT_ENUM_ADAPTER_LUID, luid);
             MediaFactory.MFTEnum2(MFT_CATEGORY_VIDEO_ENCODER, MFT_ENUM_FLAG_HARDWARE | MFT_ENUM_FLAG_SORTANDFILTER,
-                null, want, attrs, out nint onGpu, out uint n1);
-            AppendActivates(candidates, onGpu, n1);
+                null, want, attrs, out nint onGpu, out uint onGpuCount);
+            AppendActivates(candidates, onGpu, onGpuCount);
         }
         catch { }
         try
         {
             MediaFactory.MFTEnumEx(MFT_CATEGORY_VIDEO_ENCODER,
                 MFT_ENUM_FLAG_SYNCMFT | MFT_ENUM_FLAG_ASYNCMFT | MFT_ENUM_FLAG_HARDWARE | MFT_ENUM_FLAG_SORTANDFILTER,
-                null, want, out nint glob, out uint n2);
-            AppendActivates(candidates, glob, n2);
+                null, want, out nint globalList, out uint globalCount);
+            AppendActivates(candidates, globalList, globalCount);
         }
         catch { }
         // This is reached only when both enumerations failed or returned nothing.
@@ -160,10 +160,10 @@ public sealed class RemoteEncoder : IDisposable
                 {
                     string name = "?";
                     try { name = a.GetString(TransformAttributeKeys.MftFriendlyNameAttribute); } catch { }
-                    bool isMod = string.Equals(name, "H264 Encoder MFT", StringComparison.OrdinalIgnoreCase);
+                    bool isSoftwareEncoder = string.Equals(name, "H264 Encoder MFT", StringComparison.OrdinalIgnoreCase);
                     // Pass 0 takes only the exact software-encoder name, and passes 1-4 skip it.
                     // So that encoder is never retried in the later passes.
-                    if (wantSoftware != isMod) continue;
+                    if (wantSoftware != isSoftwareEncoder) continue;
                     if (!wantSoftware && name.Contains("DX12", StringComparison.OrdinalIgnoreCase) != noD3D) continue;
                     // Optional name filter (--remoteenc) to exclude an encoder.
                     if (SkipNameContains != null && name.Contains(SkipNameContains, StringComparison.OrdinalIgnoreCase))
@@ -184,7 +184,7 @@ public sealed class RemoteEncoder : IDisposable
                         // from null fields.
                         _mft?.Dispose(); _mft = null;
                         _dxgiMgr?.Dispose(); _dxgiMgr = null;
-                        if (_codecApi != null) { try { Marshal.ReleaseComObject(_codecApi); } catch { } ; _codecApi = null; }
+                        if (_codecApi != null) { try { Marshal.ReleaseComObject(_codecApi); } catch { } _codecApi = null; }
                         // Shutting the activate down lets a later pass activate the same candidate
                         // again, for example the CPU-input retry after a D3D rejection.
                         try { a.ShutdownObject(); } catch { }
@@ -238,7 +238,7 @@ public sealed class RemoteEncoder : IDisposable
             uint a = 0;
             try { a = attrs.GetUInt32(TransformAttributeKeys.TransformAsync); } catch { }
             // A missing TransformAsync attribute counts as sync.
-            async = a == 1; // the MOD advertises sync mode; hardware MFTs vary
+            async = a == 1; // the software encoder advertises sync mode; hardware MFTs vary
             // An async MFT rejects calls until it is unlocked.
             if (async) attrs.Set(TransformAttributeKeys.TransformAsyncUnlock, 1u);
             // Low-latency encode mode before the first frame.
@@ -259,7 +259,7 @@ public sealed class RemoteEncoder : IDisposable
             _dxgiMgr.ResetDevice(GraphicsDevice.Device).CheckError();
             // The manager is passed as a raw pointer in the message parameter. _dxgiMgr keeps it
             // alive for as long as the transform may use it.
-            _mft.ProcessMessage(TMessageType.SetD3DManager, (nuint)_dxgiMgr.NativePointer.ToInt64());
+            _mft.ProcessMessage(TMessageType.SetD3DManager, (nuint)_dxgiMgr.NativePointer);
         }
 
         // OUTPUT type first (encoders require this ordering).
@@ -290,7 +290,7 @@ public sealed class RemoteEncoder : IDisposable
             _mft.SetInputType(0, inType, 0);
         }
 
-        // codec-api knobs: software MOD honors these; hardware MFTs mostly ignore them.
+        // codec-api knobs: the software encoder honors these; hardware MFTs mostly ignore them.
         try
         {
             // If the transform exposes no ICodecAPI, _codecApi stays null and every TrySetCodec,
@@ -521,7 +521,7 @@ float2 chromaPixel(VOut i) : SV_Target
         }
         catch (Exception e) { if (!_closing) AppState.Log("remote: encoder ProcessInput failed: " + e.Message); }
 
-        // Sync-mode MFTs (the MOD) don't notify need-input: every input frame relies on
+        // Sync-mode MFTs (the software encoder) don't notify need-input: every input frame relies on
         // ProcessOutput being drained promptly or the encoder pipeline stalls.
         if (!_async) DrainSyncOutputs();
     }
@@ -545,15 +545,15 @@ float2 chromaPixel(VOut i) : SV_Target
                 try
                 {
                     byte* src = (byte*)mapped.DataPointer;
-                    byte* d = (byte*)dst;
+                    byte* dstLuma = (byte*)dst;
                     // The staging RowPitch can be wider than w, so rows are copied one by one into
                     // the tightly packed buffer.
-                    for (int y = 0; y < h; y++) Buffer.MemoryCopy(src + (long)y * mapped.RowPitch, d + y * w, w, w);
-                    byte* plane2 = src + (long)h * mapped.RowPitch; // chroma rows right after luma
-                    byte* d2 = d + w * h;
+                    for (int y = 0; y < h; y++) Buffer.MemoryCopy(src + (long)y * mapped.RowPitch, dstLuma + y * w, w, w);
+                    byte* srcChroma = src + (long)h * mapped.RowPitch; // chroma rows right after luma
+                    byte* dstChroma = dstLuma + w * h;
                     // Each chroma row holds w/2 CbCr pairs of 2 bytes, which is w bytes. There are
                     // h/2 such rows.
-                    for (int y = 0; y < h / 2; y++) Buffer.MemoryCopy(plane2 + (long)y * mapped.RowPitch, d2 + y * w, w, w);
+                    for (int y = 0; y < h / 2; y++) Buffer.MemoryCopy(srcChroma + (long)y * mapped.RowPitch, dstChroma + y * w, w, w);
                 }
                 finally { buf.Unlock(); buf.CurrentLength = total; }
             }

@@ -309,13 +309,13 @@ void jbuUpsample(uint3 gid : SV_DispatchThreadID)
     jbuDst[gid.xy] = lerp(dOut, target, snap);
 }
 
-// Model-input downscale with clamp-to-edge semantics (PORT_PLAN rule 8):
+// Model-input downscale with clamp-to-edge semantics:
 // bilinear taps never blend with out-of-bounds black, so the model never
 // sees a dark border fringe. 2×2 supersample at ±¼ output texel on top of
 // the mip level one step sharper than the scale ratio (≈ box filter of the
 // ratio). A source without a mip chain (capture within 1.25× of the panel)
 // clamps to level 0 and still gets the 4-tap average — enough for the
-// ≤ 2.8× reduction that case implies (mac downscaleBGRA parity 2026-09-22).
+// ≤ 2.8× reduction that case implies.
 Texture2D<float4> scaleSrc : register(t0);
 RWTexture2D<float4> scaleDst : register(u0);
 
@@ -340,7 +340,7 @@ void downscale(uint3 gid : SV_DispatchThreadID)
 }
 
 // 192×108 luma frame for the global-motion SAD + the inference-skip /
-// scene-cut block test (2026-09-22): 2×2 average (4 bilinear taps at ±¼
+// scene-cut block test: 2×2 average (4 bilinear taps at ±¼
 // output texel), green ≈ luma — the same channel the CPU path used.
 Texture2D<float4> lumaSrc : register(t0);
 RWTexture2D<float> lumaDst : register(u0);

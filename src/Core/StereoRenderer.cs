@@ -7,16 +7,15 @@ using Vortice.D3DCompiler;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
 using Vortice.Mathematics;
-using ID3D11PixelShader = Vortice.Direct3D11.ID3D11PixelShader;
 using static Vortice.Direct3D11.D3D11;
 using static Vortice.DXGI.DXGI;
 
 namespace Selrivio.Core;
 
 /// <summary>
-/// Complete port of mac BribetecCore/StereoRenderer: converged parallax from the
+/// Converged parallax from the
 /// Depth Anything map, detached from the source backbuffer through the
-/// powermetrics round (BASELINE 2026-09-21): one CopySubresourceRegion blit
+/// powermetrics round: one CopySubresourceRegion blit
 /// into the ring replaces the old 4x4 FLIP_DISCARD present storm, and the
 /// session's GPU counter falls 2.2 sq+sh → 0.13 sq, frame avg 5.98 → 1.58 ms.
 /// Sync/sched unchanged. The FLIP_DISCARD/IFlipModel10 path still runs on mac;
@@ -24,7 +23,7 @@ namespace Selrivio.Core;
 /// D3D11 instead of Metal: compute/mesh/draw passes issued in submission order
 /// get the same hazard tracking Metal's serial encoder gives.
 ///
-/// MovieSync (PORT_PLAN rule 6): color frames queue per-frame; the warp picks
+/// MovieSync: color frames queue per-frame; the warp picks
 /// the frame whose sequence matches the resolved depth — pipelined there, the
 /// same pair the CPU waiter loop paired before rendering.
 /// </summary>
@@ -33,27 +32,26 @@ public sealed class StereoRenderer : IDisposable
     public RenderParams Params = RenderParams.Default;
 
     /// <summary>
-    /// Applied to params.Strength at RENDER TIME and never persisted
-    /// (2026-09-30 caps port step 2). ComputeMotionDepthScale is state —
+    /// Applied to params.Strength at RENDER TIME and never persisted.
+    /// MotionDepthScale is state —
     /// clamped [0.2, 1] on both platforms — so scaling the shared Strength
     /// field can leak into saved config and compound across the round trip.
     /// </summary>
     public float MotionDepthScale = 1f;
 
     /// <summary>
-    /// MovieSync's depth lookup, wired by main to the depth service. GUID-style
-    /// (viewing-device notes 2026-10-10): the pair is proven by JOB IDENTITY,
+    /// MovieSync's depth lookup, wired by main to the depth service. GUID-style:
+    /// the pair is proven by JOB IDENTITY,
     /// never a frame difference. Exact (color,depth) pairing still only comes
-    /// from the service (PORT_PLAN rule 6); main supplies the fallback pair —
+    /// from the service; main supplies the fallback pair —
     /// newest color minus movieMaxSeqGap while queued depth is pending (service
-    /// DepthLagSeqs = 4 tolerance, APP_STATE 2026-07-16 overall port, same
-    /// conditioning policy as mac reportFallbackPair ff 544e691a).
+    /// DepthLagSeqs = 4 tolerance).
     /// </summary>
     public Func<ulong, (DepthTexture, Vector2)?>? DepthProvider;
 
     /// <summary>Service's newest received sequence. Main keeps the newest
-    /// MovieSync pair warm while render is starved (mac renderCachedFrame
-    /// port: movie config edits must not black the screen waiting on a pair
+    /// MovieSync pair warm while render is starved (movie config edits
+    /// must not black the screen waiting on a pair
     /// that may never change); sampled right before compute so the working
     /// low-res texture is as fresh as possible.</summary>
     public Func<ulong>? LatestDepthSeq;
@@ -62,7 +60,7 @@ public sealed class StereoRenderer : IDisposable
     /// fallbacks. With MovieSync the first seconds after the Bribetec service
     /// comes up are fallback-heavy because the service paces at 4 fps while
     /// capture runs at 24 — without that pacing change the sticky lock can't
-    /// acquire (the Mac server paces the same way).</summary>
+    /// acquire.</summary>
     public long SyncExactCount;
 
     public long SyncFallbackCount;
@@ -72,15 +70,14 @@ public sealed class StereoRenderer : IDisposable
     /// <summary>Renders that presented a color frame not shown by the previous
     /// render (distinct sequence) — the path's own cadence, 0 while starved.
     /// Main uses it to keep driving render under movie sync when the health
-    /// target is already met but depth stays starved (root-cause dance notes
-    /// 2026-10-09, mac render-demand port 5a95c164).</summary>
+    /// target is already met but depth stays starved.</summary>
     public long FreshFrameCount;
 
     private readonly ID3D11Device _device;
     private readonly ID3D11DeviceContext _ctx;
 
     /// <summary>
-    /// Source→ring copy cap (mac captureRenderer/maxCaptureHeight): capture
+    /// Source→ring copy cap: capture
     /// above the target size would otherwise copy full-res into the ring
     /// (4K×120 fps = 2 GB/s VPU) only for the model and warp to throw away
     /// millions of px. Driven from the network send target. 0 = uncapped.
@@ -88,7 +85,7 @@ public sealed class StereoRenderer : IDisposable
     public volatile int MaxCaptureHeight;
 
     /// <summary>
-    /// Width companion (PORT_PLAN rule 7, macrenderer/maxCaptureWidth): a
+    /// Width companion: a
     /// square 3840² source passed the height cap alone but still drove
     /// 4K-class VPU. The cap applies to the source's long edge — aspect is
     /// preserved, nothing square is assumed. 0 = width uncapped.
@@ -96,9 +93,9 @@ public sealed class StereoRenderer : IDisposable
     public volatile int MaxCaptureWidth;
 
     /// <summary>
-    /// Present (OSD) eye size in physical px (mac renderer/presentEyeW,H):
+    /// Present (OSD) eye size in physical px:
     /// Ingest skips the ring's mip chain while the source stays within 1.25×
-    /// oversampled (BASELINE 2026-09-26).
+    /// oversampled.
     /// </summary>
     public volatile int PresentEyeWidth;
 
@@ -107,11 +104,10 @@ public sealed class StereoRenderer : IDisposable
     private bool _colorMips = true;
 
     /// <summary>
-    /// Render-side compute dedup (mac StereoRenderer.swift port, 2026-06-02):
-    /// the 0.55 ms launch floor is CPU submit latency, not GPU execution
-    /// (LESSONS ledger), so the smoothing/dilation dispatches run only
-    /// when a new (lowDepth, MovieSync) input arrives — same identity Mac
-    /// uses.
+    /// Render-side compute dedup:
+    /// the 0.55 ms launch floor is CPU submit latency, not GPU execution,
+    /// so the smoothing/dilation dispatches run only
+    /// when a new (lowDepth, MovieSync) input arrives.
     /// </summary>
     private DepthTexture? _cacheLow;
 
@@ -148,7 +144,7 @@ public sealed class StereoRenderer : IDisposable
     private readonly ID3D11Buffer _warpCb;
     private readonly ID3D11Buffer _jbuCb;
 
-    // --- OSD (mac OsdRenderer parity: alpha-blended quad over each eye) ----
+    // --- OSD (alpha-blended quad over each eye) ----
 
     private readonly ID3D11VertexShader _osdVs;
     private readonly ID3D11PixelShader _osdPs;
@@ -265,7 +261,7 @@ public sealed class StereoRenderer : IDisposable
     }
 
     private void DrawOsd(float halfW, float fullH, bool wide,
-        Span<(float signedShift, float yOffset)> eyes)
+        Span<(float eyeSign, float xOffset)> eyes)
     {
         float alpha = OsdAlphaNow();
         if (alpha <= 0) return;
@@ -297,9 +293,9 @@ public sealed class StereoRenderer : IDisposable
         _ctx.PSSetConstantBuffer(0, _osdCb);
         _ctx.PSSetShaderResource(0, srv);
         _ctx.PSSetSampler(0, _linearClamp);
-        foreach (var (_, yOffset) in eyes)
+        foreach (var (_, xOffset) in eyes)
         {
-            _ctx.RSSetViewport(new Viewport(yOffset, 0, halfW, fullH, 0, 1));
+            _ctx.RSSetViewport(new Viewport(xOffset, 0, halfW, fullH, 0, 1));
             _ctx.Draw(4, 0);
         }
         // Unbinds the overlay view so ShowOsd or ClearOsd can dispose it while it is not bound in
@@ -315,8 +311,7 @@ public sealed class StereoRenderer : IDisposable
     public int RingHeight => _colorH;
 
     /// <summary>Sequence of the newest color frame in the ring, 0 while
-    /// starved — the "decoded" metric Mac models with VTDecompressionSession
-    /// (CaptureService.latestDecodedSeq), not what Render actually presents.</summary>
+    /// starved — the "decoded" metric, not what Render actually presents.</summary>
     public ulong NewestSeq
     {
         // Newest means the most recently ingested slot, not the largest sequence.
@@ -328,7 +323,7 @@ public sealed class StereoRenderer : IDisposable
     /// the same MovieSync preference — consumers must match depth by this
     /// sequence, not pair newest-depth with newest-color across the GPU/CPU
     /// queue lag (off by one frame, fails the A/B wobble and mis-fades parity
-    /// checks — 2026-10-06 viewing notes).
+    /// checks).
     /// </summary>
     public (ID3D11ShaderResourceView srv, ulong seq)? ColorFrame(ulong preferSeq)
     {
@@ -355,7 +350,6 @@ public sealed class StereoRenderer : IDisposable
         _ctx = GraphicsDevice.Context;
 
         // --- warp VS/PS ----------------------------------------------------
-        // Logic mirrors the mac StereoRenderer's Metal shaders.
         const string warpHlsl = @"
 cbuffer WarpUniforms : register(b0)
 {
@@ -425,7 +419,7 @@ float4 warpFragment(VOut i) : SV_Target
         _warpVs = _device.CreateVertexShader(warpVsBytes);
         _warpPs = _device.CreatePixelShader(warpPsBytes);
 
-        // --- blit VS/PS (ring-copy path; mac StereoRenderer.blitSource port) --
+        // --- blit VS/PS (ring-copy path) --
         // Full-screen triangle sampling the source with a render filter —
         // collapses to CopySubresourceRegion at 1:1; otherwise this pass IS
         // the downscale (linear average), replacing the 4-tap compute round
@@ -464,7 +458,7 @@ float4 blitPixel(VOut i) : SV_Target
             new InputElementDescription("POSITION", 0, Format.R32G32_Float, 0, 0),
         }, warpVsBytes);
 
-        // --- compute shaders (exact ports of mac's "common" library) --------
+        // --- compute shaders --------
         const string computeHlsl = @"
 SamplerState linearClamp : register(s0);
 
@@ -672,13 +666,13 @@ void jbuUpsample(uint3 gid : SV_DispatchThreadID)
     jbuDst[gid.xy] = lerp(dOut, target, snap);
 }
 
-// Model-input downscale with clamp-to-edge semantics (PORT_PLAN rule 8):
+// Model-input downscale with clamp-to-edge semantics:
 // bilinear taps never blend with out-of-bounds black, so the model never
 // sees a dark border fringe. 2×2 supersample at ±¼ output texel on top of
 // the mip level one step sharper than the scale ratio (≈ box filter of the
 // ratio). A source without a mip chain (capture within 1.25× of the panel)
 // clamps to level 0 and still gets the 4-tap average — enough for the
-// ≤ 2.8× reduction that case implies (mac downscaleBGRA parity 2026-09-22).
+// ≤ 2.8× reduction that case implies.
 Texture2D<float4> scaleSrc : register(t0);
 RWTexture2D<float4> scaleDst : register(u0);
 
@@ -703,7 +697,7 @@ void downscale(uint3 gid : SV_DispatchThreadID)
 }
 
 // 192×108 luma frame for the global-motion SAD + the inference-skip /
-// scene-cut block test (2026-09-22): 2×2 average (4 bilinear taps at ±¼
+// scene-cut block test: 2×2 average (4 bilinear taps at ±¼
 // output texel), green ≈ luma — the same channel the CPU path used.
 Texture2D<float4> lumaSrc : register(t0);
 RWTexture2D<float> lumaDst : register(u0);
@@ -748,7 +742,7 @@ void lumaDown(uint3 gid : SV_DispatchThreadID)
         _depthLess = _device.CreateDepthStencilState(new DepthStencilDescription(
             true, DepthWriteMask.All, ComparisonFunction.Less));
 
-        // --- OSD quad (Swift OsdRenderer.metal) ----------------------------
+        // --- OSD quad ----------------------------
         const string osdHlsl = @"
 cbuffer OsdUniforms : register(b0)
 {
@@ -857,7 +851,7 @@ float4 osdPixel(VOut i) : SV_Target
             (uint)Marshal.SizeOf<JbuUniforms>(),
             BindFlags.ConstantBuffer, ResourceUsage.Default));
 
-        // 1x1 flat depth at 0.55 (Swift placeholder depth) until compute frames exist.
+        // 1x1 flat depth at 0.55 until compute frames exist.
         float[] flat = { 0.55f };
         unsafe
         {
@@ -887,12 +881,10 @@ float4 osdPixel(VOut i) : SV_Target
     // --- ring ingestion ("detached from source backbuffer") -------------
     //
     // Old path allocated a SRV over every captured backbuffer and drew it
-    // into EVERY eye while on screen (Mac 772b11c, ported Windows 2026-10-08
-    // — viewing notes "Parsec reconnect": src.Gen mpaa CheckAndRecreateView
-    // per session). Now one CopySubresourceRegion per source frame snapshots
+    // into EVERY eye while on screen. Now one CopySubresourceRegion per source frame snapshots
     // it into the caller's ring and the sequence is queued for MovieSync
-    // matching — matching SC stream present counts (~⅓ of ~190 polls/s,
-    // source frame dump 7adcbe35) to the ring demand; over-buffering here
+    // matching — matching SC stream present counts (~⅓ of ~190 polls/s)
+    // to the ring demand; over-buffering here
     // showed up as per-session miss-rate offsets (same box, same build).
     // The renderer keeps no SRV or reference to the source.
 
@@ -908,24 +900,24 @@ float4 osdPixel(VOut i) : SV_Target
 
     public void Ingest(ID3D11Texture2D src, int w, int h, ulong seq)
     {
-        // Capture cap (PORT_PLAN rule 7): square apertures ((216,0,3600,3600),
+        // Capture cap: square apertures ((216,0,3600,3600),
         // common on 4K panels) passed the old height cap alone and copied
-        // full-res — 0.181 ms of unnecessary VPU. Mac CaptureRenderer.ingest.
+        // full-res — 0.181 ms of unnecessary VPU.
         int outW = w, outH = h;
         // The volatile caps are read once, so both axes use the same snapshot.
         int capH = MaxCaptureHeight, capW = MaxCaptureWidth;
-        double ascale = 1.0;
+        double scale = 1.0;
         // The scale is the tighter of the two caps. Example: 3840x2160 with a 1080 height cap
         // gives 0.5, so 1920x1080. A 3600x3600 source with caps of 1920 wide and 1080 high gives
         // min(0.533, 0.3) = 0.3, so 1080x1080.
-        if (capH > 0 && h > capH) ascale = Math.Min(ascale, (double)capH / h);
-        if (capW > 0 && w > capW) ascale = Math.Min(ascale, (double)capW / w);
-        if (ascale < 1.0)
+        if (capH > 0 && h > capH) scale = Math.Min(scale, (double)capH / h);
+        if (capW > 0 && w > capW) scale = Math.Min(scale, (double)capW / w);
+        if (scale < 1.0)
         {
             // Sizes are rounded to even numbers, never below 2. Example: 1366 × 0.5 = 683,
             // Math.Round(341.5) = 342 under banker's rounding, giving 684.
-            outW = Math.Max(2, (int)Math.Round(w * ascale / 2) * 2);
-            outH = Math.Max(2, (int)Math.Round(h * ascale / 2) * 2);
+            outW = Math.Max(2, (int)Math.Round(w * scale / 2) * 2);
+            outH = Math.Max(2, (int)Math.Round(h * scale / 2) * 2);
         }
         // Mip chain only while the ring is more than 1.25× oversampled for
         // the present eye, or the eye size is still unknown; otherwise the
@@ -933,17 +925,17 @@ float4 osdPixel(VOut i) : SV_Target
         int pw = PresentEyeWidth, ph = PresentEyeHeight;
         // Example: a 1920x1080 ring for a 960x1080 eye is 2×, so it gets mips. 1200x1080 for 960
         // is exactly 1.25×, so one level. An unknown eye size (0) keeps mips.
-        bool expandsDst = pw <= 0 || ph <= 0
+        bool wantMips = pw <= 0 || ph <= 0
             || Math.Max((double)outW / pw, (double)outH / ph) > 1.25;
 
-        // Holds the device lock only across the GPU work (PORT_PLAN rule 1).
+        // Holds the device lock only across the GPU work.
         lock (GraphicsDevice.Lock)
         {
             // Any size or mip-mode change rebuilds all 8 slots and clears their sequences. After
             // that no frame from the old geometry can be matched or shown.
-            if (_colorW != outW || _colorH != outH || _colorMips != expandsDst)
+            if (_colorW != outW || _colorH != outH || _colorMips != wantMips)
             {
-                _colorMips = expandsDst;
+                _colorMips = wantMips;
                 for (int k = 0; k < _colorRing.Length; k++)
                 {
                     _colorRingRtvs[k]?.Dispose();
@@ -953,12 +945,12 @@ float4 osdPixel(VOut i) : SV_Target
                     // render-target and shader-resource binds set here.
                     _colorRing[k] = _device.CreateTexture2D(new Texture2DDescription
                     {
-                        Width = (uint)outW, Height = (uint)outH, MipLevels = (uint)(!expandsDst ? 1 : 0),
+                        Width = (uint)outW, Height = (uint)outH, MipLevels = (uint)(!wantMips ? 1 : 0),
                         ArraySize = 1, Format = Format.B8G8R8A8_UNorm,
                         SampleDescription = new SampleDescription(1, 0),
                         Usage = ResourceUsage.Default,
                         BindFlags = BindFlags.ShaderResource | BindFlags.RenderTarget,
-                        MiscFlags = expandsDst ? ResourceOptionFlags.GenerateMips : 0
+                        MiscFlags = wantMips ? ResourceOptionFlags.GenerateMips : 0
                     });
                     _colorRingSrvs[k] = _device.CreateShaderResourceView(_colorRing[k]);
                     _colorRingRtvs[k] = _device.CreateRenderTargetView(_colorRing[k]);
@@ -976,7 +968,7 @@ float4 osdPixel(VOut i) : SV_Target
             if (outW == w && outH == h)
             {
                 // Same-format same-size: plain I/O-style memcpy, no shaders
-                // (Swift rule: never CopyResource across sizes; this matches).
+                // (never CopyResource across sizes).
                 _ctx.CopySubresourceRegion(ringTex, 0, 0, 0, 0, src, 0,
                     new Box(0, 0, 0, w, h, 1));
             }
@@ -1030,9 +1022,8 @@ float4 osdPixel(VOut i) : SV_Target
         var p = Params;
 
         // MovieSync: prefer the frame whose sequence matches the resolved
-        // (depth, shift) pair; otherwise the newest frame (steady state, and
-        // what the Swift app does when its lock won't engage).
-        int slot; ulong frameSeq = 0; ulong depthSeq = 0;
+        // (depth, shift) pair; otherwise the newest frame (steady state).
+        int slot; ulong frameSeq = 0; ulong shownSeq = 0;
         lock (_colorLock)
         {
             slot = _latestSlot;
@@ -1070,17 +1061,17 @@ float4 osdPixel(VOut i) : SV_Target
                     }
                 }
             }
-            // depthSeq is the sequence of the slot about to be shown, 0 for a slot never filled.
+            // shownSeq is the sequence of the slot about to be shown, 0 for a slot never filled.
             // It only drives the cadence counter below.
-            if (slot >= 0) depthSeq = _colorRingSeqs[slot];
+            if (slot >= 0) shownSeq = _colorRingSeqs[slot];
         }
         // No frame ingested yet: return before touching the target, which is left uncleared.
         if (slot < 0) return;
         // Cadence tick: counts each render that shows a color frame the
         // previous render did not.
-        if (depthSeq != 0 && depthSeq != _lastShownSeq)
+        if (shownSeq != 0 && shownSeq != _lastShownSeq)
         {
-            _lastShownSeq = depthSeq;
+            _lastShownSeq = shownSeq;
             Interlocked.Increment(ref FreshFrameCount);
         }
 
@@ -1092,8 +1083,7 @@ float4 osdPixel(VOut i) : SV_Target
         // caller's depth and shift.
         if (frameSeq != 0)
         {
-            var hit = DepthProvider?.Invoke(frameSeq);
-            if (hit is { } h) { low = h.Item1; shift = h.Item2; }
+            if (DepthProvider?.Invoke(frameSeq) is { } h) { low = h.Item1; shift = h.Item2; }
         }
 
         lock (GraphicsDevice.Lock)
@@ -1142,12 +1132,12 @@ float4 osdPixel(VOut i) : SV_Target
             _ctx.PSSetSampler(0, _anisoClamp);
 
             float halfW = targetW / 2f, fullH = targetH;
-            // Scaled by the depth-vs-motion cap (mac rendered.strength*scale).
+            // Scaled by the depth-vs-motion cap.
             float dispStrength = p.Strength * Math.Clamp(MotionDepthScale, 0.2f, 1f);
             // Edge band in UV is three times CropStrength, held to [0.03, 0.08]. The default 0.015
             // gives 0.045, so disparity reaches full strength 4.5% of the width in from each side
             // border.
-            float cropStrength = Math.Clamp(p.CropStrength * 3f, 0.03f, 0.08f);
+            float edgeBand = Math.Clamp(p.CropStrength * 3f, 0.03f, 0.08f);
             float swap = p.SwapEyes ? -1f : 1f;
 
             // Pillar/letterbox fit per eye unless stretching.
@@ -1163,33 +1153,33 @@ float4 osdPixel(VOut i) : SV_Target
                 fitY = Math.Min(eyeAspect / colorSrcAspect, 1f);
             }
 
-            Span<(float eyeSign, float yOffset)> eyes = stackalloc (float, float)[2];
-            // The second value is used as the viewport's X: the first eye draws into the left
+            Span<(float eyeSign, float xOffset)> eyes = stackalloc (float, float)[2];
+            // The second value is the viewport's X: the first eye draws into the left
             // half, the second at halfW. SwapEyes flips both signs, so disparity moves the other
             // way in each half.
             eyes[0] = (swap, 0f);
             eyes[1] = (-swap, halfW);
 
-            foreach (var (eyeSign, yOffset) in eyes)
+            foreach (var (eyeSign, xOffset) in eyes)
             {
                 var u = new WarpUniforms
                 {
                     EyeSign = eyeSign, Strength = dispStrength,
                     Convergence = p.Convergence,
-                    Invert = p.InvertDepth ? 1 : 0, EdgeBand = cropStrength,
+                    Invert = p.InvertDepth ? 1 : 0, EdgeBand = edgeBand,
                     DepthTexel = 1f / depthWidth, FitX = fitX, FitY = fitY,
                 };
                 // Each eye rewrites the same constant buffer before its draw. Immediate-context
                 // updates and draws run in submission order, so each draw sees its own values.
                 _ctx.UpdateSubresource(u, _warpCb);
-                _ctx.RSSetViewport(new Viewport(yOffset, 0, halfW, fullH, 0, 1));
+                _ctx.RSSetViewport(new Viewport(xOffset, 0, halfW, fullH, 0, 1));
                 _ctx.DrawIndexed((uint)_indexCount, 0, 0);
             }
 
             _ctx.VSSetShaderResource(0, null);
             _ctx.PSSetShaderResource(0, null);
             LastTargetHeight = targetH;
-            // Same wide heuristic Metal uses: width/height ≥ 3.2 → horizontal
+            // Wide heuristic: width/height ≥ 3.2 → horizontal
             // line ratios; SBS eye width = target width.
             bool wide = (float)targetW / Math.Max(targetH, 1) >= 3.2f;
             // Drawn last, after the warp, with the same eye list. The per-eye shift is ignored
@@ -1212,7 +1202,7 @@ float4 osdPixel(VOut i) : SV_Target
         int wg = (w + 15) / 16, hg = (h + 15) / 16;
         _ctx.CSSetSampler(0, _linearClamp);
 
-        // Compute dedup (mac port): smoothed/dilated recompute only on a new
+        // Compute dedup: smoothed/dilated recompute only on a new
         // (lowDepth, MovieSync) input; bridge/void/JBU always rerun against
         // the current color frame.
         long gen = Volatile.Read(ref low.Generation);
@@ -1277,8 +1267,8 @@ float4 osdPixel(VOut i) : SV_Target
         _ctx.CSSetShaderResource(1, colorSrv);
         _ctx.CSSetUnorderedAccessView(0, _refinedUav);
         // JBU runs at the refined size, half the ring, not at the low-depth size.
-        int bw = (int)_refined!.Description.Width, bh = (int)_refined.Description.Height;
-        _ctx.Dispatch((uint)((bw + 15) / 16), (uint)((bh + 15) / 16), 1);
+        int refW = (int)_refined!.Description.Width, refH = (int)_refined.Description.Height;
+        _ctx.Dispatch((uint)((refW + 15) / 16), (uint)((refH + 15) / 16), 1);
         UnbindCs();
     }
 
@@ -1423,9 +1413,8 @@ float4 osdPixel(VOut i) : SV_Target
         public float Strength, Convergence;
         public bool InvertDepth, SwapEyes;
         public float CropStrength;
-        /// <summary>Mac movieMode: skip dilation; the displayed frame is
-        /// matched to the depth job by SEQUENCE, not frame-monotonic pairing
-        /// (LESSONS ledger, ported 2026-07-14).</summary>
+        /// <summary>Movie mode: skip dilation; the displayed frame is
+        /// matched to the depth job by SEQUENCE, not frame-monotonic pairing.</summary>
         public bool MovieSync;
         /// <summary>Present ratio mode (0=fit, 1=stretch): fit pillar- or
         /// letterboxes each eye in the vertex stage.</summary>
