@@ -163,7 +163,7 @@ public static class AppLog
                 FileShare.ReadWrite | FileShare.Delete);
             _writer = new StreamWriter(fs, new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\r\n" };
             _bytes = fs.Length;
-            var marker = $"{DateTime.Now:HH:mm:ss.fff} {"(log rotated — older history in selrivio.sub.log)"}";
+            var marker = $"{DateTime.Now:HH:mm:ss.fff} (log rotated — older history in selrivio.sub.log)";
             _writer.WriteLine(marker);
             _bytes += Encoding.UTF8.GetByteCount(marker) + 2;
         }

@@ -23,18 +23,18 @@ public static class AppLogSelfTest
 
         // 1) fps dedupe: 20 identical fps lines add about one line on disk,
         //    then one CHANGED line adds another.
-        long a0 = BytesOf(AppLog.FilePath);
+        long sizeBefore = BytesOf(AppLog.FilePath);
         for (int i = 0; i < 20; i++)
             AppLog.Write("fps capture=30 shown=30 present=30 depth=30");
-        long a1 = BytesOf(AppLog.FilePath);
+        long sizeAfterRepeats = BytesOf(AppLog.FilePath);
         AppLog.Write("fps capture=31 shown=30 present=30 depth=30");
-        long a2 = BytesOf(AppLog.FilePath);
+        long sizeAfterChange = BytesOf(AppLog.FilePath);
         // "HH:mm:ss.fff" is as long as a formatted time, so this is the expected length of one
         // written fps line with CRLF.
         int line = "HH:mm:ss.fff fps capture=30 shown=30 present=30 depth=30\r\n".Length;
         // Two bytes of slack over one line; zero growth would mean nothing reached disk.
-        Check($"fps dedupe (20 same → {a1 - a0} bytes ≈ 1 line of {line})", (a1 - a0) <= line + 2 && (a1 - a0) > 0);
-        Check("fps changed line written", a2 > a1);
+        Check($"fps dedupe (20 same → {sizeAfterRepeats - sizeBefore} bytes ≈ 1 line of {line})", (sizeAfterRepeats - sizeBefore) <= line + 2 && (sizeAfterRepeats - sizeBefore) > 0);
+        Check("fps changed line written", sizeAfterChange > sizeAfterRepeats);
 
         // 2) rotation at 5MB: write enough unique lines so at least one rename fires;
         //    live < 5MB, rotated file > 5MB, and the marker is the first line of the fresh live file.

@@ -64,7 +64,7 @@ public sealed partial class AppState : INotifyPropertyChanged
     int _maxFps = 60;
     int _captureResIndex = 1;
 
-    readonly BlankoutWindow _blankout = new();
+    readonly GammaRampBlankout _blankout = new();
     readonly IngestHub _hub = new();
     public bool SkipUnchangedFrames = true;
 

@@ -48,8 +48,8 @@ public sealed class BackendClient
     public async Task<AppVersionsResponse> AppVersions()
     {
         using var req = new HttpRequestMessage(HttpMethod.Get, BackendConfig.BaseUrl + "/app/versions");
-        req.Headers.Add("X-Selrivio-Client", "windows");
-        req.Headers.Add("X-Selrivio-App-Version", "1.3.0");
+        req.Headers.Add("X-Selrivio-Client", BackendConfig.ClientHeader);
+        req.Headers.Add("X-Selrivio-App-Version", UpdateCheck.AppVersion);
         try
         {
             using var resp = await _http.SendAsync(req);
@@ -69,7 +69,7 @@ public sealed class BackendClient
         {
             ["email"] = email,
             ["platform"] = "windows",
-            ["app_version"] = "1.3.0",
+            ["app_version"] = UpdateCheck.AppVersion,
             ["os_version"] = $"Windows {Environment.OSVersion.Version}",
             ["message"] = message,
         };
@@ -77,8 +77,8 @@ public sealed class BackendClient
         // become 4000 characters.
         if (logGz != null) body["log_gz"] = Convert.ToBase64String(logGz);
         using var req = new HttpRequestMessage(HttpMethod.Post, BackendConfig.BaseUrl + "/support/report");
-        req.Headers.Add("X-Selrivio-Client", "windows");
-        req.Headers.Add("X-Selrivio-App-Version", "1.3.0");
+        req.Headers.Add("X-Selrivio-Client", BackendConfig.ClientHeader);
+        req.Headers.Add("X-Selrivio-App-Version", UpdateCheck.AppVersion);
         if (TokenStore.Get("access") is { } at) req.Headers.Add("Authorization", "Bearer " + at);
         req.Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
         string raw;
@@ -168,7 +168,7 @@ public sealed class BackendClient
         StoreSession(resp.AccessToken, resp.RefreshToken, resp.User.Email);
     }
 
-    // MARK: - Transport
+    // Transport
 
     private Task<T> Post<T>(string path, Dictionary<string, object?> body, bool authed) =>
         Send<T>(path, body, authed, authed);
@@ -176,8 +176,8 @@ public sealed class BackendClient
     private async Task<T> Send<T>(string path, Dictionary<string, object?> body, bool authed, bool allowRetry)
     {
         using var req = new HttpRequestMessage(HttpMethod.Post, BackendConfig.BaseUrl + path);
-        req.Headers.Add("X-Selrivio-Client", "windows");
-        req.Headers.Add("X-Selrivio-App-Version", "1.3.0");
+        req.Headers.Add("X-Selrivio-Client", BackendConfig.ClientHeader);
+        req.Headers.Add("X-Selrivio-App-Version", UpdateCheck.AppVersion);
         if (authed && TokenStore.Get("access") is { } at)
             req.Headers.Add("Authorization", "Bearer " + at);
 
@@ -251,7 +251,7 @@ public sealed class BackendClient
     }
 }
 
-// MARK: - App-core types
+// App-core types
 
 public sealed record EulaAcceptResponse
 {

@@ -12,37 +12,37 @@ public static class GuideContent
     /// string, so a typo here fails the whole type on the first Get call, not just the entry using
     /// it. Six-digit codes carry no alpha and parse as fully opaque.
     /// </summary>
-    private static readonly global::Avalonia.Media.Color Purple = global::Avalonia.Media.Color.Parse("#9E70FA");
+    private static readonly Color Purple = Color.Parse("#9E70FA");
     /// <summary>
     /// Shared by convergence, every Performance control, remote screen, mark-as-glasses, pin and
     /// settings, so changing this value recolours all of them at once.
     /// </summary>
-    private static readonly global::Avalonia.Media.Color Gold = global::Avalonia.Media.Color.Parse("#E6B859");
+    private static readonly Color Gold = Color.Parse("#E6B859");
 
     /// <summary>
     /// Used by foreground, blank-source, single-glasses, format, resolution, ratio, source, output
     /// and language; a change here reaches every one of them.
     /// </summary>
-    private static readonly global::Avalonia.Media.Color Teal = global::Avalonia.Media.Color.Parse("#4DC2C7");
+    private static readonly Color Teal = Color.Parse("#4DC2C7");
     /// <summary>
     /// Covers edge refinement, the presets entry, every preset.* entry and the guide toggle, so all
     /// presets keep one colour.
     /// </summary>
-    private static readonly global::Avalonia.Media.Color Pink = global::Avalonia.Media.Color.Parse("#ED78A8");
+    private static readonly Color Pink = Color.Parse("#ED78A8");
     /// <summary>
     /// Only the anti-flicker entry uses this colour.
     /// </summary>
-    private static readonly global::Avalonia.Media.Color Blue = global::Avalonia.Media.Color.Parse("#6B9EF5");
+    private static readonly Color Blue = Color.Parse("#6B9EF5");
     /// <summary>
     /// Shared by swap, invert and auto-start.
     /// </summary>
-    private static readonly global::Avalonia.Media.Color Green = global::Avalonia.Media.Color.Parse("#73CC8C");
+    private static readonly Color Green = Color.Parse("#73CC8C");
     /// <summary>
     /// Static initializers run in textual order, so this must stay below Purple. Moved above it, it
     /// would read Purple before assignment and get default(Color), an all-zero, fully transparent
     /// value, with no error.
     /// </summary>
-    public static readonly global::Avalonia.Media.Color WelcomeAccent = Purple;
+    public static readonly Color WelcomeAccent = Purple;
     /// <summary>
     /// Same code point as the "guidetoggle" entry's glyph, so the welcome card and the guide toggle
     /// show one icon. Being a public const, it is copied into any assembly that reads it at compile

@@ -58,7 +58,7 @@ public static class VddPower
     public static bool DevNodePresent => InstanceId() != null;
 
     /// <summary>
-    /// The instance id of the ROOT\\MttVDD display device, enumerated through typed
+    /// The instance id of the ROOT\MttVDD display device, enumerated through typed
     /// setupapi P/Invoke. Null if no such device is present on this machine.
     /// </summary>
     public static string? InstanceId()
@@ -75,10 +75,9 @@ public static class VddPower
             {
                 if (!HasOurHardwareId(set, ref did)) continue;
                 var sb = new System.Text.StringBuilder(512);
-                int required;
                 // The first matching device decides. An id longer than 512 characters makes the
                 // call fail and yields null.
-                return SetupDiGetDeviceInstanceIdW(set, ref did, sb, sb.Capacity, out required) ? sb.ToString() : null;
+                return SetupDiGetDeviceInstanceIdW(set, ref did, sb, sb.Capacity, out _) ? sb.ToString() : null;
             }
             return null;
         }
@@ -173,7 +172,7 @@ public static class VddPower
         {
             dynamic svc = Activator.CreateInstance(Type.GetTypeFromProgID("Schedule.Service"))!;
             svc.Connect();
-            dynamic folder = svc.GetFolder("\\Selrivio");
+            dynamic folder = svc.GetFolder("\\" + TaskFolder);
             // Called only so a missing disable task throws.
             folder.GetTask(DisableTask);
             // The marker separates the current enable task from older registrations. A missing
@@ -261,19 +260,17 @@ public static class VddPower
     private static bool HasOurHardwareId(nint set, ref SP_DEVINFO_DATA did)
     {
         // Compared case-insensitively, so ROOT\MTTVDD also matches.
-        const string wantHardwareId = @"Root\MttVDD";
         // A hardware-id list over 2048 bytes makes the query fail, and the device is treated as
         // not ours.
         byte[] buf = new byte[2048];
         int required;
-        uint regType;
-        if (!SetupDiGetDeviceRegistryPropertyW(set, ref did, SPDRP_HARDWAREID, out regType, buf, buf.Length, out required))
+        if (!SetupDiGetDeviceRegistryPropertyW(set, ref did, SPDRP_HARDWAREID, out _, buf, buf.Length, out required))
             return false;
         // The property is REG_MULTI_SZ, UTF-16 strings separated by nulls, and required is in
         // bytes. Empty entries from the terminating nulls are dropped.
         foreach (string value in System.Text.Encoding.Unicode.GetString(buf, 0, Math.Max(0, required))
                                   .Split('\0', StringSplitOptions.RemoveEmptyEntries))
-            if (string.Equals(value, wantHardwareId, StringComparison.OrdinalIgnoreCase)) return true;
+            if (string.Equals(value, VirtualScreenWin.AdapterHardwareId, StringComparison.OrdinalIgnoreCase)) return true;
         return false;
     }
 }

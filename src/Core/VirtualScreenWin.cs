@@ -1,7 +1,6 @@
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
-using static Selrivio.Core.DisplayModes;
 
 namespace Selrivio.Core;
 
@@ -75,7 +74,7 @@ public static class VirtualScreenWin
             return (DefaultWidth, DefaultHeight);
         // Zero or negative height falls back to the default, which also keeps the ratio test from
         // dividing by zero.
-        if ((double)mode.W / mode.H < 3.2)
+        if (!mode.IsWide)
             return (DefaultWidth, DefaultHeight);
         // For example, 3840×1080 has a ratio of about 3.56 and yields 1920×1080, and 5120×1440
         // yields 2560×1440. 3440×1440 has a ratio of about 2.39, so it gets the default.

@@ -7,7 +7,7 @@ namespace Selrivio.Core;
 /// Blacks out a display by zeroing its gamma ramp. The saved ramp is restored on
 /// Close/Dispose and, as a safeguard, when the process exits.
 /// </summary>
-public sealed class BlankoutWindow : IDisposable
+public sealed class GammaRampBlankout : IDisposable
 {
     // ---- gamma blackout (display-level, universal) ----
     [DllImport("gdi32.dll", CharSet = CharSet.Unicode)]
