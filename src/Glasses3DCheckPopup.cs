@@ -9,7 +9,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Selrivio.Core;
-using Loc = Selrivio.Core.Loc;
 
 namespace Selrivio;
 
@@ -53,7 +52,7 @@ public static class Glasses3DCheckPopup {
     /// </summary>
     public static async void Show(AppState state, Window owner, Action<bool> onChoice) {
         Loc L = state.L;
-        var dlgIcon = DialogChrome.Header("\xEE2A", "#4DC2C7", L["g3d_title"]);
+        var dlgHeader = DialogChrome.Header("\xEE2A", "#4DC2C7", L["g3d_title"]);
         var dlgPicture = Picture();
         var dlgBody = DialogChrome.Body(L["g3d_body"]);
         var single = DialogChrome.Body(L["g3d_single"], 11.5);
@@ -70,7 +69,7 @@ public static class Glasses3DCheckPopup {
             : DialogChrome.ButtonRow(stop, cont);
         // Text and controls can hold only one parent, so the cable view below builds its own
         // header, picture and buttons.
-        var normalBody = DialogChrome.Shell(dlgIcon, dlgPicture, dlgBody, single, dlgHint, wait, dlgButtons);
+        var normalBody = DialogChrome.Shell(dlgHeader, dlgPicture, dlgBody, single, dlgHint, wait, dlgButtons);
 
         var cableStop = DialogChrome.Button(L["g3d_stop"]);
         var cableStart = DialogChrome.Button(L["cable_half_start"], accent: true);
@@ -178,7 +177,7 @@ public static class Glasses3DCheckPopup {
     /// "don't show again".</summary>
     public static async void ShowLaunch(AppState state, Window owner) {
         Loc L = state.L;
-        var dlgIcon = DialogChrome.Header("\xEE2A", "#4DC2C7", L["g3d_title"]);
+        var dlgHeader = DialogChrome.Header("\xEE2A", "#4DC2C7", L["g3d_title"]);
         var dlgPicture = Picture();
         var dlgBody = DialogChrome.Body(L["g3d_launch_body"]);
         var dlgHint = DialogChrome.Body(L["g3d_hint"], 11);
@@ -207,7 +206,7 @@ public static class Glasses3DCheckPopup {
             SizeToContent = SizeToContent.Height, CanResize = false,
             ShowInTaskbar = false, WindowStartupLocation = WindowStartupLocation.CenterOwner,
             Background = Brush.Parse("#120D1B"),
-            Content = DialogChrome.Shell(dlgIcon, dlgPicture, dlgBody, dlgHint, dontShowFrame, dlgButtons),
+            Content = DialogChrome.Shell(dlgHeader, dlgPicture, dlgBody, dlgHint, dontShowFrame, dlgButtons),
         };
         // No answer callback exists here; closing by any means only clears Current.
         ok.Click += (_, _) => dlg.Close();
@@ -250,7 +249,7 @@ public static class Glasses3DCheckPopup {
         bool glasses = variant == ArmedVariant.Glasses;
         // With no selected output the NoWide body gets an empty name.
         string display = state.SelectedOutput?.Name ?? "";
-        Control dlgIcon = variant switch {
+        Control dlgHeader = variant switch {
             ArmedVariant.Half => DialogChrome.Header("\xE32E", "#9E70FA", L["g3d_half_arm_title"]),
             ArmedVariant.NoWide => DialogChrome.Header("\xE4E0", "#FF9F1A", L["g3d_nowide_title"]),
             _ => DialogChrome.Header("\xE7B8", "#9E70FA", L["g3d_arm_title"]),
@@ -282,7 +281,7 @@ public static class Glasses3DCheckPopup {
         start.Focusable = false;
         var dlgButtons = DialogChrome.ButtonRow(cancel, start);
 
-        var normalTop = new StackPanel { Spacing = 12, Children = { dlgIcon, dlgPicture, body, hint, hotkey } };
+        var normalTop = new StackPanel { Spacing = 12, Children = { dlgHeader, dlgPicture, body, hint, hotkey } };
         // Bandwidth warning: replaces the top section when the cable can't carry the
         // chosen mode; its own button starts with the half-SBS fallback.
         var cableTop = new StackPanel { Spacing = 12, IsVisible = false };
@@ -291,9 +290,9 @@ public static class Glasses3DCheckPopup {
         cableTop.Children.Add(DialogChrome.Body(L.Wrapped("cable_arm_body")));
         cableTop.Children.Add(DialogChrome.Body(L.Wrapped("cable_arm_remedy"), 11.5));
         cableTop.Children.Add(startHotkey);
-        var tryW = DialogChrome.Button(L["cable_half_start"], accent: true);
-        tryW.Focusable = false;
-        cableTop.Children.Add(DialogChrome.ButtonRow(tryW));
+        var cableHalfStart = DialogChrome.Button(L["cable_half_start"], accent: true);
+        cableHalfStart.Focusable = false;
+        cableTop.Children.Add(DialogChrome.ButtonRow(cableHalfStart));
         var panel = new Panel();
         panel.Children.Add(normalTop);
         panel.Children.Add(cableTop);
@@ -348,7 +347,7 @@ public static class Glasses3DCheckPopup {
         start.Click += (_, _) => TryStart();
         cancel.Click += (_, _) => { AnswerStart(false); dlg.Close(); };
         // This path starts with the half-SBS fallback without consulting canStart.
-        tryW.Click += (_, _) => {
+        cableHalfStart.Click += (_, _) => {
             state.ChooseHalfSbsFallback();
             AnswerStart(true);
             dlg.Close();

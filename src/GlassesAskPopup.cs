@@ -22,7 +22,7 @@ public static class GlassesAskPopup {
     /// </summary>
     public static async void Show(AppState state, Window owner, DisplayInfo display, Action<bool> onAnswer) {
         Loc L = state.L;
-        var icon = DialogChrome.Header("\xEE2A", "#4DC2C7",
+        var header = DialogChrome.Header("\xEE2A", "#4DC2C7",
             string.Format(L["ask_glasses_title"], display.Name));
         var body = DialogChrome.Body(L.Wrapped("ask_glasses_body"));
         var hint = DialogChrome.Body(L.Wrapped("ask_glasses_hint"), 11);
@@ -36,7 +36,7 @@ public static class GlassesAskPopup {
             SizeToContent = SizeToContent.Height, CanResize = false,
             ShowInTaskbar = false, WindowStartupLocation = WindowStartupLocation.CenterOwner,
             Background = Brush.Parse("#120D1B"),
-            Content = DialogChrome.Shell(icon, body, hint, buttons),
+            Content = DialogChrome.Shell(header, body, hint, buttons),
         };
         bool answered = false;
         // The guard makes onAnswer run at most once, even if both buttons fire before the window

@@ -53,7 +53,7 @@ public sealed class Keycap : Control
         // This near-opaque base must come before the body, whose gradient is mostly transparent
         // white; without it, content behind the control would show through.
         ctx.DrawRectangle(Brush.Parse("#F0120D1B"), null, new RoundedRect(r, 8));
-        ctx.DrawRectangle(body, new Pen(Brush.Parse(dim ? "#14FFFFFF" : "#29FFFFFF"), 1, lineCap: PenLineCap.Flat, lineJoin: PenLineJoin.Miter, miterLimit: PadX), new RoundedRect(r, 8));
+        ctx.DrawRectangle(body, new Pen(Brush.Parse(dim ? "#14FFFFFF" : "#29FFFFFF"), 1, lineCap: PenLineCap.Flat, lineJoin: PenLineJoin.Miter, miterLimit: 10), new RoundedRect(r, 8));
 
         // Center by ink bounds: DrawText positions by the layout box (which includes line leading/ascent spacing), not by
         // the visually inked glyph, so Wingdings drawn by FormattedText ended up visibly above the pill's vertical center.

@@ -25,9 +25,9 @@ public partial class MainWindow : Window
     private static readonly bool SkipScreenFit = Environment.GetCommandLineArgs()
         .Any(x => x.StartsWith("--dumpui=") || x.StartsWith("--dumpclose="));
 
-    private void OnOpened(object? a, EventArgs b) => InitScaling();
+    private void OnOpened(object? sender, EventArgs e) => InitScaling();
 
-    private void OnStateChanged(object? a, System.ComponentModel.PropertyChangedEventArgs e)
+    private void OnStateChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
         // Handlers are posted rather than run inline, so they run on the UI thread after the
         // current change notification returns.
@@ -62,9 +62,9 @@ public partial class MainWindow : Window
             });
     }
 
-    private void OnWhatsNewClosed(object? a, EventArgs e) => ReassertLayoutSoon();
+    private void OnWhatsNewClosed(object? sender, EventArgs e) => ReassertLayoutSoon();
 
-    private void OnSidebarSizeChanged(object? a, SizeChangedEventArgs e) => ApplySidebarTips();
+    private void OnSidebarSizeChanged(object? sender, SizeChangedEventArgs e) => ApplySidebarTips();
 
     // Sidebar tooltips follow the language and the run state; they open beside a vertical sidebar
     // and below a horizontal one.
@@ -107,18 +107,18 @@ public partial class MainWindow : Window
 
     private void OfferReboot() => ShowRebootPopup();
 
-    private void ShowGlassRx3DCheck(Action<bool> onChoice)
+    private void ShowGlasses3DCheck(Action<bool> onChoice)
         => Glasses3DCheckPopup.Show(_state, this, onChoice);
 
     private void ShowGlassesAsk(DisplayInfo d, Action<bool> answer)
         => GlassesAskPopup.Show(_state, this, d, answer);
 
     // Armed variants: confirm reports true, cancel reports false through onChoice.
-    private void ShowGlassRx3DCheckArmed(Action<bool> onChoice)
+    private void ShowGlasses3DCheckArmed(Action<bool> onChoice)
         => Glasses3DCheckPopup.ShowArmed(_state, this, () => true, () => onChoice(true), () => onChoice(false),
             Glasses3DCheckPopup.ArmedVariant.Half);
 
-    private void ShowGlassRx3DCheckArmedNoWide(Action<bool> onChoice)
+    private void ShowGlasses3DCheckArmedNoWide(Action<bool> onChoice)
         => Glasses3DCheckPopup.ShowArmed(_state, this, () => true, () => onChoice(true), () => onChoice(false),
             Glasses3DCheckPopup.ArmedVariant.NoWide);
 
@@ -149,7 +149,7 @@ public partial class MainWindow : Window
     }
 
     // Toggles compact mode four times, logging the window size after each settle, then closes.
-    private void OnAutoCompactTest(object? a, EventArgs b)
+    private void OnAutoCompactTest(object? sender, EventArgs e)
     {
         int step = 0;
         var t = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(2500) };
@@ -171,7 +171,7 @@ public partial class MainWindow : Window
         t.Start();
     }
 
-    private void OnLoaded(object? a, EventArgs b) => _state.StartRequested();
+    private void OnLoaded(object? sender, EventArgs e) => _state.StartRequested();
 
     private async void RunVdTest()
     {
@@ -202,7 +202,7 @@ public partial class MainWindow : Window
     }
 
     // Self-test of the output-ratio handling around Half-SBS; the exit code reports the result.
-    internal async void OnRatioTest(object? a, EventArgs b)
+    internal async void OnRatioTest(object? sender, EventArgs e)
     {
         await Task.Delay(300);
         int fails = 0;
@@ -270,26 +270,26 @@ public partial class MainWindow : Window
     }
 
     // Places the button beside the text (adv) or on its own row below it.
-    private static void ShaveButtonAt(Control text, Control button, ref BtRow a)
+    private static void PlaceBannerButton(Control text, Control button, ref BannerButtonPlace place)
     {
         // Expects a three-column grid. With adv, the text takes column 0 and the button column 2
         // on the same row. Without it, both span all three columns, and the button sits on row 1
         // with an 8 px top gap.
-        Grid.SetColumnSpan(text, a.adv ? 1 : 3);
-        Grid.SetRow(button, a.adv ? 0 : 1);
-        Grid.SetColumn(button, a.adv ? 2 : 0);
-        Grid.SetColumnSpan(button, a.adv ? 1 : 3);
-        button.Margin = a.adv ? default : new Thickness(0, 8, 0, 0);
+        Grid.SetColumnSpan(text, place.adv ? 1 : 3);
+        Grid.SetRow(button, place.adv ? 0 : 1);
+        Grid.SetColumn(button, place.adv ? 2 : 0);
+        Grid.SetColumnSpan(button, place.adv ? 1 : 3);
+        button.Margin = place.adv ? default : new Thickness(0, 8, 0, 0);
     }
 
     private void LayoutBanner(Control text, Control button, bool adv)
     {
-        var row = new BtRow { adv = adv };
-        ShaveButtonAt(text, button, ref row);
+        var place = new BannerButtonPlace { adv = adv };
+        PlaceBannerButton(text, button, ref place);
     }
 
     // Where a banner's button goes: beside its text (adv) or below it.
-    private struct BtRow
+    private struct BannerButtonPlace
     {
         public bool adv;
     }

@@ -4,7 +4,7 @@ using Avalonia.Media;
 namespace Selrivio;
 
 // Monitor card — enable toggle plus a strip of live stats. Markup
-// comes from Cards/MonitorCard.axaml (compiled at build time).
+// comes from MonitorCard.axaml (compiled at build time).
 public partial class MonitorCard : UserControl
 {
     public MonitorCard()

@@ -59,8 +59,7 @@ public partial class OutputCard : UserControl
                         "avares://Selrivio/Assets/Phosphor.ttf#Phosphor"),
                     FontSize = 12,
                 };
-            var captured = opt;
-            item.Click += (_, _) => st.SelectedOutputMode = captured;
+            item.Click += (_, _) => st.SelectedOutputMode = opt;
             flyout.Items.Add(item);
         }
         flyout.ShowAt(ResButton);

@@ -10,14 +10,14 @@ using Selrivio.Core;
 namespace Selrivio;
 
 /// <summary>
-/// Hinweisfenster vor dem Verbinden, mit „nicht mehr anzeigen“-Option →
+/// Notice window before connecting, with a "don't show again" option →
 /// <see cref="AppState.RemoteHalfNoticeSuppressed"/>.
 /// </summary>
 public static class RemoteHalfNoticePopup
 {
     private static Window? _current;
 
-    /// <summary>Das aktuell offene Hinweisfenster.</summary>
+    /// <summary>The notice window currently open.</summary>
     public static Window? Current => _current;
 
     public static void Show(AppState state, Window owner, Action onOk)

@@ -24,7 +24,7 @@ public static class RemoteScreenPopup
 {
     private static string _qrString = "";
     private static string _pin = "";
-    private static DateTime _born = DateTime.MinValue;
+    private static DateTime _tokenIssuedAt = DateTime.MinValue;
     private static bool _showProductQr;
     private static TextBlock? _countdownText;
 
@@ -118,7 +118,7 @@ public static class RemoteScreenPopup
     {
         _qrString = state.Remote.NewPairingToken();
         _pin = state.Remote.CurrentPIN;
-        _born = DateTime.UtcNow;
+        _tokenIssuedAt = DateTime.UtcNow;
     }
 
     /// <summary>Center on the owner's monitor. Runs at Background priority
@@ -158,7 +158,7 @@ public static class RemoteScreenPopup
             return;
         // Tokens last 120 s, and the count is clamped at 0. For example, 45 s after Regenerate
         // this shows 75, and after 130 s it shows the expired text in orange.
-        int left = Math.Max(0, 120 - (int)(DateTime.UtcNow - _born).TotalSeconds);
+        int left = Math.Max(0, 120 - (int)(DateTime.UtcNow - _tokenIssuedAt).TotalSeconds);
         _countdownText.Text = left > 0
             ? string.Format(state.L["remote_qr_valid"], left)
             : state.L["remote_qr_expired"];
@@ -193,8 +193,8 @@ public static class RemoteScreenPopup
 
         // The size-to-content window changes size with its contents on every
         // rebuild; re-center it on the owner's monitor.
-        if (Current.Owner is Window off_owner)
-            CenterOnOwnerScreen(Current, off_owner);
+        if (Current.Owner is Window owner)
+            CenterOnOwnerScreen(Current, owner);
     }
 
     // ---- Phase bodies -------------------------------------------------------
@@ -233,11 +233,11 @@ public static class RemoteScreenPopup
             ColumnDefinitions = new ColumnDefinitions("400,14,1,14,240")
         };
         Grid.SetColumn(panel, 0);
-        var div1 = new Border { Width = 1, Background = Brush.Parse("#527354B8") };
-        Grid.SetColumn(div1, 2);
+        var divider = new Border { Width = 1, Background = Brush.Parse("#527354B8") };
+        Grid.SetColumn(divider, 2);
         Grid.SetColumn(qrSet, 4);
         grid.Children.Add(panel);
-        grid.Children.Add(div1);
+        grid.Children.Add(divider);
         grid.Children.Add(qrSet);
         var wrap = new StackPanel { Spacing = 12 };
         wrap.Children.Add(grid);
@@ -467,7 +467,7 @@ public static class RemoteScreenPopup
         var panel = new StackPanel { Spacing = 12 };
         panel.Children.Add(DialogChrome.Body(state.L["remote_confirm_title"], 12, "#FFFFFFFF"));
 
-        var name2 = new TextBlock
+        var nameText = new TextBlock
         {
             Text = name,
             FontSize = 14,
@@ -484,7 +484,7 @@ public static class RemoteScreenPopup
             Foreground = Brush.Parse("#E6B859"),
             VerticalAlignment = VerticalAlignment.Center
         });
-        box.Children.Add(name2);
+        box.Children.Add(nameText);
         panel.Children.Add(new Border
         {
             CornerRadius = new CornerRadius(10),

@@ -20,7 +20,7 @@ public partial class SettingsPane : UserControl
 	public SettingsPane()
 	{
 		InitializeComponent();
-		VersionLine.Text = "Version 1.3.0";
+		VersionLine.Text = "Version " + UpdateCheck.AppVersion;
 		RemoteList.ItemTemplate = new FuncDataTemplate<RemoteDevice>((_, _) => BuildRemoteDeviceRow());
 
 		DataContextChanged += (_, _) =>
@@ -97,7 +97,7 @@ public partial class SettingsPane : UserControl
 				// If the pane is not hosted in a Window, a newer version shows nothing and the
 				// status stays hidden.
 				if (VisualRoot is Window owner)
-					UpdatePopup.Show(state, result.Item1, owner, result.Item2);
+					UpdatePopup.Show(state, result.Version, owner, result.Update);
 			}
 			else
 			{

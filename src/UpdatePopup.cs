@@ -24,7 +24,7 @@ public static class UpdatePopup
         var l = state.L;
 
         var header = DialogChrome.Header("\uE036", "#E6B859", l["update_msg"]);
-        var body = DialogChrome.Body(string.Format(l["update_detail"], newVersion, "1.3.0"), 12, "#FFFFFFFF");
+        var body = DialogChrome.Body(string.Format(l["update_detail"], newVersion, UpdateCheck.AppVersion), 12, "#FFFFFFFF");
         var later = DialogChrome.Button(l["update_later"]);
         // With a payload → install; otherwise open the download page.
         var openLink = DialogChrome.Button(l["update_open"], primary: true);
@@ -50,9 +50,9 @@ public static class UpdatePopup
 
         // Hidden until RunUpdate fails; its buttons close the popup or open the product page.
         var failed = DialogChrome.Body(l["update_auto_failed"], 11.5, "#F2736B");
-        var failedOpen = DialogChrome.Button(l["update_later"]);
+        var failedLater = DialogChrome.Button(l["update_later"]);
         var failedDownload = DialogChrome.Button(l["update_open"], primary: true);
-        var failedRow = DialogChrome.ButtonRow(failedOpen, failedDownload);
+        var failedRow = DialogChrome.ButtonRow(failedLater, failedDownload);
         var failedRows = new StackPanel { Spacing = 12, IsVisible = false };
         failedRows.Children.Add(failed);
         failedRows.Children.Add(failedRow);
@@ -100,7 +100,7 @@ public static class UpdatePopup
         openLink.Click += (_, _) => OpenProductAndClose();
         failedDownload.Click += (_, _) => OpenProductAndClose();
         later.Click += (_, _) => dlg.Close();
-        failedOpen.Click += (_, _) => dlg.Close();
+        failedLater.Click += (_, _) => dlg.Close();
         changelogBtn.Click += (_, _) => WebLinks.Open("/changelog");
 
         // busy blocks a second run from repeated clicks and, through the Closing handler, keeps
@@ -115,9 +115,9 @@ public static class UpdatePopup
             progress.IsVisible = true;
             progressText.Text = string.Format(l["update_downloading_pct"], 0);
 
-            // Not awaited, because RunUpdate catches its own exceptions. onDone runs only on
+            // Not awaited, because RunUpdate catches its own exceptions. onFailed runs only on
             // failure, so busy stays true once the installer takes over.
-            _ = RunUpdate(state, update, progressText, progressBar, progress, failedRows, changelogBtn, onDone: () => busy = false);
+            _ = RunUpdate(state, update, progressText, progressBar, progress, failedRows, changelogBtn, onFailed: () => busy = false);
         };
 
         void OpenProductAndClose()
@@ -144,7 +144,7 @@ public static class UpdatePopup
         }
     }
 
-    private static async Task RunUpdate(AppState state, AppUpdatePayload update, TextBlock progressText, ProgressBar bar, Control progress, Control failed, Control changelogBtn, Action onDone)
+    private static async Task RunUpdate(AppState state, AppUpdatePayload update, TextBlock progressText, ProgressBar bar, Control progress, Control failed, Control changelogBtn, Action onFailed)
     {
         var l = state.L;
         try
@@ -177,7 +177,7 @@ public static class UpdatePopup
         {
             // Lift the busy lock so the popup can close again, and show the
             // failed view with its close and download buttons.
-            onDone();
+            onFailed();
             progress.IsVisible = false;
             failed.IsVisible = true;
             changelogBtn.IsVisible = true;
