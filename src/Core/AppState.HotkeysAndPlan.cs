@@ -58,9 +58,9 @@ namespace Selrivio.Core
                     DepthFpsText = dep.ToString();
                 }
                 var stage = _estimator?.ReadStageTimings() ?? (0.0, 0.0, 0.0, 0);
-                // The fallback uses Duck 1f so a missing estimator never lowers the running duck
+                // The fallback uses DuckMin 1f so a missing estimator never lowers the running duck
                 // minimum below its reset value.
-                var skip = _estimator?.ReadSkipStats() ?? (Reused: 0, Cuts: 0, Duck: 1f);
+                var skip = _estimator?.ReadSkipStats() ?? (Reused: 0, Cuts: 0, DuckMin: 1f);
                 long idleSkip = Interlocked.Exchange(ref _idleSkipped, 0);
                 if (_movieSync && _renderer is { } sr)
                 {
@@ -68,20 +68,20 @@ namespace Selrivio.Core
                     long fallback = Interlocked.Exchange(ref sr.SyncFallbackCount, 0);
                     // Item4 is the frame count the stage sums cover. The averages are printed only
                     // when it is positive, to avoid dividing by zero.
-                    string stageText = stage.Item4 > 0
-                        ? $" stage prep={stage.Item1 / stage.Item4:0.0} infer={stage.Item2 / stage.Item4:0.0} post={stage.Item3 / stage.Item4:0.0}ms"
+                    string stageText = stage.Count > 0
+                        ? $" stage prep={stage.Prep / stage.Count:0.0} infer={stage.Infer / stage.Count:0.0} post={stage.Post / stage.Count:0.0}ms"
                         : "";
-                    Log($"fps capture={cap} shown={shown} present={rnd} depth={dep} reused={skip.Item1} sync exact={exact} fallback={fallback}{stageText}");
+                    Log($"fps capture={cap} shown={shown} present={rnd} depth={dep} reused={skip.Reused} sync exact={exact} fallback={fallback}{stageText}");
                 }
-                else Log($"fps capture={cap} shown={shown} present={rnd} depth={dep} reused={skip.Item1}");
+                else Log($"fps capture={cap} shown={shown} present={rnd} depth={dep} reused={skip.Reused}");
                 MaybeLogRemoteDiag();
-                UpdateSlowGpuBanner(shown, stage.Item2, stage.Item4);
+                UpdateSlowGpuBanner(shown, stage.Infer, stage.Count);
 
                 // Stage cost tracking — logged only every 30 ticks so a release log
                 // stays quiet, but throttling stays visible.
-                _stageInferMs += stage.Item2; _stageFrames += stage.Item4;
+                _stageInferMs += stage.Infer; _stageFrames += stage.Count;
                 _stageIdle += idleSkip; _stagePresents += rnd;
-                _stageCuts += skip.Item2; if (skip.Item3 < _stageDuckMin) _stageDuckMin = skip.Item3;
+                _stageCuts += skip.Cuts; if (skip.DuckMin < _stageDuckMin) _stageDuckMin = skip.DuckMin;
                 // Sums build up over 30 ticks and are then logged and reset together.
                 // _stageDuckMin goes back to 1f, the same neutral value as the fallback above.
                 if (++_stageTicks >= 30)

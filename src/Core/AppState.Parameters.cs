@@ -92,7 +92,7 @@ public sealed partial class AppState : INotifyPropertyChanged
         {
             // With no display selected, the text falls back to the same "—" placeholder the other
             // readouts use.
-            PerEyeText = "—";
+            PerEyeText = Placeholder;
             return;
         }
         int w = output.PixelWidth, h = output.PixelHeight;
@@ -308,15 +308,15 @@ public sealed partial class AppState : INotifyPropertyChanged
     /// The idle check compares against the exact "—" character, so setters must use that same dash
     /// for an empty readout.
     /// </summary>
-    public bool CaptureFpsIdle => _captureFpsText == "—";                   // strip label dims while not Live
+    public bool CaptureFpsIdle => _captureFpsText == Placeholder;                   // strip label dims while not Live
     public string RenderFpsText { get => _renderFpsText; private set { _renderFpsText = value; RaiseOnUi(nameof(RenderFpsText)); RaiseOnUi(nameof(RenderFpsIdle)); } }
-    public bool RenderFpsIdle => _renderFpsText == "—";
+    public bool RenderFpsIdle => _renderFpsText == Placeholder;
     public string DepthFpsText { get => _depthFpsText; private set { _depthFpsText = value; RaiseOnUi(nameof(DepthFpsText)); } }
     public string EngineText { get => _engineText; private set { _engineText = value; RaiseOnUi(nameof(EngineText)); } }
     public string ResolutionText { get => _resolutionText; private set { _resolutionText = value; RaiseOnUi(nameof(ResolutionText)); RaiseOnUi(nameof(ResolutionIdle)); } }
-    public bool ResolutionIdle => _resolutionText == "—";
+    public bool ResolutionIdle => _resolutionText == Placeholder;
     public string SessionFormatText { get => _sessionFormatText; private set { _sessionFormatText = value; RaiseOnUi(nameof(SessionFormatText)); RaiseOnUi(nameof(SessionFormatIdle)); } }
-    public bool SessionFormatIdle => _sessionFormatText == "—";
+    public bool SessionFormatIdle => _sessionFormatText == Placeholder;
     public string RamText { get => _ramText; private set { _ramText = value; RaiseOnUi(nameof(RamText)); } }
     public IBrush RamBrush { get => _ramBrush; private set { _ramBrush = value; RaiseOnUi(nameof(RamBrush)); } }
     public double DepthStrength
@@ -567,18 +567,18 @@ public sealed partial class AppState : INotifyPropertyChanged
     private void AutoRatioForFormat(int oldFormat)
     {
         // Index 2 is Half-SBS.
-        if (_sbsFormatIndex == 2 && oldFormat != 2)
+        if (_sbsFormatIndex == HalfSbs && oldFormat != HalfSbs)
         {
-            if (_outputRatioIndex != 0) return;           // already stretch/1:1 — leave the user's choice alone
+            if (_outputRatioIndex != RatioFit) return;           // already stretch/1:1 — leave the user's choice alone
             // The memory is written before the ratio changes, and the flag keeps the
             // OutputRatioIndex setter from clearing it.
-            _ratioBeforeHalf = 0;
+            _ratioBeforeHalf = RatioFit;
             _applyingAutoRatio = true;
-            OutputRatioIndex = 1;
+            OutputRatioIndex = RatioStretch;
             _applyingAutoRatio = false;
             Log("format: Half-SBS picked → ratio auto-switched Fit → Stretch");
         }
-        else if (oldFormat == 2 && _sbsFormatIndex != 2 && _ratioBeforeHalf is int restore)
+        else if (oldFormat == HalfSbs && _sbsFormatIndex != HalfSbs && _ratioBeforeHalf is int restore)
         {
             // The memory is cleared before the restore so it is used only once. If the saved ratio
             // equals the current one, the setter does nothing.
@@ -586,7 +586,7 @@ public sealed partial class AppState : INotifyPropertyChanged
             _applyingAutoRatio = true;
             OutputRatioIndex = restore;
             _applyingAutoRatio = false;
-            Log("format: left Half-SBS → ratio restored to " + (restore == 1 ? "stretch" : "fit"));
+            Log("format: left Half-SBS → ratio restored to " + (restore == RatioStretch ? "stretch" : "fit"));
         }
     }
 

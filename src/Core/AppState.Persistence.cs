@@ -44,16 +44,16 @@ public sealed partial class AppState : INotifyPropertyChanged
     double _uiScale = 1.0;
 
     // ---- corner readouts
-    string _captureFpsText = "—";
-    string _renderFpsText = "—";
-    string _depthFpsText = "—";
+    string _captureFpsText = Placeholder;
+    string _renderFpsText = Placeholder;
+    string _depthFpsText = Placeholder;
 
     // Perf snapshot
-    string _engineText = "—";
-    string _perEyeText = "—";
-    string _resolutionText = "—";
-    string _sessionFormatText = "—";
-    string _ramText = "—";
+    string _engineText = Placeholder;
+    string _perEyeText = Placeholder;
+    string _resolutionText = Placeholder;
+    string _sessionFormatText = Placeholder;
+    string _ramText = Placeholder;
     IBrush _ramBrush = TileWhite;
 
     // ---- parameters
@@ -81,7 +81,7 @@ public sealed partial class AppState : INotifyPropertyChanged
     string _hoveredHelp = " ";
 
     readonly System.Threading.SemaphoreSlim _chain = new(1, 1);
-    readonly long[] _sgShown = new long[10];
+    readonly long[] _sgShown = new long[SlowGpuWindow];
     List<string> _sessionTargets = new();
 
     readonly HotkeyManager _hotkeys = new();
@@ -119,9 +119,9 @@ public sealed partial class AppState : INotifyPropertyChanged
         _loadingSettings = true;
         var s = Settings.Load();
         if (s.DepthStrength is { } d) _depthStrength = d;
-        if (s.Convergence is { } c0) _convergence = c0;
+        if (s.Convergence is { } cv) _convergence = cv;
         // A stored exact 0.5 is the retired default and is reset once.
-        bool convMigratedAlready = false;
+        bool convMigratedNow = false;
         // Once the flag is stored, 0.5 counts as a user choice and is left alone. Without the
         // flag, any stored 0.5 (within 0.0001) becomes 1.0.
         if (s.ConvergenceDefault10Migrated == true) _convergenceDefault10Migrated = true;
@@ -133,18 +133,18 @@ public sealed partial class AppState : INotifyPropertyChanged
                 _convergence = 1.0;
             }
             _convergenceDefault10Migrated = true;
-            convMigratedAlready = true;                  // save now so the reset doesn't re-run
+            convMigratedNow = true;                      // save now so the reset doesn't re-run
         }
-        if (s.Smoothing is { } ea) _smoothing = ea;
-        if (s.InvertDepth is { } e) _invertDepth = e;
+        if (s.Smoothing is { } sm) _smoothing = sm;
+        if (s.InvertDepth is { } inv) _invertDepth = inv;
         // Stored values are clamped to the ranges the UI accepts, so a hand-edited file can't push
         // a field out of range.
-        if (s.ForegroundEmphasis is { } fe2) _foregroundEmphasis = Math.Clamp(fe2, -3.0, 3.0);
-        if (s.EdgeRefinement is int er2) _edgeRefinement = Math.Clamp(er2, 0, 4);
+        if (s.ForegroundEmphasis is { } fe) _foregroundEmphasis = Math.Clamp(fe, -3.0, 3.0);
+        if (s.EdgeRefinement is int er) _edgeRefinement = Math.Clamp(er, 0, 4);
         if (s.SbsFormat is { } f) _sbsFormatIndex = f;
         if (s.OutputRatio is { } orf) _outputRatioIndex = Math.Clamp(orf, 0, 1);
         if (s.RatioBeforeHalf is { } rbh) _ratioBeforeHalf = Math.Clamp(rbh, 0, 1);
-        if (s.SwapEyes is { } g) _swapEyes = g;
+        if (s.SwapEyes is { } se) _swapEyes = se;
         if (s.GlassesOverrides is { } go) foreach (var k in go) _glassesOverrides.Add(k);
         if (s.OutputModePrefs is { } mp)
             foreach (var (id, t) in mp)
@@ -158,10 +158,10 @@ public sealed partial class AppState : INotifyPropertyChanged
         // Only an explicit true switches language; null or false keeps the default Loc.
         if (s.LanguageThai is true) { L = new Loc(true); LW = new WrappedLoc(L); }
         // ---- runtime-level state
-        if (s.MonitorEnabled is { } ml) _monitorEnabled = ml;
+        if (s.MonitorEnabled is { } me) _monitorEnabled = me;
         if (s.SingleGlassesMode is { } sgm) _singleGlassesMode = sgm;
-        if (s.PanelMode is { } pm2) _panelModeIndex = Math.Clamp(pm2, 0, 1);
-        if (s.GuideDialog is { } gd0) _guideDialogEnabled = gd0;
+        if (s.PanelMode is { } pan) _panelModeIndex = Math.Clamp(pan, 0, 1);
+        if (s.GuideDialog is { } gd) _guideDialogEnabled = gd;
         if (s.SidebarHorizontal is { } shr) _sidebarHorizontal = shr;
         if (s.UiScale is { } usc) _uiScale = Math.Clamp(usc, MinUiScale, MaxUiScale);
         if (s.LaunchReminderSuppressed is { } lrs) _launchReminderSuppressed = lrs;
@@ -194,7 +194,7 @@ public sealed partial class AppState : INotifyPropertyChanged
         _loadingSettings = false;
         // Runs after the loading flag clears, so the migration result is written once and later
         // launches skip the reset. A stored 0.5 chosen after that is kept.
-        if (convMigratedAlready) PersistNow();
+        if (convMigratedNow) PersistNow();
         if (_panelModeIndex == 0 && !AnyPresetMatches) ApplyPreset("general");
     }
 
@@ -261,8 +261,8 @@ public sealed partial class AppState : INotifyPropertyChanged
             RemoteBitrate = _remoteBitrateIndex,
             RemoteHalfNoticeSuppressed = _remoteHalfNoticeSuppressed,
             FormatBeforeRemote = _formatBeforeRemote,
-            MaxFpsBeforeRemote = _pipelinePrefsBeforeRemote?.Item1,
-            CaptureResBeforeRemote = _pipelinePrefsBeforeRemote?.Item2,
+            MaxFpsBeforeRemote = _pipelinePrefsBeforeRemote?.MaxFps,
+            CaptureResBeforeRemote = _pipelinePrefsBeforeRemote?.CaptureRes,
         };
         s.Save();
     }
@@ -291,9 +291,9 @@ public sealed partial class AppState : INotifyPropertyChanged
                 // Park the current format text so it can be published again when monitoring returns.
                 _parkedSessionFormat = _sessionFormatText;
                 // The chained assignment sets all six readouts to "—".
-                RenderFpsText = DepthFpsText = CaptureFpsText = ResolutionText = SessionFormatText = RamText = "—";
+                RenderFpsText = DepthFpsText = CaptureFpsText = ResolutionText = SessionFormatText = RamText = Placeholder;
                 // Resets the RAM readout colour together with its text.
-                RamBrush = global::Avalonia.Media.Brushes.White;
+                RamBrush = TileWhite;
             }
             else if (_parkedSessionFormat is { } pf)
             {
@@ -629,7 +629,7 @@ public sealed partial class AppState : INotifyPropertyChanged
         // SBS2(0) and Mono(1) need a wide mode; Single (2, SBS Simple) is the
         // intended path for such displays. In single-glasses mode every format
         // but Single warns.
-        && (_singleGlassesMode ? _sbsFormatIndex != 2 : _sbsFormatIndex is 0 or 1);
+        && (_singleGlassesMode ? _sbsFormatIndex != HalfSbs : _sbsFormatIndex is 0 or 1);
 
     /// <summary>
     /// Wide means width/height ≥ 3.2. For example, 3840×1080 gives 3.56 (wide), 3840×1200 gives

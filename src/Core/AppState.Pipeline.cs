@@ -68,14 +68,14 @@ public sealed partial class AppState : INotifyPropertyChanged
         }
         // Format index 2 is Half-SBS and needs no wide mode. Any other single-glasses format needs
         // the output to list a wide mode.
-        if (single && _sbsFormatIndex != 2 && !DisplayModes.ListModes(output.DeviceName).Any(m => m.IsWide))
+        if (single && _sbsFormatIndex != HalfSbs && !DisplayModes.ListModes(output.DeviceName).Any(m => m.IsWide))
         {
             _wantRunning = false;
             StopPipeline();
             SetStatus("st_need_g3d", null);
             return;
         }
-        if (single && _sbsFormatIndex == 2)
+        if (single && _sbsFormatIndex == HalfSbs)
             Log("single-glasses start: Half-SBS output on " + output.Name + " (no wide mode needed)");
 
         LogSessionContext(output, single);
@@ -84,7 +84,7 @@ public sealed partial class AppState : INotifyPropertyChanged
         await PrepareDepthAndRendererAsync();
 
         DisplayModes.Mode? pinned = _outputModePrefs.TryGetValue(output.PersistentKey, out var pref) ? pref : null;
-        bool forceWide = single && _sbsFormatIndex != 2;
+        bool forceWide = single && _sbsFormatIndex != HalfSbs;
         // A forced-wide session ignores a pinned mode that is not wide.
         if (forceWide && pinned is { IsWide: false }) pinned = null;
 
@@ -232,9 +232,8 @@ public sealed partial class AppState : INotifyPropertyChanged
         ResetSlowGpuBanner();
         IsRunning = true;
 
-        bool fullSbs = output.PixelHeight > 0 && (double)output.PixelWidth / output.PixelHeight >= 3.2;
-        Log($"session: {source.Name} → {output.Name} · mode={(single ? "single-glasses" : "normal")} · capture {_capture.CaptureWidth}×{_capture.CaptureHeight} · output {output.PixelWidth}×{output.PixelHeight} @ {output.RefreshHz} Hz {(fullSbs ? "Full-SBS" : "Half-SBS")}");
-        ReportOutputDisplay(output.Name, output.PixelWidth, output.PixelHeight, output.RefreshHz, fullSbs ? "full" : "half", single ? "single" : "normal");
+        Log($"session: {source.Name} → {output.Name} · mode={(single ? "single-glasses" : "normal")} · capture {_capture.CaptureWidth}×{_capture.CaptureHeight} · output {output.PixelWidth}×{output.PixelHeight} @ {output.RefreshHz} Hz {(wideOutput ? "Full-SBS" : "Half-SBS")}");
+        ReportOutputDisplay(output.Name, output.PixelWidth, output.PixelHeight, output.RefreshHz, wideOutput ? "full" : "half", single ? "single" : "normal");
         SetStatus("st_running", null);
         MaybeShowStartHint();
         UpdateHalfFallbackBanner();
@@ -323,7 +322,7 @@ public sealed partial class AppState : INotifyPropertyChanged
     private void RenderLoop(int maxFps, int gen)
     {
         // keep the system and the display awake while rendering
-        SetThreadExecutionState(ES_CONTINUOUS | 0x00000001u | 0x00000002u);
+        SetThreadExecutionState(ES_CONTINUOUS | ES_SYSTEM_REQUIRED | ES_DISPLAY_REQUIRED);
         try
         {
             // Fields are copied to locals because StopPipeline nulls them from another thread
@@ -540,10 +539,10 @@ public sealed partial class AppState : INotifyPropertyChanged
             IsRunning = false;
             UpdateHalfFallbackBanner();
             SetStatus("st_ready", null);
-            RenderFpsText = DepthFpsText = "—";
-            CaptureFpsText = "—";
-            ResolutionText = "—";
-            SessionFormatText = "—";
+            RenderFpsText = DepthFpsText = Placeholder;
+            CaptureFpsText = Placeholder;
+            ResolutionText = Placeholder;
+            SessionFormatText = Placeholder;
             _parkedSessionFormat = null;
             return;
         }
@@ -563,10 +562,10 @@ public sealed partial class AppState : INotifyPropertyChanged
         UpdateHalfFallbackBanner();
         ResetSlowGpuBanner();
         SetStatus("st_ready", null);
-        RenderFpsText = DepthFpsText = "—";
-        CaptureFpsText = "—";
-        ResolutionText = "—";
-        SessionFormatText = "—";
+        RenderFpsText = DepthFpsText = Placeholder;
+        CaptureFpsText = Placeholder;
+        ResolutionText = Placeholder;
+        SessionFormatText = Placeholder;
         _parkedSessionFormat = null;
     }
 }

@@ -54,7 +54,7 @@ public sealed partial class AppState : INotifyPropertyChanged
         }
     }
 
-    // 『配信』モード：Remote（端末受信）で出力する
+    // Remote Screen mode: output goes to Remote (received on the phone)
     public bool RemoteScreenMode
     {
         get => _remoteScreenMode;
@@ -122,7 +122,7 @@ public sealed partial class AppState : INotifyPropertyChanged
         }
     }
 
-    /// <summary>選択中のビットレート（bps）。0＝自動：グラス幅で 20/40 Mbps を選ぶ。</summary>
+    /// <summary>The selected bitrate (bps). 0 = auto: picks 20/40 Mbps by the glasses' width.</summary>
     public int ResolvedRemoteBitrate(int width)
     {
         // Example: index 2 gives 20 Mbps, which is 20,000,000. Index 0 is auto: width 1920 gives
@@ -145,7 +145,7 @@ public sealed partial class AppState : INotifyPropertyChanged
         }
     }
 
-    /// <summary>配信モード ON 時：FPS と キャプチャ解像度を 30fps / 1080p に揃える（元の値は解除時に戻す）。</summary>
+    /// <summary>With Remote Screen mode on: sets FPS and capture resolution to 30 fps / 1080p (the original values come back when it is turned off).</summary>
     private void ApplyRemotePipelineDefaults()
     {
         // Save only the first time, so turning the mode on twice without a restore never
@@ -159,7 +159,7 @@ public sealed partial class AppState : INotifyPropertyChanged
         int prevRes = _captureResIndex;
         MaxFps = 30;
         // Index 3 is 1080 in CaptureResHeights and "1080" in CaptureResWireNames.
-        CaptureResIndex = 3;
+        CaptureResIndex = CaptureRes1080;
         Log($"remote: pipeline defaults applied — maxfps {prevFps}→30," + $" capres {prevRes}→3 (1080p)");
     }
 
@@ -167,10 +167,10 @@ public sealed partial class AppState : INotifyPropertyChanged
     {
         if (_pipelinePrefsBeforeRemote is not { } prefs) return;
         _pipelinePrefsBeforeRemote = null;
-        MaxFps = prefs.Item1;
-        CaptureResIndex = prefs.Item2;
+        MaxFps = prefs.MaxFps;
+        CaptureResIndex = prefs.CaptureRes;
         SchedulePersist();
-        Log($"remote: pipeline prefs restored — maxfps {prefs.Item1}, capres {prefs.Item2}");
+        Log($"remote: pipeline prefs restored — maxfps {prefs.MaxFps}, capres {prefs.CaptureRes}");
     }
 
     private void ApplyRemoteFormat(int formatIndex)
@@ -250,7 +250,7 @@ public sealed partial class AppState : INotifyPropertyChanged
             // The same 3000 width threshold is used by ResolvedRemoteBitrate and
             // MaybeShowRemoteHalfNotice. Width 3000 or more selects 1 (full), narrower selects 2
             // (half).
-            ApplyRemoteFormat(w >= 3000 ? 1 : 2);
+            ApplyRemoteFormat(w >= 3000 ? 1 : HalfSbs);
             // Restart explicitly only when the format index did not change, so a new glasses size
             // that keeps the format still restarts a running pipeline.
             if (_sbsFormatIndex == before && _wantRunning && IsRunning)
@@ -309,8 +309,8 @@ public sealed partial class AppState : INotifyPropertyChanged
     public bool RemoteRowButtonVisible => _remoteScreenMode
         && RemotePhase.Kind is not (RemoteHost.PhaseKind.Connected or RemoteHost.PhaseKind.NoGlasses);
 
-    /// <summary>配信先グラスが半SBS相当（幅 3000 未満）の時、1 起動 1 回だけ案内を出す。
-    /// 案内を出したら true（続行は proceed に委ねる）。</summary>
+    /// <summary>When the receiving glasses are Half-SBS class (narrower than 3000), shows the notice once per launch.
+    /// True when the notice was shown (continuing is left to proceed).</summary>
     public bool MaybeShowRemoteHalfNotice(System.Action proceed)
     {
         if (!_remoteScreenMode) return false;
@@ -373,28 +373,28 @@ public sealed partial class AppState : INotifyPropertyChanged
 
     private void RenderLoopRemote(int maxFps, int gen)
     {
-        // スクリーンセーバー/スリープを抑止（Remote 映像配信の持続用）
-        SetThreadExecutionState(ES_CONTINUOUS | 0x00000003 /*ES_SYSTEM_REQUIRED | ES_DISPLAY_REQUIRED*/);
+        // Keeps the screen saver and sleep away (so the Remote stream goes on)
+        SetThreadExecutionState(ES_CONTINUOUS | ES_SYSTEM_REQUIRED | ES_DISPLAY_REQUIRED);
         Log($"remote: render loop START gen={gen} fps={maxFps} tid={Environment.CurrentManagedThreadId}");
         try
         {
             StereoRenderer? r = _renderer;
-            DepthEstimator? d = _estimator;
-            if (r == null || d == null) return;
+            DepthEstimator? estimator = _estimator;
+            if (r == null || estimator == null) return;
 
-            // 目標間隔は Stopwatch のティック単位で合わせる
+            // The target interval is kept in Stopwatch ticks
             long intervalTicks = Stopwatch.Frequency / Math.Max(maxFps, 1);
             long lastTick = Stopwatch.GetTimestamp();
             long tickLastAt = 0;
             double intervalMs = 1000.0 / Math.Max(maxFps, 1);
             while (RenderAlive(gen))
             {
-                long now0 = Stopwatch.GetTimestamp();
-                if (now0 < lastTick)
+                long now = Stopwatch.GetTimestamp();
+                if (now < lastTick)
                 {
                     // Truncates to whole milliseconds, so a wait under 1 ms is skipped and a tick
                     // can fire up to about 1 ms early.
-                    int sleepMs = (int)((lastTick - now0) * 1000 / Stopwatch.Frequency);
+                    int sleepMs = (int)((lastTick - now) * 1000 / Stopwatch.Frequency);
                     if (sleepMs > 0)
                         Thread.Sleep(sleepMs);
                 }
@@ -426,13 +426,13 @@ public sealed partial class AppState : INotifyPropertyChanged
                     continue;
                 }
 
-                // 自動収束：平均深度に追従して収束値を 0〜1.0 で更新する
+                // Auto convergence: follows the mean depth and updates the convergence within 0–1.0
                 if (_autoConvergence)
                 {
                     // The target is mean depth plus 0.15, capped at 1.0. Each frame moves 6% of
                     // the gap, and gaps of 0.003 or less are ignored so the value settles.
                     // Example: value 0.40 and mean 0.50 give target 0.65, gap 0.25, step 0.015.
-                    float dv = Math.Min(1.0f, d.CurrentMeanDepth + 0.15f) - _autoConvergenceValue;
+                    float dv = Math.Min(1.0f, estimator.CurrentMeanDepth + 0.15f) - _autoConvergenceValue;
                     if (Math.Abs(dv) > 0.003f)
                         _autoConvergenceValue += 0.06f * dv;
                     var rp = r.Params;
@@ -440,7 +440,7 @@ public sealed partial class AppState : INotifyPropertyChanged
                     r.Params = rp;
                 }
 
-                r.MotionDepthScale = d.MotionDepthScale;
+                r.MotionDepthScale = estimator.MotionDepthScale;
                 var target = Remote.TryBeginFrame();
                 // With no free target the frame is dropped and FrameReady is not called.
                 // FrameReady is only called after a successful TryBeginFrame.
@@ -451,7 +451,7 @@ public sealed partial class AppState : INotifyPropertyChanged
                 else
                 {
                     var (trtv, w, h) = target.Value;
-                    r.Render(d.LatestTexture, d.CurrentDepthShift, trtv, w, h);
+                    r.Render(estimator.LatestTexture, estimator.CurrentDepthShift, trtv, w, h);
                     Remote.FrameReady();
                     Interlocked.Increment(ref _renderCount);
                 }
@@ -467,7 +467,7 @@ public sealed partial class AppState : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// Remote ループ診断。停止中はカウンタをリセットし、呼び出し 5 回ごとにログへ出してから集計を戻す。
+    /// Remote loop diagnostics. While stopped the counter is reset; every 5 calls it logs, then resets the totals.
     /// </summary>
     internal void MaybeLogRemoteDiag()
     {
@@ -479,8 +479,8 @@ public sealed partial class AppState : INotifyPropertyChanged
         // All counters are reset after logging, so each line covers only the calls since the
         // previous log.
         double capMaxGap = _remoteCapMaxGapMs; _remoteCapMaxGapMs = 0;
-        Log($"remote diag: cap maxgap={(int)capMaxGap}ms" +            // キャプチャ到着間隔の最大
-            $" · tick late={RemoteTickLate} max={(int)RemoteTickMaxGapMs}ms" +  // 着火間隔の遅れ回数と最大
+        Log($"remote diag: cap maxgap={(int)capMaxGap}ms" +            // largest gap between capture arrivals
+            $" · tick late={RemoteTickLate} max={(int)RemoteTickMaxGapMs}ms" +  // late ticks and the largest tick gap
             $" · pool starved={RemotePoolStarved} · {RemoteDiag.CommitLabel()}" +
             $" · {RemoteDiag.MemoryLabel()} · {RemoteDiag.CpuLabel()}");
         RemoteTickLate = 0; RemoteTickMaxGapMs = 0; RemotePoolStarved = 0;

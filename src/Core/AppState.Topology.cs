@@ -50,7 +50,7 @@ public sealed partial class AppState : INotifyPropertyChanged
     public void ChooseHalfSbsFallback()
     {
         // Format index 2 is the Half-SBS choice here; index 1 is Full-SBS.
-        SbsFormatIndex = 2;
+        SbsFormatIndex = HalfSbs;
         Log("preflight: user chose Half-SBS fallback (cable warning)");
     }
 
@@ -115,13 +115,10 @@ public sealed partial class AppState : INotifyPropertyChanged
     /// Clear: 3 consecutive samples at 8 fps or more.
     private void UpdateSlowGpuBanner(long shown, double inferMsSum, int inferFrames)
     {
-        const double low = 8.0;
-        const double inferHot = SlowGpuInferMs;
-
         var idx = _sgTicks++;
         if (idx >= 1) { _sgInferMsTotal += inferMsSum; _sgFramesTotal += inferFrames; }   // skip the cold first tick
         // Ticks 0 to 4 are dropped entirely and write no ring slot.
-        if (idx < 5) return;                                         // warm-up ticks
+        if (idx < SlowGpuWarmupTicks) return;                                         // warm-up ticks
         var pos = idx % SlowGpuWindow;
         _sgShown[pos] = shown;
 
@@ -131,10 +128,10 @@ public sealed partial class AppState : INotifyPropertyChanged
         if (_slowGpuActive)
         {
             // Clear on reality: 3 good samples in a row = cured; a low sample resets the run.
-            _sgGoodRun = shown >= 8 ? _sgGoodRun + 1 : 0;
-            if (_sgGoodRun >= 3)
+            _sgGoodRun = shown >= SlowGpuFps ? _sgGoodRun + 1 : 0;
+            if (_sgGoodRun >= SlowGpuClearTicks)
             {
-                Log($"slow-gpu notice cleared — shown={(shown)} fps for {(3)} s");
+                Log($"slow-gpu notice cleared — shown={shown} fps for {SlowGpuClearTicks} s");
                 _slowGpuActive = false;
                 RaiseOnUi(nameof(SlowGpuBannerVisible));
             }
@@ -143,16 +140,16 @@ public sealed partial class AppState : INotifyPropertyChanged
 
         // The ring is full only once the sweep index reaches SlowGpuWindow ticks past warm-up.
         // With a window of 10 that first happens at idx 14, when slots hold samples 5 to 14.
-        if (idx - 5 + 1 < SlowGpuWindow) return;                     // ring warm (10 ticks)
+        if (idx - SlowGpuWarmupTicks + 1 < SlowGpuWindow) return;                     // ring warm (10 ticks)
         for (var i = 0; i < SlowGpuWindow; i++)
-            if (_sgShown[i] >= low) return;                          // any high second = alive
+            if (_sgShown[i] >= SlowGpuFps) return;                          // any high second = alive
         var heldMs = _sgInferMsTotal;
         var heldN = _sgFramesTotal;
         // At least 3 frames are required, which also keeps the division off zero. For example,
         // 1300 ms over 10 frames averages 130 ms and passes a 120 ms threshold.
-        if (heldN < 3 || heldMs / heldN <= inferHot) return;
-        Log($"slow-gpu notice: shown<{(low)} fps for {(SlowGpuWindow)} s" +
-            $" · session infer avg={(heldMs / heldN):0.0} ms over {(heldN)} frames");
+        if (heldN < SlowGpuMinFrames || heldMs / heldN <= SlowGpuInferMs) return;
+        Log($"slow-gpu notice: shown<{SlowGpuFps} fps for {SlowGpuWindow} s" +
+            $" · session infer avg={heldMs / heldN:0.0} ms over {heldN} frames");
         _slowGpuActive = true;
         // Start the clearing run from zero so samples from before the show can't count toward
         // clearing it.

@@ -150,7 +150,7 @@ public sealed partial class AppState : INotifyPropertyChanged
     private bool _remoteHalfNoticeSuppressed;
     private bool _remoteHalfNoticeShownThisSession;
     private int? _formatBeforeRemote;
-    private (int, int)? _pipelinePrefsBeforeRemote;
+    private (int MaxFps, int CaptureRes)? _pipelinePrefsBeforeRemote;
     private const int CaptureRes1080 = 3;
     internal int RemoteTickLate;
     internal double RemoteTickMaxGapMs;
