@@ -124,7 +124,7 @@ public partial class MainWindow : Window
             AppState.EulaTestMode = true;
         }
 
-        // --noskip disables the "unchanged frame = wasted work" heuristic (by-ears A/B).
+        // --noskip disables the "unchanged frame = wasted work" heuristic.
         if (cmdArgs.Contains("--noskip"))
         {
             _state.SkipUnchangedFrames = false;

@@ -209,7 +209,7 @@ public sealed partial class AppState : INotifyPropertyChanged
 
         if (_output != null)
         {
-            Log("orphan output window at start — closing it (§2 backstop)");
+            Log("orphan output window at start — closing it (backstop)");
             _output.Close();
         }
         _output = new OutputWindow();
